@@ -1,0 +1,7 @@
+using ResturantOperatingSystem.Domain.Common;
+
+namespace ResturantOperatingSystem.Domain.Entities;
+
+public sealed class PurchaseInvoice : AuditableEntity<Guid>
+{
+}
