@@ -131,3 +131,86 @@ public sealed class SyncRunEntity
     public string StatusText { get; set; } = string.Empty;
     public string? LastError { get; set; }
 }
+
+public sealed class OrderEntity
+{
+    public Guid Id { get; set; }
+    public Guid BranchId { get; set; }
+    public string OrderNumber { get; set; } = string.Empty;
+    public string? KotNumber { get; set; }
+    public string? CustomerName { get; set; }
+    public string? CustomerContact { get; set; }
+    public string ServiceMode { get; set; } = "dinein";
+    public Guid? TableId { get; set; }
+    public string? TableName { get; set; }
+    public Guid? WaiterId { get; set; }
+    public string? WaiterName { get; set; }
+    public string? Notes { get; set; }
+    public string Status { get; set; } = "Placed";
+    public string PaymentStatus { get; set; } = "Unpaid";
+    public decimal SubtotalAmount { get; set; }
+    public decimal DiscountAmount { get; set; }
+    public decimal TaxAmount { get; set; }
+    public decimal ServiceChargeAmount { get; set; }
+    public decimal TotalAmount { get; set; }
+    public DateTimeOffset CreatedUtc { get; set; }
+}
+
+public sealed class OrderLineEntity
+{
+    public Guid Id { get; set; }
+    public Guid OrderId { get; set; }
+    public Guid MenuItemId { get; set; }
+    public string MenuItemName { get; set; } = string.Empty;
+    public decimal Quantity { get; set; }
+    public decimal UnitPrice { get; set; }
+    public decimal LineTotal { get; set; }
+    public string Status { get; set; } = "Pending";
+}
+
+public sealed class ExpenseCategoryCacheEntity
+{
+    public Guid Id { get; set; }
+    public Guid BranchId { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public bool IsActive { get; set; }
+}
+
+public sealed class PosShiftMethodTotalEntity
+{
+    public long Id { get; set; }
+    public Guid BranchId { get; set; }
+    public Guid ShiftCloseId { get; set; }
+    public string Method { get; set; } = string.Empty;
+    public int PaymentsCount { get; set; }
+    public decimal Amount { get; set; }
+}
+
+public sealed class SyncQueueItemEntity
+{
+    public Guid Id { get; set; }
+    public Guid OperationId { get; set; }
+    public Guid BranchId { get; set; }
+    public string Module { get; set; } = string.Empty;
+    public string EntityType { get; set; } = string.Empty;
+    public Guid EntityId { get; set; }
+    public string OperationType { get; set; } = string.Empty;
+    public string PayloadJson { get; set; } = string.Empty;
+    public int Status { get; set; }
+    public int Attempts { get; set; }
+    public DateTimeOffset? NextAttemptUtc { get; set; }
+    public string? LastError { get; set; }
+    public DateTimeOffset CreatedUtc { get; set; }
+    public DateTimeOffset UpdatedUtc { get; set; }
+}
+
+public sealed class SyncConflictEntity
+{
+    public Guid Id { get; set; }
+    public Guid OperationId { get; set; }
+    public string Module { get; set; } = string.Empty;
+    public string EntityType { get; set; } = string.Empty;
+    public Guid EntityId { get; set; }
+    public string Details { get; set; } = string.Empty;
+    public DateTimeOffset LoggedUtc { get; set; }
+}

@@ -132,10 +132,7 @@ public sealed class BranchSettingsCacheEntity
 {
     public Guid BranchId { get; set; }
 
-    /// <summary>
-    /// Not initialised, unlike the other strings, so it starts null until assigned.
-    /// </summary>
-    public string CurrencyCode { get; set; }
+    public string CurrencyCode { get; set; } = string.Empty;
 
     public bool IsTaxEnabled { get; set; }
 
