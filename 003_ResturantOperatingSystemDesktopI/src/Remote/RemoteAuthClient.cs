@@ -66,13 +66,13 @@ internal sealed class RemoteAuthClient : IRemoteAuthClient
         if (!response.IsSuccessStatusCode)
         {
             return new DesktopLoginChallengeCreateResult(
-                Succeeded: false,
+                Success: false,
                 ChallengeId: null,
                 ChallengeCode: null,
                 ChallengeSecret: null,
                 WebLoginUrl: null,
                 ExpiresAtUtc: null,
-                ErrorMessage: $"Failed to create challenge: {(int)response.StatusCode}");
+                Error: $"Failed to create challenge: {(int)response.StatusCode}");
         }
 
         var payload = await response.Content.ReadFromJsonAsync<ChallengeCreateResponse>(cancellationToken);
@@ -82,13 +82,13 @@ internal sealed class RemoteAuthClient : IRemoteAuthClient
         }
 
         return new DesktopLoginChallengeCreateResult(
-            Succeeded: true,
+            Success: true,
             ChallengeId: payload.ChallengeId,
             ChallengeCode: payload.ChallengeCode,
             ChallengeSecret: payload.ChallengeSecret,
             WebLoginUrl: payload.WebLoginUrl,
             ExpiresAtUtc: payload.ExpiresAtUtc,
-            ErrorMessage: null);
+            Error: null);
     }
 
     public async Task<DesktopLoginChallengeStatusResult> GetLoginChallengeStatusAsync(Guid challengeId, string challengeSecret, string deviceId, CancellationToken cancellationToken)
@@ -104,11 +104,11 @@ internal sealed class RemoteAuthClient : IRemoteAuthClient
             // removes the trailing space left after the status code.
             var body = await response.Content.ReadAsStringAsync(cancellationToken);
             return new DesktopLoginChallengeStatusResult(
-                Succeeded: false,
+                Success: false,
                 Status: null,
                 ExpiresAtUtc: null,
-                LoginResult: null,
-                ErrorMessage: $"Challenge polling failed: {(int)response.StatusCode} {body}".Trim());
+                ApprovedLogin: null,
+                Error: $"Challenge polling failed: {(int)response.StatusCode} {body}".Trim());
         }
 
         var payload = await response.Content.ReadFromJsonAsync<ChallengeStatusResponse>(cancellationToken);
@@ -130,7 +130,7 @@ internal sealed class RemoteAuthClient : IRemoteAuthClient
             }
 
             var login = new DesktopLoginResult(
-                Succeeded: true,
+                Success: true,
                 AccessToken: payload.AccessToken,
                 RefreshToken: payload.RefreshToken,
                 AccessTokenExpiresAtUtc: payload.AccessTokenExpiresAtUtc,
@@ -140,7 +140,7 @@ internal sealed class RemoteAuthClient : IRemoteAuthClient
                 BranchName: payload.BranchName,
                 Permissions: (payload.Permissions ?? Array.Empty<string>()).ToHashSet(StringComparer.OrdinalIgnoreCase),
                 Roles: (payload.Roles ?? Array.Empty<string>()).ToHashSet(StringComparer.OrdinalIgnoreCase),
-                ErrorMessage: null);
+                Error: null);
 
             return new DesktopLoginChallengeStatusResult(true, payload.Status, payload.ExpiresAtUtc, login, null);
         }
@@ -173,7 +173,7 @@ internal sealed class RemoteAuthClient : IRemoteAuthClient
         if (!response.IsSuccessStatusCode)
         {
             return new DesktopLoginResult(
-                Succeeded: false,
+                Success: false,
                 AccessToken: null,
                 RefreshToken: null,
                 AccessTokenExpiresAtUtc: null,
@@ -183,14 +183,14 @@ internal sealed class RemoteAuthClient : IRemoteAuthClient
                 BranchName: null,
                 Permissions: new HashSet<string>(),
                 Roles: new HashSet<string>(),
-                ErrorMessage: $"{operation}: {(int)response.StatusCode}");
+                Error: $"{operation}: {(int)response.StatusCode}");
         }
 
         var payload = await response.Content.ReadFromJsonAsync<DesktopLoginResponse>(cancellationToken);
         if (payload is null)
         {
             return new DesktopLoginResult(
-                Succeeded: false,
+                Success: false,
                 AccessToken: null,
                 RefreshToken: null,
                 AccessTokenExpiresAtUtc: null,
@@ -200,13 +200,13 @@ internal sealed class RemoteAuthClient : IRemoteAuthClient
                 BranchName: null,
                 Permissions: new HashSet<string>(),
                 Roles: new HashSet<string>(),
-                ErrorMessage: "No response payload.");
+                Error: "No response payload.");
         }
 
         // Non-nullable payload fields are not checked here, unlike the challenge path; a missing
         // Permissions or Roles array in an otherwise valid body would fail at ToHashSet.
         return new DesktopLoginResult(
-            Succeeded: true,
+            Success: true,
             AccessToken: payload.AccessToken,
             RefreshToken: payload.RefreshToken,
             AccessTokenExpiresAtUtc: payload.AccessTokenExpiresAtUtc,
@@ -216,7 +216,7 @@ internal sealed class RemoteAuthClient : IRemoteAuthClient
             BranchName: payload.BranchName,
             Permissions: payload.Permissions.ToHashSet(StringComparer.OrdinalIgnoreCase),
             Roles: payload.Roles.ToHashSet(StringComparer.OrdinalIgnoreCase),
-            ErrorMessage: null);
+            Error: null);
     }
 
     private sealed record DesktopLoginResponse(

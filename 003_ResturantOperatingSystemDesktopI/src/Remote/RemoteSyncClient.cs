@@ -95,7 +95,7 @@ internal sealed class RemoteSyncClient : IRemoteSyncClient
             var session = await EnsureActiveSessionAsync(cancellationToken);
             if (session is null)
             {
-                return new DesktopPullResult(DesktopPullStatus.Unauthorized, null, "No authenticated desktop session.");
+                return new DesktopPullResult(DesktopPullStatus.AuthRequired, null, "No authenticated desktop session.");
             }
 
             // A session with no branch is not checked here; the snapshot's branch is checked after
@@ -119,7 +119,7 @@ internal sealed class RemoteSyncClient : IRemoteSyncClient
                 var refreshed = await RefreshSessionAsync(session, cancellationToken);
                 if (refreshed is null)
                 {
-                    return new DesktopPullResult(DesktopPullStatus.Unauthorized, null, "Desktop session expired. Sign in online again.");
+                    return new DesktopPullResult(DesktopPullStatus.AuthRequired, null, "Desktop session expired. Sign in online again.");
                 }
 
                 response = await CreateAuthorizedClient(refreshed.AccessToken)
@@ -128,7 +128,7 @@ internal sealed class RemoteSyncClient : IRemoteSyncClient
                 if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     await RegisterRefreshFailureAsync(cancellationToken, forceClear: true);
-                    return new DesktopPullResult(DesktopPullStatus.Unauthorized, null, "Desktop session expired. Sign in online again.");
+                    return new DesktopPullResult(DesktopPullStatus.AuthRequired, null, "Desktop session expired. Sign in online again.");
                 }
             }
 
@@ -152,11 +152,11 @@ internal sealed class RemoteSyncClient : IRemoteSyncClient
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
-            return new DesktopPullResult(DesktopPullStatus.NetworkError, null, "Pull request timed out.");
+            return new DesktopPullResult(DesktopPullStatus.TransientError, null, "Pull request timed out.");
         }
         catch (HttpRequestException ex)
         {
-            return new DesktopPullResult(DesktopPullStatus.NetworkError, null, "Network error during pull: " + ex.Message);
+            return new DesktopPullResult(DesktopPullStatus.TransientError, null, "Network error during pull: " + ex.Message);
         }
         catch (Exception ex)
         {
@@ -226,7 +226,7 @@ internal sealed class RemoteSyncClient : IRemoteSyncClient
             || response.StatusCode == HttpStatusCode.TooManyRequests
             || statusCode >= 500)
         {
-            return new DesktopPullResult(DesktopPullStatus.NetworkError, null, $"Pull failed: {statusCode}");
+            return new DesktopPullResult(DesktopPullStatus.TransientError, null, $"Pull failed: {statusCode}");
         }
 
         return new DesktopPullResult(DesktopPullStatus.ServerError, null, $"Pull failed: {statusCode}");
@@ -306,7 +306,7 @@ internal sealed class RemoteSyncClient : IRemoteSyncClient
             AccessToken: result.AccessToken,
             RefreshToken: result.RefreshToken,
             AccessTokenExpiresAtUtc: result.AccessTokenExpiresAtUtc,
-            LastVerifiedOnlineAtUtc: DateTimeOffset.UtcNow,
+            LastSuccessfulOnlineLoginUtc: DateTimeOffset.UtcNow,
             Permissions: result.Permissions,
             Roles: result.Roles);
 

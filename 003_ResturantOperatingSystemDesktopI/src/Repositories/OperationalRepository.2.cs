@@ -7,8 +7,6 @@ using ResturantOperatingSystem.Desktop.Application.Models.Pos;
 using ResturantOperatingSystem.Desktop.Application.Models.Sync;
 using ResturantOperatingSystem.Desktop.Infrastructure.Persistence;
 using ResturantOperatingSystem.Desktop.Infrastructure.Persistence.Entities;
-using ResturantOperatingSystem.Domain.Contracts.KitchenDisplay;
-using ResturantOperatingSystem.Domain.Contracts.Pos;
 using ResturantOperatingSystem.Domain.Enums;
 
 namespace ResturantOperatingSystem.Desktop.Infrastructure.Repositories;

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Persistence;
-using ResturantOperatingSystem.Desktop.Application.Models.Customers;
-using ResturantOperatingSystem.Desktop.Application.Models.Dashboard;
 using ResturantOperatingSystem.Desktop.Application.Models.Kds;
 using ResturantOperatingSystem.Desktop.Application.Models.Orders;
 using ResturantOperatingSystem.Desktop.Application.Models.Pos;
@@ -12,8 +10,6 @@ using ResturantOperatingSystem.Desktop.Application.Services;
 using System.Linq;
 using System.Text.Json;
 using OrderStatus = ResturantOperatingSystem.Domain.Enums.OrderStatus;
-using OpsAlertSeverity = ResturantOperatingSystem.Desktop.Application.Models.Dashboard.DesktopAlertSeverity;
-using OpsSyncState = ResturantOperatingSystem.Desktop.Application.Models.Dashboard.DesktopSyncState;
 
 namespace ResturantOperatingSystem.Desktop.Infrastructure.Repositories;
 
@@ -73,33 +69,44 @@ internal sealed partial class OperationalRepository : IOperationalRepository
     private static bool IsValidOrderTransition(OrderStatus current, OrderStatus target)
     {
         // Allowed order moves only. Ready and PartiallyFulfilled may alternate, while Cancelled
-        // and Paid have no way out except to themselves. A same-status "transition" always passes,
-        // so repeating an update is harmless.
+        // and Completed have no way out except to themselves. A same-status "transition" always
+        // passes, so repeating an update is harmless.
         return (current, target) is
-            (OrderStatus.Placed, OrderStatus.InKitchen) or
+            (OrderStatus.Placed, OrderStatus.SentToKitchen) or
             (OrderStatus.Placed, OrderStatus.Cancelled) or
-            (OrderStatus.InKitchen, OrderStatus.Ready) or
-            (OrderStatus.InKitchen, OrderStatus.Cancelled) or
+            (OrderStatus.SentToKitchen, OrderStatus.InProgress) or
+            (OrderStatus.SentToKitchen, OrderStatus.Ready) or
+            (OrderStatus.SentToKitchen, OrderStatus.Cancelled) or
+            (OrderStatus.InProgress, OrderStatus.Ready) or
+            (OrderStatus.InProgress, OrderStatus.PartiallyFulfilled) or
+            (OrderStatus.InProgress, OrderStatus.Cancelled) or
             (OrderStatus.Ready, OrderStatus.Completed) or
             (OrderStatus.Ready, OrderStatus.PartiallyFulfilled) or
             (OrderStatus.PartiallyFulfilled, OrderStatus.Ready) or
-            (OrderStatus.PartiallyFulfilled, OrderStatus.Completed) or
-            (OrderStatus.Completed, OrderStatus.Paid)
+            (OrderStatus.PartiallyFulfilled, OrderStatus.Completed)
             || current == target;
     }
 
     private static bool IsValidPaymentTransition(PaymentStatus current, PaymentStatus target)
     {
-        // Failed may go back to Processing for a retry. Refunded is reachable only from Captured,
-        // and a same-status update always passes.
+        // Failed may go back to Processing for a retry. Refunded is reachable only from Paid,
+        // and a same-status update always passes. A first payment moves any open status to
+        // PartiallyPaid, and the settling one moves PartiallyPaid to Paid.
         return (current, target) is
-            (PaymentStatus.Pending, PaymentStatus.Authorized) or
-            (PaymentStatus.Pending, PaymentStatus.Processing) or
-            (PaymentStatus.Authorized, PaymentStatus.Processing) or
-            (PaymentStatus.Processing, PaymentStatus.Captured) or
+            (PaymentStatus.Unpaid, PaymentStatus.AwaitingPayment) or
+            (PaymentStatus.Unpaid, PaymentStatus.Processing) or
+            (PaymentStatus.Unpaid, PaymentStatus.PartiallyPaid) or
+            (PaymentStatus.Unpaid, PaymentStatus.Paid) or
+            (PaymentStatus.AwaitingPayment, PaymentStatus.Processing) or
+            (PaymentStatus.AwaitingPayment, PaymentStatus.PartiallyPaid) or
+            (PaymentStatus.AwaitingPayment, PaymentStatus.Paid) or
+            (PaymentStatus.Processing, PaymentStatus.Paid) or
+            (PaymentStatus.Processing, PaymentStatus.PartiallyPaid) or
             (PaymentStatus.Processing, PaymentStatus.Failed) or
             (PaymentStatus.Failed, PaymentStatus.Processing) or
-            (PaymentStatus.Captured, PaymentStatus.Refunded)
+            (PaymentStatus.Failed, PaymentStatus.PartiallyPaid) or
+            (PaymentStatus.PartiallyPaid, PaymentStatus.Paid) or
+            (PaymentStatus.Paid, PaymentStatus.Refunded)
             || current == target;
     }
 
@@ -111,13 +118,13 @@ internal sealed partial class OperationalRepository : IOperationalRepository
         => Enum.TryParse<OrderStatus>(NormalizeOrderStatusValue(value), true, out var status) ? status : OrderStatus.Placed;
 
     private static PaymentStatus ParsePaymentStatus(string value)
-        => Enum.TryParse<PaymentStatus>(value, true, out var status) ? status : PaymentStatus.Pending;
+        => Enum.TryParse<PaymentStatus>(value, true, out var status) ? status : PaymentStatus.Unpaid;
 
     private static OrderLineStatus ParseLineStatus(string value)
-        => Enum.TryParse<OrderLineStatus>(value, true, out var status) ? status : OrderLineStatus.Queued;
+        => Enum.TryParse<OrderLineStatus>(value, true, out var status) ? status : OrderLineStatus.Pending;
 
     private static UnitOfMeasure ParseUom(string value)
-        => Enum.TryParse<UnitOfMeasure>(value, true, out var uom) ? uom : UnitOfMeasure.Portion;
+        => Enum.TryParse<UnitOfMeasure>(value, true, out var uom) ? uom : UnitOfMeasure.Piece;
 
     /// <summary>
     /// Returns an empty string when neither reason applies. Without a reorder level set, only
@@ -135,14 +142,14 @@ internal sealed partial class OperationalRepository : IOperationalRepository
     }
 
     /// <summary>
-    /// Kitchen-facing wording: Queued reads as "Received" and Cooking as "In Progress". Values not
+    /// Kitchen-facing wording: Pending reads as "Received" and InProgress as "In Progress". Values not
     /// listed here show their enum name.
     /// </summary>
     private static string GetLineStatusLabel(OrderLineStatus status)
         => status switch
         {
-            OrderLineStatus.Queued => "Received",
-            OrderLineStatus.Cooking => "In Progress",
+            OrderLineStatus.Pending => "Received",
+            OrderLineStatus.InProgress => "In Progress",
             OrderLineStatus.Ready => "Ready",
             OrderLineStatus.Served => "Served",
             OrderLineStatus.Cancelled => "Cancelled",
@@ -152,8 +159,8 @@ internal sealed partial class OperationalRepository : IOperationalRepository
     private static string GetLineStatusTone(OrderLineStatus status)
         => status switch
         {
-            OrderLineStatus.Queued => "text-bg-primary",
-            OrderLineStatus.Cooking => "bg-warning text-dark",
+            OrderLineStatus.Pending => "text-bg-primary",
+            OrderLineStatus.InProgress => "bg-warning text-dark",
             OrderLineStatus.Ready => "text-bg-success",
             OrderLineStatus.Served => "text-bg-secondary",
             OrderLineStatus.Cancelled => "text-bg-danger",

@@ -1,10 +1,7 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Persistence;
-using ResturantOperatingSystem.Desktop.Application.Models.CashSessions;
 using ResturantOperatingSystem.Desktop.Application.Models.Orders;
-using ResturantOperatingSystem.Desktop.Application.Models.Settings;
-using ResturantOperatingSystem.Desktop.Application.Models.Staff;
 using ResturantOperatingSystem.Desktop.Infrastructure.Persistence;
 using ResturantOperatingSystem.Desktop.Infrastructure.Persistence.Entities;
 
@@ -120,7 +117,7 @@ internal sealed partial class OperationalRepository : IOperationalRepository
                     mi.Id,
                     mi.Name,
                     mi.Price,
-                    DesktopMenuAvailabilityStatus.NoRecipe,
+                    DesktopMenuAvailabilityStatus.NoRecipeConfigured,
                     "No Recipe",
                     Array.Empty<DesktopOutOfStockIngredientOption>()));
 
@@ -172,7 +169,7 @@ internal sealed partial class OperationalRepository : IOperationalRepository
                 mi.Id,
                 mi.Name,
                 mi.Price,
-                DesktopMenuAvailabilityStatus.ShortIngredients,
+                DesktopMenuAvailabilityStatus.InsufficientIngredients,
                 "Short Ingredients",
                 missingIngredients
                     .OrderByDescending(x => x.ShortfallQuantity)
@@ -188,8 +185,8 @@ internal sealed partial class OperationalRepository : IOperationalRepository
         return new DesktopCreateOrderContext(
             Tables: tables,
             Waiters: waiters,
-            Menu: availableMenuItems,
-            OutOfStockMenu: outOfStockMenuItems,
+            MenuItems: availableMenuItems,
+            OutOfStockMenuItems: outOfStockMenuItems,
             IsTaxEnabled: branchSettings?.IsTaxEnabled ?? false,
             TaxPercent: branchSettings?.TaxPercent ?? 0m,
             IsServiceChargeEnabled: branchSettings?.IsServiceChargeEnabled ?? false,

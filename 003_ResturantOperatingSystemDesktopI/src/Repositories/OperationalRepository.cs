@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Persistence;
 using ResturantOperatingSystem.Desktop.Application.Models.Kds;
-using ResturantOperatingSystem.Desktop.Application.Models.Runtime;
 using ResturantOperatingSystem.Desktop.Infrastructure.Persistence;
 using ResturantOperatingSystem.Desktop.Infrastructure.Persistence.Entities;
 using ResturantOperatingSystem.Domain.Enums;
@@ -77,8 +76,8 @@ internal sealed partial class OperationalRepository : IOperationalRepository
                         Status = status,
                         StatusLabel = GetLineStatusLabel(status),
                         StatusTone = GetLineStatusTone(status),
-                        CanStart = status == OrderLineStatus.Queued,
-                        CanMarkReady = status is OrderLineStatus.Queued or OrderLineStatus.InProgress,
+                        CanStart = status == OrderLineStatus.Pending,
+                        CanMarkReady = status is OrderLineStatus.Pending or OrderLineStatus.InProgress,
                         CanMarkServed = false
                     };
                 })
@@ -87,7 +86,7 @@ internal sealed partial class OperationalRepository : IOperationalRepository
             // Age is floored to whole minutes and clamped at zero, so a creation time slightly
             // ahead of this machine's clock shows as 0 rather than a negative age.
             var ageMinutes = Math.Max(0, (int)Math.Floor((now - order.CreatedUtc).TotalMinutes));
-            var pendingCount = lines.Count(x => x.Status == OrderLineStatus.Queued);
+            var pendingCount = lines.Count(x => x.Status == OrderLineStatus.Pending);
             var inProgressCount = lines.Count(x => x.Status == OrderLineStatus.InProgress);
             var readyCount = lines.Count(x => x.Status == OrderLineStatus.Ready);
             var servedCount = lines.Count(x => x.Status == OrderLineStatus.Served);
