@@ -15,8 +15,8 @@ public class Routes : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<Router>(0);
-        // Routable pages are discovered in the assembly that contains MauiProgram.
-        builder.AddComponentParameter(1, "AppAssembly", typeof(MauiProgram).Assembly);
+        // Routable pages are discovered in the assembly that contains Routes.
+        builder.AddComponentParameter(1, "AppAssembly", typeof(Routes).Assembly);
         builder.AddAttribute(2, "Found", (RenderFragment<RouteData>)(routeData => found =>
         {
             found.OpenComponent<ErrorBoundary>(3);

@@ -6,6 +6,7 @@ using Microsoft.JSInterop;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Auth;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Persistence;
 using ResturantOperatingSystem.Desktop.Application.Models.Auth;
+using ResturantOperatingSystem.Desktop.Application.Models.Sync;
 using ResturantOperatingSystem.Desktop.Infrastructure.Persistence;
 
 namespace ResturantOperatingSystem.Desktop.Components.Pages;
@@ -449,9 +450,9 @@ public class Home : ComponentBase
             // Month profit uses the same 32% estimate, rounded to 2 places, before subtracting.
             _profitMonth = _salesMonth - _expensesMonth - Math.Round(_salesMonth * 0.32m, 2);
 
-            // This count covers every queue item in Pending or FailedRetry state, with no branch
+            // This count covers every queue item in Pending or Failed state, with no branch
             // filter.
-            _pendingSync = await Db.SyncQueueItems.AsNoTracking().CountAsync(x => x.Status == SyncQueueStatus.Pending || x.Status == SyncQueueStatus.FailedRetry);
+            _pendingSync = await Db.SyncQueueItems.AsNoTracking().CountAsync(x => x.Status == (int)SyncQueueStatus.Pending || x.Status == (int)SyncQueueStatus.Failed);
             // Only the six newest orders and payments are kept for the live lists.
             _recentOrders = branchOrders.OrderByDescending(x => x.CreatedUtc).Take(6).ToList();
             _recentPayments = branchPayments.OrderByDescending(x => x.PaidAtUtc).Take(6).ToList();

@@ -150,11 +150,11 @@ public class MasterDataInventoryWastage : ComponentBase
         if (_quantity <= 0) { _message = "Quantity must be greater than zero."; return; }
 
         // On-hand stock is the sum of every adjustment quantity for this branch and item, with
-        // wastage rows counting as negative. DefaultIfEmpty(0m) makes an item with no adjustments
-        // read as zero, so any positive wastage on it is rejected.
+        // wastage rows counting as negative. The sum over no rows is zero, so any positive wastage
+        // on an item with no adjustments is rejected.
         var available = await Db.InventoryAdjustments.AsNoTracking()
             .Where(x => x.BranchId == _branchId && x.StockItemId == stockItemId)
-            .Select(x => x.Quantity).DefaultIfEmpty(0m).SumAsync();
+            .SumAsync(x => x.Quantity);
         // Wastage may bring stock to exactly zero but never below it. For example, 5 on hand
         // allows 5 but rejects 5.0001.
         if (available < _quantity) { _message = "Insufficient stock for wastage."; return; }

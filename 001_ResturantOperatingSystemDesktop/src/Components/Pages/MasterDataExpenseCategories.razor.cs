@@ -163,8 +163,8 @@ public partial class MasterDataExpenseCategories : ComponentBase, IDisposable
         await SyncQueue.EnqueueAsync(SyncQueueFactory.Create(_branchId, "expenses", "expense_category", id, "category_create", payload));
 
         CloseEditor();
-        _message = "Expense category created locally and queued for sync.";
         await LoadAsync();
+        _message = "Expense category created locally and queued for sync.";
     }
 
     private async Task SaveEditAsync()
@@ -214,8 +214,8 @@ public partial class MasterDataExpenseCategories : ComponentBase, IDisposable
         await SyncQueue.EnqueueAsync(SyncQueueFactory.Create(_branchId, "expenses", "expense_category", category.Id, "category_update", payload));
 
         CloseEditor();
-        _message = "Expense category updated locally and queued for sync.";
         await LoadAsync();
+        _message = "Expense category updated locally and queued for sync.";
     }
 
     private async Task DeleteAsync(Guid id)
@@ -299,8 +299,8 @@ public partial class MasterDataExpenseCategories : ComponentBase, IDisposable
             // exception.
             _deleteConfirmationBusy = false;
             CloseDeleteConfirmation();
-            _message = "Expense category deleted locally and queued for sync.";
             await LoadAsync();
+            _message = "Expense category deleted locally and queued for sync.";
         }
         finally
         {

@@ -39,7 +39,7 @@ public class MasterDataInventory : ComponentBase
     private string _message = string.Empty;
     private string _createStockName = string.Empty;
     private string _createStockCode = string.Empty;
-    private string _createStockUom = UnitOfMeasure.EACH.ToString();
+    private string _createStockUom = UnitOfMeasure.Piece.ToString();
     private bool _createStockActive = true;
     private string _sortKey = "name";
     private int _page = 1;
@@ -477,12 +477,12 @@ public class MasterDataInventory : ComponentBase
         // initializers.
         _createStockName = string.Empty;
         _createStockCode = string.Empty;
-        _createStockUom = UnitOfMeasure.EACH.ToString();
+        _createStockUom = UnitOfMeasure.Piece.ToString();
         _createStockReorderLevel = null;
         _createStockActive = true;
         _showAddStockPanel = false;
-        _message = "Stock item created locally and queued for sync.";
         await LoadAsync();
+        _message = "Stock item created locally and queued for sync.";
     }
 
     private void ToggleAddStockPanel()

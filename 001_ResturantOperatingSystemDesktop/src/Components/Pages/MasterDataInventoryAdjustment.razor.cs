@@ -194,14 +194,11 @@ public class MasterDataInventoryAdjustment : ComponentBase
         if (_quantity < 0m)
         {
             // On-hand stock is the sum of every adjustment quantity for this branch and item.
-            // DefaultIfEmpty(0m) makes an item with no rows count as 0, so any reduction of it is
-            // rejected. Example: rows of +10 and -3 give 7 on hand.
+            // The sum over no rows is 0, so any reduction of an item with no rows is rejected. Example: rows of +10 and -3 give 7 on hand.
             var current = await Db.InventoryAdjustments
                 .AsNoTracking()
                 .Where(x => x.BranchId == _branchId && x.StockItemId == stockItemId)
-                .Select(x => x.Quantity)
-                .DefaultIfEmpty(0m)
-                .SumAsync();
+                .SumAsync(x => x.Quantity);
             // Reaching exactly zero is allowed. With 7 on hand, -7 passes but -8 (7 - 8 = -1) is
             // refused.
             if (current + _quantity < 0m)

@@ -307,19 +307,21 @@ namespace ResturantOperatingSystem.Desktop.Components.Pages
             if (Guid.TryParse(_stockItemIdText, out var stockItemId))
                 query = query.Where(x => x.StockItemId == stockItemId);
 
+            // SQLite cannot compare DateTimeOffset values in a query, so the date bounds are applied
+            // to the loaded rows below.
+            DateTime? fromUtc = null;
+            DateTime? toUtc = null;
             if (_fromLocal.HasValue)
             {
                 // The picker value is read as machine-local time and converted, so at UTC+02:00 a
                 // pick of 14:00 filters from 12:00 UTC.
-                var fromUtc = DateTime.SpecifyKind(_fromLocal.Value, DateTimeKind.Local).ToUniversalTime();
-                query = query.Where(x => x.CreatedUtc >= fromUtc);
+                fromUtc = DateTime.SpecifyKind(_fromLocal.Value, DateTimeKind.Local).ToUniversalTime();
             }
 
             if (_toLocal.HasValue)
             {
-                var toUtc = DateTime.SpecifyKind(_toLocal.Value, DateTimeKind.Local).ToUniversalTime();
                 // The upper bound is inclusive down to the second picked.
-                query = query.Where(x => x.CreatedUtc <= toUtc);
+                toUtc = DateTime.SpecifyKind(_toLocal.Value, DateTimeKind.Local).ToUniversalTime();
             }
 
             // Item names come only from this branch's cache, matching the branch filter on the
@@ -346,7 +348,10 @@ namespace ResturantOperatingSystem.Desktop.Components.Pages
             _rows.Clear();
             // All matching rows are fetched first; sorting before Take keeps the 500 newest, not
             // an arbitrary 500.
-            _rows.AddRange(rows.OrderByDescending(x => x.OccurredAtUtc).Take(500));
+            _rows.AddRange(rows
+                .Where(x => (!fromUtc.HasValue || x.OccurredAtUtc >= fromUtc.Value)
+                    && (!toUtc.HasValue || x.OccurredAtUtc <= toUtc.Value))
+                .OrderByDescending(x => x.OccurredAtUtc).Take(500));
         }
 
         /// <summary>

@@ -205,13 +205,10 @@ public class MasterDataInventoryTransfer : ComponentBase
 
         // Current stock is the running sum of every adjustment row for this branch and item, with
         // outgoing rows negative. For example, +10 received and -3 transferred gives 7.
-        // DefaultIfEmpty(0) makes an item with no rows count as zero stock, so any positive
-        // request is refused.
+        // The sum over no rows is zero, so an item with no rows refuses any positive request.
         var currentStock = await Db.InventoryAdjustments.AsNoTracking()
             .Where(x => x.BranchId == _branchId && x.StockItemId == stockItemId)
-            .Select(x => x.Quantity)
-            .DefaultIfEmpty(0)
-            .SumAsync();
+            .SumAsync(x => x.Quantity);
 
         // Only the source branch is checked. A request exactly equal to the on-hand amount is
         // allowed and leaves the item at zero.

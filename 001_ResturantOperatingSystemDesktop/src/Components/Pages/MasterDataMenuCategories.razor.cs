@@ -247,10 +247,10 @@ public class MasterDataMenuCategories : ComponentBase
             // This is the item count found at confirm time, not the count shown in the table.
             var cascadeCount = itemIds.Count;
             CloseDeleteConfirmation();
+            await LoadAsync();
             _message = deleteWithItems
                 ? $"Category and {cascadeCount} menu item(s) deleted locally and queued for sync."
                 : "Category deleted locally and queued for sync.";
-            await LoadAsync();
         }
         finally
         {

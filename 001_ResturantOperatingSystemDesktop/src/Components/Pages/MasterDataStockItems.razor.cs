@@ -444,7 +444,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
         _editor = new StockItemEditor
         {
             IsActive = true,
-            Uom = UnitOfMeasure.kg.ToString()
+            Uom = UnitOfMeasure.Kilogram.ToString()
         };
     }
 
@@ -699,7 +699,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
         {
             _message = "Stock item name is required.";
             _hasError = true;
-            parsedUom = UnitOfMeasure.kg;
+            parsedUom = UnitOfMeasure.Kilogram;
             return false;
         }
 
@@ -855,7 +855,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
     {
         public string Name { get; set; } = string.Empty;
         public string? Code { get; set; }
-        public string Uom { get; set; } = UnitOfMeasure.kg.ToString();
+        public string Uom { get; set; } = UnitOfMeasure.Kilogram.ToString();
         public decimal? ReorderLevel { get; set; }
         public bool IsActive { get; set; } = true;
     }

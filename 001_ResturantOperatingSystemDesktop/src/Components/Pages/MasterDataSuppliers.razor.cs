@@ -477,11 +477,10 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
             payload);
         await SyncQueue.EnqueueAsync(item, CancellationToken.None);
 
-        // CloseEditor runs before the message is set, and LoadAsync clears _message on entry. The
-        // confirmation text therefore survives only until that reload returns.
+        // LoadAsync clears _message on entry, so the confirmation is set after the reload.
         CloseEditor();
-        _message = "Supplier created locally and queued for sync.";
         await LoadAsync();
+        _message = "Supplier created locally and queued for sync.";
     }
 
     private async Task SaveEditAsync()
@@ -543,8 +542,8 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
         await SyncQueue.EnqueueAsync(item, CancellationToken.None);
 
         CloseEditor();
-        _message = "Supplier updated locally and queued for sync.";
         await LoadAsync();
+        _message = "Supplier updated locally and queued for sync.";
     }
 
     /// <summary>
@@ -627,8 +626,8 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
             }
 
             CloseDeleteConfirmation();
-            _message = "Supplier deleted locally and queued for sync.";
             await LoadAsync();
+            _message = "Supplier deleted locally and queued for sync.";
         }
         finally
         {

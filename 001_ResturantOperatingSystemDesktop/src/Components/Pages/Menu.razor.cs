@@ -12,6 +12,7 @@ using ResturantOperatingSystem.Desktop.Infrastructure.Persistence;
 namespace ResturantOperatingSystem.Desktop.Components.Pages
 {
     [Route("/menu")]
+    [Route("/master-data/menu-items")]
     public partial class Menu : ComponentBase
     {
         [Inject] private ISyncQueueService SyncQueue { get; set; } = default!;
@@ -398,6 +399,36 @@ namespace ResturantOperatingSystem.Desktop.Components.Pages
         {
             var session = await SessionStore.GetSessionAsync(CancellationToken.None);
             _branchId = session.BranchId ?? Guid.Empty;
+        }
+
+        /// <summary>
+        /// Reads the branch's cached categories and items into the table and the counters. It
+        /// leaves _message alone, because CreateItemAsync sets its outcome just before calling it.
+        /// </summary>
+        private async Task LoadAsync()
+        {
+            await EnsureBranchAsync();
+            var categories = await Db.MenuCategoriesCache.AsNoTracking()
+                .Where(x => x.BranchId == _branchId)
+                .ToListAsync();
+            var items = await Db.MenuItemsCache.AsNoTracking()
+                .Where(x => x.BranchId == _branchId)
+                .OrderBy(x => x.Name)
+                .ToListAsync();
+            var categoryNames = categories.ToDictionary(x => x.Id, x => x.Name);
+
+            _items = items
+                .Select(x => new MenuViewRow(
+                    x.Id,
+                    x.Name,
+                    x.Code,
+                    categoryNames.GetValueOrDefault(x.CategoryId) ?? "-",
+                    x.Price,
+                    x.IsActive))
+                .ToList();
+            _categoryCount = categories.Count;
+            _itemCount = _items.Count;
+            _activeCount = _items.Count(x => x.IsActive);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Auth;
 using ResturantOperatingSystem.Desktop.Application.Models.Auth;
 
@@ -15,6 +16,9 @@ public partial class SignIn : IDisposable
 
     [Inject]
     private IDesktopAuthService AuthService { get; set; } = default!;
+
+    [Inject]
+    private IJSRuntime JS { get; set; } = default!;
 
     private bool _busy;
     private string _message = string.Empty;
@@ -108,7 +112,12 @@ public partial class SignIn : IDisposable
 
         try
         {
+#if WINDOWS
             await Microsoft.Maui.ApplicationModel.Launcher.Default.OpenAsync(_webLoginUrl);
+#else
+            // Outside the MAUI app the page runs in a browser, which opens the web login itself.
+            await JS.InvokeVoidAsync("open", _webLoginUrl, "_blank");
+#endif
             // Polling starts only if the browser launch did not throw.
             StartPolling();
             _message = "Waiting for web approval...";
