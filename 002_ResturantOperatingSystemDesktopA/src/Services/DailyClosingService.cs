@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
@@ -282,7 +283,7 @@ public sealed class DailyClosingService : IDailyClosingService
 
         var builder = new StringBuilder();
         builder.AppendLine("Shift,DateUtc,Status,TotalPayments,TotalTransactions,ExpectedCash,CountedCash,CashOverShort");
-        builder.AppendLine($"{close.ShiftName},{close.CloseDateUtc},{(close.IsFinalized ? "Finalized" : "Draft")},{close.TotalPayments.ToInvariantNumber()},{close.TotalTransactions},{close.ExpectedCash.ToInvariantNumber()},{(close.CountedCash is null ? string.Empty : close.CountedCash.Value.ToInvariantNumber())},{(close.CashOverShort is null ? string.Empty : close.CashOverShort.Value.ToInvariantNumber())}");
+        builder.AppendLine($"{close.ShiftName},{close.CloseDateUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)},{(close.IsFinalized ? "Finalized" : "Draft")},{close.TotalPayments.ToInvariantNumber()},{close.TotalTransactions},{close.ExpectedCash.ToInvariantNumber()},{(close.CountedCash is null ? string.Empty : close.CountedCash.Value.ToInvariantNumber())},{(close.CashOverShort is null ? string.Empty : close.CashOverShort.Value.ToInvariantNumber())}");
         builder.AppendLine();
         builder.AppendLine("Method,PaymentsCount,Amount");
         foreach (var row in byMethod)
@@ -290,7 +291,7 @@ public sealed class DailyClosingService : IDailyClosingService
 
         return new DesktopDailyClosingCsvExport
         {
-            FileName = $"pos-daily-close-{close.CloseDateUtc}-{close.ShiftCode}.csv",
+            FileName = $"pos-daily-close-{close.CloseDateUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}-{close.ShiftCode}.csv",
             Content = builder.ToString()
         };
     }

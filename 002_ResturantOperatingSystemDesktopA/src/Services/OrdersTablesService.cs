@@ -119,11 +119,11 @@ internal sealed class OrdersTablesService : IOrdersTablesService
     }
 
     /// <summary>
-    /// Sending to the kitchen is the Confirmed status, queued under its own operation type so the
+    /// Sending to the kitchen is the SentToKitchen status, queued under its own operation type so the
     /// server can tell it apart from a plain status change.
     /// </summary>
     public Task SendToKitchenAsync(Guid orderId, CancellationToken cancellationToken)
-        => UpdateStatusAsync(orderId, OrderStatus.Confirmed, "send_to_kitchen", cancellationToken);
+        => UpdateStatusAsync(orderId, OrderStatus.SentToKitchen, "send_to_kitchen", cancellationToken);
 
     public Task UpdateOrderStatusAsync(Guid orderId, OrderStatus targetStatus, CancellationToken cancellationToken)
         => UpdateStatusAsync(orderId, targetStatus, "update_status", cancellationToken);

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Connectivity;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Persistence;
@@ -99,7 +98,10 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
                 + snapshot.MenuItems.Count
                 + snapshot.DiningTables.Count
                 + snapshot.KdsTickets.Count
+                + snapshot.StockItems.Count
+                + snapshot.RecipeLines.Count
                 + snapshot.InventoryAdjustments.Count
+                + snapshot.ExpenseCategories.Count
                 + snapshot.Expenses.Count
                 + snapshot.PosShiftDrafts.Count
                 + snapshot.PosShiftMethodTotals.Count
@@ -116,6 +118,8 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
                 + snapshot.DeletedOrderLineIds.Count
                 + snapshot.DeletedOrderPaymentIds.Count
                 + snapshot.DeletedKdsTicketIds.Count
+                + snapshot.DeletedStockItemIds.Count
+                + snapshot.DeletedRecipeLineIds.Count
                 + snapshot.DeletedInventoryAdjustmentIds.Count
                 + snapshot.DeletedExpenseIds.Count
                 + snapshot.DeletedPosShiftDraftIds.Count
@@ -193,7 +197,7 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
         var telemetry = SyncTelemetry.Start();
         try
         {
-            var online = await _connectivity.IsOnlineAsync(cancellationToken);
+            var online = await _connectivity.ProbeServerAsync(cancellationToken);
             var session = await _sessionStore.GetSessionAsync(cancellationToken);
             telemetry.IsOnline = online;
             telemetry.IsAuthenticated = session.IsAuthenticated;
@@ -207,7 +211,7 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
 
             // Marked in progress only after the online check, so offline attempts never show
             // "Syncing...".
-            _status.Update(_status.CurrentStatus with { SyncInProgress = true, LastAttemptUtc = telemetry.AttemptUtc, StatusText = "Syncing..." });
+            _status.Update(_status.CurrentStatus with { IsSyncing = true, LastAttemptUtc = telemetry.AttemptUtc, StatusText = "Syncing..." });
             if (session.BranchId is null || !session.IsAuthenticated)
             {
                 telemetry.StatusText = "Auth required";
@@ -217,7 +221,7 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
 
             // At most 200 ready operations per cycle, limited to the session's branch. Operations
             // from other branches stay queued untouched.
-            var readyOps = (await _queueInspector.GetReadyOperationsAsync(200, cancellationToken))
+            var readyOps = (await _queue.GetPendingBatchAsync(200, cancellationToken))
                 .Where(x => x.BranchId == session.BranchId.Value)
                 .ToList();
             telemetry.PushQueuedCount = readyOps.Count;
@@ -226,7 +230,10 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
             {
                 // Marked processing before the push so that a crash leaves them for
                 // RecoverStuckProcessingAsync to pick up.
-                await _queue.MarkProcessingAsync(readyOps.Select(x => x.OperationId).ToArray(), DateTimeOffset.UtcNow, cancellationToken);
+                foreach (var op in readyOps)
+                {
+                    await _queue.MarkSyncingAsync(op.Id, cancellationToken);
+                }
             }
             var results = await _remote.PushAsync(readyOps.Select(q => new SyncOperationEnvelope(q.OperationId, q.BranchId, q.Module, q.EntityType, q.EntityId, q.OperationType, q.PayloadJson, q.CreatedUtc, "1.0.0")).ToArray(), cancellationToken);
             // ToDictionary throws if the server returns a duplicate operation id, and the whole
@@ -243,7 +250,19 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
                     continue;
                 }
 
-                await _queue.MarkResultAsync(op.OperationId, result.Accepted, result.RetryableFailure, result.Message, timestamp, cancellationToken);
+                // A duplicate was already applied by the server, so it counts as synced.
+                if (result.Accepted || result.Duplicate)
+                {
+                    await _queue.MarkSyncedAsync(op.Id, cancellationToken);
+                }
+                else if (result.Conflict)
+                {
+                    await _queue.MarkConflictAsync(op.Id, result.Error ?? "Conflict", cancellationToken);
+                }
+                else
+                {
+                    await _queue.MarkFailedAsync(op.Id, result.Error ?? "Push failed", SyncRetryPolicy.GetNextRetryUtc(op.Attempts, timestamp), cancellationToken);
+                }
                 telemetry.PushAcceptedCount += result.Accepted ? 1 : 0;
                 telemetry.PushDuplicateCount += result.Duplicate ? 1 : 0;
                 telemetry.PushConflictCount += result.Conflict ? 1 : 0;
@@ -267,11 +286,8 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
             {
                 var branchId = currentSession.BranchId.Value;
                 var checkpointKey = GetCheckpointKey(branchId);
-                var checkpointValue = await _metadata.GetValueAsync(checkpointKey, cancellationToken);
-                // A missing or unparsable checkpoint gives null, which requests a full pull.
-                DateTimeOffset? since = DateTimeOffset.TryParse(checkpointValue, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsedSince)
-                    ? parsedSince
-                    : null;
+                // A missing checkpoint gives null, which requests a full pull.
+                DateTimeOffset? since = await _metadata.GetLastPullCheckpointAsync(checkpointKey, cancellationToken);
                 pullResult = await _remote.PullAsync(branchId, since, cancellationToken);
                 snapshot = pullResult.Snapshot;
                 // A manual sync with no changes and no local orders repeats the pull without a
@@ -287,9 +303,9 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
                 {
                     // The checkpoint advances only after the snapshot is stored, so a failed
                     // upsert repeats the same window next time.
-                    await _projectionRepository.UpsertSnapshotAsync(snapshot, cancellationToken);
+                    await _projectionRepository.ApplySnapshotAsync(snapshot, cancellationToken);
                     var nextSinceUtc = snapshot?.SnapshotUtc ?? DateTimeOffset.UtcNow;
-                    await _metadata.SetValueAsync(checkpointKey, nextSinceUtc.ToString("O", CultureInfo.InvariantCulture), cancellationToken);
+                    await _metadata.SetLastPullCheckpointAsync(checkpointKey, nextSinceUtc, cancellationToken);
                     await _queue.PruneSyncedLogsAsync(nextSinceUtc, 200, cancellationToken);
                 }
                 lastPullResult = pullResult.Status switch
@@ -317,7 +333,8 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
             telemetry.FailedCount = failedCount;
             var statusText = ResolveStatusText(pendingCount, failedCount, pullResult);
             telemetry.StatusText = statusText;
-            await UpdateStatusAsync(statusText, telemetry.AttemptUtc, cancellationToken, lastPullResult, telemetry);
+            var lastSuccessUtc = pullResult?.Status == DesktopPullStatus.Success ? telemetry.EndedUtc : (DateTimeOffset?)null;
+            await UpdateStatusAsync(statusText, telemetry.AttemptUtc, cancellationToken, lastPullResult, telemetry, lastSuccessUtc);
         }
         catch (Exception ex)
         {
@@ -337,7 +354,7 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
             telemetry.EndedUtc = DateTimeOffset.UtcNow;
             _status.Update(_status.CurrentStatus with
             {
-                SyncInProgress = false,
+                IsSyncing = false,
                 LastAttemptUtc = telemetry.AttemptUtc
             });
             try
@@ -363,7 +380,7 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
     /// A full resync needs all of these: a manual trigger, an existing checkpoint, nothing changed
     /// or deleted in the pull, and zero local orders for the branch.
     /// </summary>
-    private async Task<bool> ShouldRunManualFullResyncAsync(bool isManualTrigger, DateTimeOffset? since, DesktopBranchSnapshot? snapshot, Guid branchId, CancellationToken cancellationToken)
+    private async Task<bool> ShouldRunManualFullResyncAsync(bool isManualTrigger, DateTimeOffset? since, DesktopBranchSnapshot snapshot, Guid branchId, CancellationToken cancellationToken)
     {
         if (!isManualTrigger || since is null)
         {
@@ -378,7 +395,10 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
             + snapshot.MenuItems.Count
             + snapshot.DiningTables.Count
             + snapshot.KdsTickets.Count
+            + snapshot.StockItems.Count
+            + snapshot.RecipeLines.Count
             + snapshot.InventoryAdjustments.Count
+            + snapshot.ExpenseCategories.Count
             + snapshot.Expenses.Count
             + snapshot.PosShiftDrafts.Count
             + snapshot.PosShiftMethodTotals.Count
@@ -396,6 +416,8 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
             + snapshot.DeletedOrderLineIds.Count
             + snapshot.DeletedOrderPaymentIds.Count
             + snapshot.DeletedKdsTicketIds.Count
+            + snapshot.DeletedStockItemIds.Count
+            + snapshot.DeletedRecipeLineIds.Count
             + snapshot.DeletedInventoryAdjustmentIds.Count
             + snapshot.DeletedExpenseIds.Count
             + snapshot.DeletedPosShiftDraftIds.Count
@@ -441,10 +463,10 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
     }
 
     /// <summary>
-    /// Replaces the whole status snapshot, keeping LastSuccessUtc and, unless given,
-    /// LastPullResult. A telemetry error takes precedence over the queue's most recent error.
+    /// Replaces the whole status snapshot, keeping LastSuccessUtc and LastPullResult unless
+    /// given. A telemetry error takes precedence over the queue's most recent error.
     /// </summary>
-    private async Task UpdateStatusAsync(string statusText, DateTimeOffset attemptUtc, CancellationToken cancellationToken, string? lastPullResult = null, SyncTelemetry? telemetry = null)
+    private async Task UpdateStatusAsync(string statusText, DateTimeOffset attemptUtc, CancellationToken cancellationToken, string? lastPullResult = null, SyncTelemetry? telemetry = null, DateTimeOffset? lastSuccessUtc = null)
     {
         var pendingOfflineCount = await _queue.GetPendingCountAsync(cancellationToken);
         var failedOfflineCount = await _queue.GetFailedCountAsync(cancellationToken);
@@ -452,11 +474,11 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
         var nextRetryUtc = await _queueInspector.GetNextRetryUtcAsync(cancellationToken);
         var mostRecentError = await _queueInspector.GetMostRecentErrorAsync(cancellationToken);
         _status.Update(new SyncStatusSnapshot(
-            SyncInProgress: false,
-            PendingOfflineCount: pendingOfflineCount,
-            FailedOfflineCount: failedOfflineCount,
+            IsSyncing: false,
+            PendingCount: pendingOfflineCount,
+            FailedCount: failedOfflineCount,
             ConflictCount: conflictCount,
-            LastSuccessUtc: _status.CurrentStatus.LastSuccessUtc,
+            LastSuccessUtc: lastSuccessUtc ?? _status.CurrentStatus.LastSuccessUtc,
             StatusText: statusText,
             LastAttemptUtc: attemptUtc,
             NextRetryUtc: nextRetryUtc,

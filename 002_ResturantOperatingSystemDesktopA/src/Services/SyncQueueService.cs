@@ -64,6 +64,12 @@ internal sealed class SyncQueueService : ISyncQueueService, ISyncQueueInspector
     public Task<int> GetFailedCountAsync(CancellationToken cancellationToken) =>
         _repo.CountByStatusAsync(SyncQueueStatus.Failed, cancellationToken);
 
+    public Task RecoverStuckProcessingAsync(TimeSpan stuckFor, CancellationToken cancellationToken) =>
+        _repo.ResetStuckSyncingAsync(DateTimeOffset.UtcNow - stuckFor, cancellationToken);
+
+    public Task PruneSyncedLogsAsync(DateTimeOffset syncedBeforeUtc, int maxItems, CancellationToken cancellationToken) =>
+        _repo.DeleteSyncedAsync(syncedBeforeUtc, maxItems, cancellationToken);
+
     public Task<DateTimeOffset?> GetNextRetryUtcAsync(CancellationToken cancellationToken) =>
         _repo.GetNextRetryUtcAsync(cancellationToken);
 

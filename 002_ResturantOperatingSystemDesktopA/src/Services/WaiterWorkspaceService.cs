@@ -87,7 +87,8 @@ public sealed class WaiterWorkspaceService : IWaiterWorkspaceService
         var unassignedReadyOrders = activeOrders.Where(x => x.WaiterId is null && x.IsReadyToServe).ToList();
         // myOrders is already sorted newest first, so Take(25) keeps the 25 most recently created
         // served orders rather than the most recently served ones.
-        var recentlyServed = myOrders.Where(x => string.Equals(x.Status, "Served", StringComparison.OrdinalIgnoreCase))
+        // Serving stores the Completed status, so served orders are the Completed ones.
+        var recentlyServed = myOrders.Where(x => string.Equals(x.Status, "Completed", StringComparison.OrdinalIgnoreCase))
             .Take(25)
             .ToList();
 

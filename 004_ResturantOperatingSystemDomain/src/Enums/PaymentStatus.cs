@@ -10,5 +10,6 @@ public enum PaymentStatus
     Processing = 3,
     Paid = 4,
     Failed = 5,
-    Refunded = 6
+    Refunded = 6,
+    PartiallyPaid = 7
 }

@@ -8,7 +8,7 @@ namespace ResturantOperatingSystem.Desktop.Application.Abstractions.Auth;
 /// </summary>
 public interface IDesktopAuthService
 {
-    Task<DesktopLoginChallengeCreateResult> CreateLoginChallengeAsync(string deviceId, CancellationToken cancellationToken);
+    Task<DesktopLoginChallengeCreateResult> CreateLoginChallengeAsync(string deviceId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// The secret has to match the one returned when the challenge was created, and the same device
@@ -39,7 +39,7 @@ public interface IDesktopAuthService
     /// </summary>
     Task<IReadOnlyList<ProvisionedBranchOption>> GetProvisionedBranchesAsync(string email, CancellationToken cancellationToken);
 
-    Task<LocalSessionSnapshot> GetSessionAsync(CancellationToken cancellationToken);
+    Task<LocalSessionSnapshot> GetSessionAsync(CancellationToken cancellationToken = default);
 
     Task LogoutAsync(CancellationToken cancellationToken);
 }

@@ -7,7 +7,7 @@ namespace ResturantOperatingSystem.Desktop.Application.Abstractions.Auth;
 /// </summary>
 public interface IDesktopAuthorizationService
 {
-    Task<DesktopAuthorizationSnapshot> GetSnapshotAsync(CancellationToken cancellationToken);
+    Task<DesktopAuthorizationSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Accepts either a relative route or an absolute URI.

@@ -7,14 +7,14 @@ namespace ResturantOperatingSystem.Desktop.Application.Abstractions.Modules;
 /// </summary>
 public interface IOrdersReadService
 {
-    Task<IReadOnlyList<DesktopOrderListItem>> GetOrdersIndexAsync(CancellationToken cancellationToken);
+    Task<IReadOnlyList<DesktopOrderListItem>> GetOrdersIndexAsync(CancellationToken cancellationToken = default);
 
-    Task<DesktopOrderDetailsItem> GetOrderDetailsAsync(Guid orderId, CancellationToken cancellationToken);
+    Task<DesktopOrderDetailsItem?> GetOrderDetailsAsync(Guid orderId, CancellationToken cancellationToken);
 
     /// <summary>
     /// maxMenuItems limits how many menu items the context carries.
     /// </summary>
     Task<DesktopCreateOrderContext> GetCreateOrderContextAsync(int maxMenuItems, CancellationToken cancellationToken);
 
-    Task<IReadOnlyList<DesktopWaiterOption>> GetWaitersAsync(CancellationToken cancellationToken);
+    Task<IReadOnlyList<DesktopWaiterOption>> GetWaitersAsync(CancellationToken cancellationToken = default);
 }

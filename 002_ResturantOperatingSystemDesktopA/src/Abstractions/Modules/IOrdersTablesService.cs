@@ -13,16 +13,16 @@ public interface IOrdersTablesService
     /// <summary>
     /// A null waiter id removes the assignment.
     /// </summary>
-    Task AssignWaiterAsync(Guid orderId, Guid? waiterId, CancellationToken cancellationToken);
+    Task AssignWaiterAsync(Guid orderId, Guid? waiterId, CancellationToken cancellationToken = default);
 
-    Task UpdateOrderStatusAsync(Guid orderId, OrderStatus targetStatus, CancellationToken cancellationToken);
+    Task UpdateOrderStatusAsync(Guid orderId, OrderStatus targetStatus, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Payment status is set independently of the order status.
     /// </summary>
-    Task UpdatePaymentStatusAsync(Guid orderId, PaymentStatus targetPaymentStatus, CancellationToken cancellationToken);
+    Task UpdatePaymentStatusAsync(Guid orderId, PaymentStatus targetPaymentStatus, CancellationToken cancellationToken = default);
 
-    Task SendToKitchenAsync(Guid orderId, CancellationToken cancellationToken);
+    Task SendToKitchenAsync(Guid orderId, CancellationToken cancellationToken = default);
 
     Task MoveToInProgressAsync(Guid orderId, CancellationToken cancellationToken);
 
@@ -30,7 +30,7 @@ public interface IOrdersTablesService
 
     Task MarkPartiallyFulfilledAsync(Guid orderId, CancellationToken cancellationToken);
 
-    Task MarkCompletedAsync(Guid orderId, CancellationToken cancellationToken);
+    Task MarkCompletedAsync(Guid orderId, CancellationToken cancellationToken = default);
 
-    Task CancelOrderAsync(Guid orderId, CancellationToken cancellationToken);
+    Task CancelOrderAsync(Guid orderId, CancellationToken cancellationToken = default);
 }

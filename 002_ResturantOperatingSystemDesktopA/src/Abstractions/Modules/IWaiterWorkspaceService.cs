@@ -9,7 +9,7 @@ public interface IWaiterWorkspaceService
 {
     Task<DesktopWaiterWorkspace> GetWorkspaceAsync(CancellationToken cancellationToken);
 
-    Task<DesktopWaiterManagementBoard> GetManagementAsync(CancellationToken cancellationToken);
+    Task<DesktopWaiterManagementBoard> GetManagementAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Claiming a ready order is meant to come before marking it served.
@@ -18,5 +18,5 @@ public interface IWaiterWorkspaceService
 
     Task MarkServedAsync(Guid orderId, CancellationToken cancellationToken);
 
-    Task AssignWaiterAsync(Guid orderId, Guid? waiterId, CancellationToken cancellationToken);
+    Task AssignWaiterAsync(Guid orderId, Guid? waiterId, CancellationToken cancellationToken = default);
 }

@@ -9,19 +9,19 @@ public interface ILocalSessionStore
 {
     Task SaveSessionAsync(LocalSessionSnapshot snapshot, CancellationToken cancellationToken);
 
-    Task<LocalSessionSnapshot> GetSessionAsync(CancellationToken cancellationToken);
+    Task<LocalSessionSnapshot> GetSessionAsync(CancellationToken cancellationToken = default);
 
     Task ClearAsync(CancellationToken cancellationToken);
 
     /// <summary>
-    /// Receives a password hash rather than the password, so offline sign-in can check a typed
+    /// Receives the plain password and stores only its hash, so offline sign-in can check a typed
     /// password without keeping it.
     /// </summary>
     Task SaveProvisionedUserAsync(
         Guid userId,
         string email,
         string userName,
-        string passwordHash,
+        string password,
         Guid branchId,
         string branchName,
         IReadOnlySet<string> permissions,

@@ -19,7 +19,10 @@ public interface IOperationalRepository
 
     Task<IReadOnlyList<DesktopWaiterOption>> GetWaitersAsync(Guid branchId, CancellationToken cancellationToken);
 
-    Task<DesktopOrderDetailsItem> GetOrderDetailsAsync(Guid branchId, Guid orderId, CancellationToken cancellationToken);
+    /// <summary>
+    /// Returns null when the order is not found in the branch.
+    /// </summary>
+    Task<DesktopOrderDetailsItem?> GetOrderDetailsAsync(Guid branchId, Guid orderId, CancellationToken cancellationToken);
 
     /// <summary>
     /// Lets callers check that an order belongs to the branch before changing it.

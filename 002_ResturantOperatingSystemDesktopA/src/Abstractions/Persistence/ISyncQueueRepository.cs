@@ -16,8 +16,8 @@ public interface ISyncQueueRepository
     Task<IReadOnlyList<SyncQueueItemModel>> GetPendingBatchAsync(int batchSize, DateTimeOffset utcNow, CancellationToken cancellationToken);
     
     /// <summary>
-    /// Sets status, attempt count, retry time and error together in one call, so a caller must pass
-    /// every field it wants kept.
+    /// Sets status, retry time and error together in one call and adds attempts to the stored
+    /// attempt count.
     /// </summary>
     Task UpdateStatusAsync(Guid id, SyncQueueStatus status, int attempts, DateTimeOffset? nextAttemptUtc, string? lastError, CancellationToken cancellationToken);
     
@@ -37,4 +37,16 @@ public interface ISyncQueueRepository
     /// Clears queue sync state across all items, not one item.
     /// </summary>
     Task ResetSyncStateAsync(CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Sets every Syncing item last updated at or before the given time back to Pending with no
+    /// retry time; returns the number of items reset.
+    /// </summary>
+    Task<int> ResetStuckSyncingAsync(DateTimeOffset updatedBeforeUtc, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Deletes at most maxItems Synced items last updated before the given time, oldest first;
+    /// returns the number deleted.
+    /// </summary>
+    Task<int> DeleteSyncedAsync(DateTimeOffset syncedBeforeUtc, int maxItems, CancellationToken cancellationToken);
 }

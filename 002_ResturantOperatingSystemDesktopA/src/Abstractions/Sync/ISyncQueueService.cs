@@ -7,7 +7,7 @@ namespace ResturantOperatingSystem.Desktop.Application.Abstractions.Sync;
 /// </summary>
 public interface ISyncQueueService
 {
-    Task EnqueueAsync(SyncQueueItemModel item, CancellationToken cancellationToken);
+    Task EnqueueAsync(SyncQueueItemModel item, CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<SyncQueueItemModel>> GetPendingBatchAsync(int batchSize, CancellationToken cancellationToken);
 
@@ -28,4 +28,15 @@ public interface ISyncQueueService
     Task<int> GetPendingCountAsync(CancellationToken cancellationToken);
 
     Task<int> GetFailedCountAsync(CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Returns items left in Syncing for longer than the given time to Pending, so an abandoned
+    /// push is retried.
+    /// </summary>
+    Task RecoverStuckProcessingAsync(TimeSpan stuckFor, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Deletes at most maxItems synced items last updated before the given time, oldest first.
+    /// </summary>
+    Task PruneSyncedLogsAsync(DateTimeOffset syncedBeforeUtc, int maxItems, CancellationToken cancellationToken);
 }

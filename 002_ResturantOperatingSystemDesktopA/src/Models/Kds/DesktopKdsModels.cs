@@ -35,10 +35,10 @@ public sealed class DesktopKdsWorkspace
 /// </summary>
 public sealed class DesktopKdsFilter
 {
-    public string Search { get; set; }
-    public string Status { get; set; }
+    public string? Search { get; set; }
+    public string? Status { get; set; }
     public string ViewMode { get; set; } = "kanban";
-    public string QuickPreset { get; set; }
+    public string? QuickPreset { get; set; }
     public string Sort { get; set; } = "urgency";
     /// <summary>
     /// OrderDate is nullable; ShowAllDates is a separate flag rather than being implied by a null
@@ -101,8 +101,8 @@ public sealed class DesktopKdsTicket
     public Guid OrderId { get; set; }
     public string OrderNumber { get; set; } = string.Empty;
     public string KotNumber { get; set; } = string.Empty;
-    public string TableName { get; set; }
-    public string WaiterName { get; set; }
+    public string? TableName { get; set; }
+    public string? WaiterName { get; set; }
     public string ServiceLabel { get; set; } = "Takeaway";
     public DateTimeOffset OrderDateUtc { get; set; }
     public int TicketAgeMinutes { get; set; }

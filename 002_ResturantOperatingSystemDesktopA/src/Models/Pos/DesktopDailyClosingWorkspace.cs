@@ -179,3 +179,14 @@ public static class DesktopDailyClosingFormatting
     /// </summary>
     public static string ToInvariantNumber(this decimal value) => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 }
+
+/// <summary>
+/// States of a shift close, stored in the workspace Status by name: Open before a close exists,
+/// Draft once counted cash is saved, Finalized once the totals are frozen.
+/// </summary>
+public enum DesktopDailyClosingStatus
+{
+    Open,
+    Draft,
+    Finalized
+}

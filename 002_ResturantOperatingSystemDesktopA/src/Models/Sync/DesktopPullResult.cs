@@ -1,6 +1,3 @@
-using ResturantOperatingSystem.Desktop.Application.Abstractions.Services;
-using ResturantOperatingSystem.Desktop.Application.Services.Sync;
-
 namespace ResturantOperatingSystem.Desktop.Application.Models.Sync;
 
 /// <summary>
@@ -9,4 +6,4 @@ namespace ResturantOperatingSystem.Desktop.Application.Models.Sync;
 public sealed record DesktopPullResult(
     DesktopPullStatus Status,
     DesktopBranchSnapshot? Snapshot,
-    string Message);
+    string? Message);

@@ -1,9 +1,9 @@
 namespace ResturantOperatingSystem.Desktop.Application.Models.Sync;
 
 /// <summary>
-/// One sync run's diagnostics. PullSnapshotUtc is nullable and LastError may be null, so a run with
-/// no pull snapshot or no error still forms a valid record; the remaining counts and texts always
-/// carry values.
+/// One sync run's diagnostics. PullStatus, PullMessage, PullSnapshotUtc and LastError may be null,
+/// so a run with no pull or no error still forms a valid record; the remaining counts and texts
+/// always carry values.
 /// </summary>
 public sealed record SyncRunDiagnosticEntry(
     Guid Id,
@@ -20,8 +20,8 @@ public sealed record SyncRunDiagnosticEntry(
     int PushDuplicateCount,
     int PushConflictCount,
     int PushFailedCount,
-    string PullStatus,
-    string PullMessage,
+    string? PullStatus,
+    string? PullMessage,
     DateTimeOffset? PullSnapshotUtc,
     int PullTotalChangedCount,
     int PullTotalDeletedCount,
