@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Maui.Hosting;
 using Microsoft.Maui.LifecycleEvents;
 using System.Runtime.InteropServices;
@@ -137,6 +138,14 @@ public static class MauiProgram
             // Blocks until the database is ready, so no page runs against an uninitialised store.
             // GetResult rethrows the original exception, which escapes CreateMauiApp.
             dbInitializer.InitializeAsync(CancellationToken.None).GetAwaiter().GetResult();
+        }
+
+        // MAUI does not start hosted services, so the registered ones are started here, in
+        // registration order, once the database exists. Each start runs on the thread pool so its
+        // awaits do not need the UI thread this call blocks.
+        foreach (var hostedService in app.Services.GetServices<IHostedService>())
+        {
+            Task.Run(() => hostedService.StartAsync(CancellationToken.None)).GetAwaiter().GetResult();
         }
 
         return app;

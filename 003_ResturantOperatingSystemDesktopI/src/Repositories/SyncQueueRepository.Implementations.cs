@@ -283,6 +283,56 @@ internal sealed class SyncQueueRepository : ISyncQueueRepository
     }
 
     /// <summary>
+    /// Sets Syncing items last updated at or before the given time back to Pending, keeping their
+    /// attempt count. The time comparison runs in memory, as elsewhere in this class.
+    /// </summary>
+    public async Task<int> ResetStuckSyncingAsync(DateTimeOffset updatedBeforeUtc, CancellationToken cancellationToken)
+    {
+        var stuck = (await _db.SyncQueueItems
+            .Where(x => x.Status == (int)SyncQueueStatus.Syncing)
+            .ToListAsync(cancellationToken))
+            .Where(x => x.UpdatedUtc <= updatedBeforeUtc)
+            .ToList();
+        if (stuck.Count == 0)
+        {
+            return 0;
+        }
+
+        var now = DateTimeOffset.UtcNow;
+        foreach (var item in stuck)
+        {
+            item.Status = (int)SyncQueueStatus.Pending;
+            item.NextAttemptUtc = null;
+            item.UpdatedUtc = now;
+        }
+
+        await _db.SaveChangesAsync(cancellationToken);
+        return stuck.Count;
+    }
+
+    /// <summary>
+    /// Deletes at most maxItems Synced items last updated before the given time, oldest first.
+    /// </summary>
+    public async Task<int> DeleteSyncedAsync(DateTimeOffset syncedBeforeUtc, int maxItems, CancellationToken cancellationToken)
+    {
+        var synced = (await _db.SyncQueueItems
+            .Where(x => x.Status == (int)SyncQueueStatus.Synced)
+            .ToListAsync(cancellationToken))
+            .Where(x => x.UpdatedUtc < syncedBeforeUtc)
+            .OrderBy(x => x.UpdatedUtc)
+            .Take(maxItems)
+            .ToList();
+        if (synced.Count == 0)
+        {
+            return 0;
+        }
+
+        _db.SyncQueueItems.RemoveRange(synced);
+        await _db.SaveChangesAsync(cancellationToken);
+        return synced.Count;
+    }
+
+    /// <summary>
     /// Status is cast back from its stored integer without range checking, so an unknown stored
     /// value becomes an undefined enum value.
     /// </summary>
