@@ -36,14 +36,14 @@ public class InfrastructureTests
         var repository = services.Get<IOperationalRepository>();
 
         var orderId = await orders.CreateOrderAsync(Order(10m, new DesktopOrderLineInput(Guid.NewGuid(), "Tea", 2m, 5m)), Ct);
-        Assert.Equal("Placed", (await repository.GetOrderDetailsAsync(branchId, orderId, Ct)).Status);
+        Assert.Equal("Placed", (await repository.GetOrderDetailsAsync(branchId, orderId, Ct))!.Status);
 
         await orders.SendToKitchenAsync(orderId, Ct);
         await orders.MoveToInProgressAsync(orderId, Ct);
         await orders.MarkReadyAsync(orderId, Ct);
         await orders.MarkCompletedAsync(orderId, Ct);
 
-        var details = await repository.GetOrderDetailsAsync(branchId, orderId, Ct);
+        var details = (await repository.GetOrderDetailsAsync(branchId, orderId, Ct))!;
         Assert.Equal("Completed", details.Status);
         Assert.Equal(10m, Assert.Single(details.Lines).LineTotal);
         Assert.Equal(
@@ -160,7 +160,7 @@ public class InfrastructureTests
 
         await orders.CancelOrderAsync(orderId, Ct);
         await Assert.ThrowsAsync<InvalidOperationException>(() => orders.MoveToInProgressAsync(orderId, Ct));
-        Assert.Equal("Cancelled", (await services.Get<IOperationalRepository>().GetOrderDetailsAsync(branchId, orderId, Ct)).Status);
+        Assert.Equal("Cancelled", (await services.Get<IOperationalRepository>().GetOrderDetailsAsync(branchId, orderId, Ct))!.Status);
         Assert.Equal(3, (await QueueForAsync(services, orderId)).Count);
     }
 
