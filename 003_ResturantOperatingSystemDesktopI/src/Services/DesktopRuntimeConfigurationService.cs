@@ -44,7 +44,11 @@ internal sealed class DesktopRuntimeConfigurationService : IDesktopRuntimeConfig
     {
         if (string.IsNullOrWhiteSpace(baseUrl))
         {
-            File.Delete(_overridePath);
+            if (File.Exists(_overridePath))
+            {
+                File.Delete(_overridePath);
+            }
+
             _apiBaseUrlOverride = null;
             return;
         }
