@@ -1,0 +1,105 @@
+using AngleSharp.Dom;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using ResturantOperatingSystem.Desktop.Components.Pages;
+using ResturantOperatingSystem.Desktop.Infrastructure.Persistence;
+
+namespace ResturantOperatingSystem.Tests;
+
+/// <summary>
+/// Renders 001's pages with bunit on the program's own services (TestServices, temp SQLite file),
+/// signed in on one branch, and drives them as a user does.
+/// </summary>
+internal sealed class UiHarness : IAsyncDisposable
+{
+    private UiHarness(TestServices services, BunitContext context, Guid branchId)
+    {
+        Services = services;
+        Context = context;
+        BranchId = branchId;
+    }
+
+    public TestServices Services { get; }
+
+    public BunitContext Context { get; }
+
+    public Guid BranchId { get; }
+
+    /// <summary>The DbContext of the scope the pages use, as in the app where all components share one.</summary>
+    public DesktopDbContext Db => Services.Get<DesktopDbContext>();
+
+    public NavigationManager Navigation => Context.Services.GetRequiredService<NavigationManager>();
+
+    public static async Task<UiHarness> CreateAsync(bool signIn = true)
+    {
+        var services = await TestServices.CreateAsync();
+        var branchId = Guid.NewGuid();
+        if (signIn)
+        {
+            await services.SignInAsync(branchId);
+        }
+
+        var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.AddFallbackServiceProvider(services.Get<IServiceProvider>());
+        return new UiHarness(services, context, branchId);
+    }
+
+    public IRenderedComponent<T> Render<T>() where T : IComponent => Context.Render<T>();
+
+    /// <summary>Saves seed rows, then forgets them so the pages read them as stored.</summary>
+    public async Task SeedAsync(params object[] entities)
+    {
+        Db.AddRange(entities);
+        await Db.SaveChangesAsync();
+        Db.ChangeTracker.Clear();
+    }
+
+    public Task<List<string>> QueuedOperationsAsync() =>
+        Db.SyncQueueItems.AsNoTracking().Select(x => x.Module + "/" + x.EntityType + "/" + x.OperationType).ToListAsync();
+
+    public async ValueTask DisposeAsync()
+    {
+        await Context.DisposeAsync();
+        await Services.DisposeAsync();
+    }
+}
+
+internal static class UiDriving
+{
+    public static IElement Button(this IRenderedComponent<IComponent> cut, string text) =>
+        cut.FindAll("button").First(x => x.TextContent.Trim() == text);
+
+    public static IElement ButtonOf<T>(this IRenderedComponent<T> cut, string text) where T : IComponent =>
+        cut.FindAll("button").First(x => x.TextContent.Trim() == text);
+
+    /// <summary>The input that follows the label with this text.</summary>
+    public static IElement Field<T>(this IRenderedComponent<T> cut, string label) where T : IComponent =>
+        cut.FindAll("label").First(x => x.TextContent.Trim() == label).ParentElement!.QuerySelector("input, select, textarea")!;
+
+    public static string Alerts<T>(this IRenderedComponent<T> cut) where T : IComponent =>
+        string.Join(" | ", cut.FindAll(".alert").Select(x => x.TextContent.Trim()));
+}
+
+public class UiMasterDataTests
+{
+    [Fact]
+    public async Task Suppliers_create_with_validation()
+    {
+        await using var ui = await UiHarness.CreateAsync();
+        var page = ui.Render<MasterDataSuppliers>();
+
+        await page.ButtonOf("Create Supplier").ClickAsync(new());
+        await page.ButtonOf("Create").ClickAsync(new());
+        Assert.Contains("Supplier name is required.", page.Alerts());
+
+        await page.Field("Name").ChangeAsync(new ChangeEventArgs { Value = "Fresh Farms" });
+        await page.ButtonOf("Create").ClickAsync(new());
+
+        Assert.Contains("Supplier created locally and queued for sync.", page.Alerts());
+        Assert.Contains("Fresh Farms", page.Find("tbody").TextContent);
+        Assert.Contains("suppliers/supplier/create", await ui.QueuedOperationsAsync());
+    }
+}
