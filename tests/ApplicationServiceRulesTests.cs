@@ -1,0 +1,141 @@
+using System.Net;
+using System.Net.Sockets;
+using ResturantOperatingSystem.Desktop.Application.Abstractions.Auth;
+using ResturantOperatingSystem.Desktop.Application.Abstractions.Modules;
+using ResturantOperatingSystem.Desktop.Application.Abstractions.Sync;
+using ResturantOperatingSystem.Desktop.Application.Models.Auth;
+
+namespace ResturantOperatingSystem.Tests;
+
+/// <summary>
+/// Rules and error paths of the Application layer's services, through the program's services
+/// (TestServices). Where a server is involved, the "desktop-api" client points at a closed
+/// loopback port, so the server cannot be reached.
+/// </summary>
+public sealed class ApplicationServiceRulesTests
+{
+    private static readonly CancellationToken Ct = CancellationToken.None;
+
+    private static string UnreachableServerUrl()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return $"http://127.0.0.1:{port}/";
+    }
+
+    [Fact]
+    public async Task Signed_out_user_gets_the_empty_snapshot_and_only_the_access_denied_route()
+    {
+        await using var services = await TestServices.CreateAsync();
+        var authorization = services.Get<IDesktopAuthorizationService>();
+
+        Assert.Same(DesktopAuthorizationSnapshot.Empty, await authorization.GetSnapshotAsync(Ct));
+        Assert.False(await authorization.CanAccessRouteAsync("/orders", Ct));
+        Assert.True(await authorization.CanAccessRouteAsync("https://0.0.0.0/access-denied/", Ct));
+        Assert.False(await authorization.CanReadAsync(DesktopPermissionArea.Dashboard, Ct));
+    }
+
+    [Fact]
+    public async Task Tabs_routes_and_mutate_rights_follow_the_permission_keys()
+    {
+        await using var services = await TestServices.CreateAsync();
+        await services.SignInAsync(Guid.NewGuid(), roles: ["Waiter"], permissions: ["orders.read", "Crud.Inventory.Update"]);
+        var authorization = services.Get<IDesktopAuthorizationService>();
+
+        var snapshot = await authorization.GetSnapshotAsync(Ct);
+
+        Assert.False(snapshot.ShowSidebar);
+        Assert.Contains("/orders/create", snapshot.AllowedRoutes);
+        Assert.Contains("/master-data/inventory/adjustment", snapshot.AllowedRoutes);
+        Assert.DoesNotContain("/", snapshot.AllowedRoutes);
+        Assert.Equal(["/operations"], snapshot.TopNavLinks.Select(x => x.Route));
+        Assert.True(snapshot.CanOperationsTab);
+        Assert.False(snapshot.CanDashboardTab || snapshot.CanFinanceTab || snapshot.CanPeopleTab || snapshot.CanReportsTab);
+
+        Assert.True(await authorization.CanAccessRouteAsync("https://0.0.0.0/Master-Data/Inventory/Ledger/#top", Ct));
+        Assert.False(await authorization.CanAccessRouteAsync("/orders/not-a-guid", Ct));
+        Assert.False(await authorization.CanAccessRouteAsync($"/master-data/menu-items/{Guid.NewGuid()}/edit", Ct));
+        Assert.False(await authorization.CanAccessRouteAsync("/danger/reset-demo-data", Ct));
+
+        Assert.True(await authorization.CanMutateAsync(DesktopPermissionArea.Inventory, Ct));
+        Assert.False(await authorization.CanMutateAsync(DesktopPermissionArea.Orders, Ct));
+    }
+
+    [Fact]
+    public async Task Logout_clears_the_local_session_when_the_server_cannot_be_reached()
+    {
+        await using var services = await TestServices.CreateAsync(UnreachableServerUrl());
+        await services.SignInAsync(Guid.NewGuid());
+        var auth = services.Get<IDesktopAuthService>();
+
+        await auth.LogoutAsync(Ct);
+
+        var session = await auth.GetSessionAsync(Ct);
+        Assert.False(session.IsAuthenticated);
+        Assert.Null(session.RefreshToken);
+    }
+
+    [Fact]
+    public async Task Inventory_adjustment_is_refused_before_anything_is_written()
+    {
+        await using var services = await TestServices.CreateAsync();
+        var inventory = services.Get<IInventoryOpsService>();
+
+        await services.SignInAsync(Guid.NewGuid(), roles: ["Storekeeper"], permissions: ["Inventory.Read"]);
+        var denied = await Assert.ThrowsAsync<UnauthorizedAccessException>(
+            () => inventory.QueueAdjustmentAsync(Guid.NewGuid(), 5m, null, Ct));
+        Assert.Equal("You do not have permission to adjust inventory.", denied.Message);
+
+        await services.SignInAsync(Guid.NewGuid(), roles: ["Storekeeper"], permissions: ["Inventory.Update"]);
+        var zero = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => inventory.QueueAdjustmentAsync(Guid.NewGuid(), 0m, "count", Ct));
+        Assert.Equal("Adjustment quantity must not be zero.", zero.Message);
+
+        Assert.Equal(0, await services.Get<ISyncQueueService>().GetPendingCountAsync(Ct));
+    }
+
+    [Fact]
+    public async Task Expense_needs_a_category_and_a_positive_amount_and_is_queued_for_its_branch()
+    {
+        await using var services = await TestServices.CreateAsync();
+        var branchId = Guid.NewGuid();
+        await services.SignInAsync(branchId, roles: ["Cashier"], permissions: ["Expenses.Create"]);
+        var expenses = services.Get<IExpensesCashService>();
+        var queue = services.Get<ISyncQueueService>();
+
+        var blank = await Assert.ThrowsAsync<InvalidOperationException>(() => expenses.RecordExpenseAsync("  ", 10m, null, Ct));
+        Assert.Equal("Expense category is required.", blank.Message);
+        var negative = await Assert.ThrowsAsync<InvalidOperationException>(() => expenses.RecordExpenseAsync("Gas", -1m, null, Ct));
+        Assert.Equal("Expense amount must be greater than zero.", negative.Message);
+        Assert.Equal(0, await queue.GetPendingCountAsync(Ct));
+
+        var id = await expenses.RecordExpenseAsync(" Gas ", 12.5m, "   ", Ct);
+
+        var queued = Assert.Single(await queue.GetPendingBatchAsync(10, Ct));
+        Assert.Equal((branchId, "expenses", id), (queued.BranchId, queued.Module, queued.EntityId));
+        Assert.Contains("\"categoryName\":\"Gas\"", queued.PayloadJson);
+        Assert.Contains("\"notes\":null", queued.PayloadJson);
+    }
+
+    [Fact]
+    public async Task Sync_cycle_without_a_server_reports_offline_and_records_the_run()
+    {
+        await using var services = await TestServices.CreateAsync(UnreachableServerUrl());
+        await services.SignInAsync(Guid.NewGuid());
+        var status = services.Get<ISyncStatusStore>();
+        Assert.Equal("Idle", status.CurrentStatus.StatusText);
+        var changes = 0;
+        status.SyncStatusChanged += () => changes++;
+
+        await services.Get<ISyncOrchestrator>().RunSyncCycleAsync(Ct);
+
+        Assert.Equal("Offline", status.CurrentStatus.StatusText);
+        Assert.False(status.CurrentStatus.IsSyncing);
+        Assert.Null(status.CurrentStatus.LastSuccessUtc);
+        Assert.True(changes >= 2);
+        var run = Assert.Single(await services.Get<ISyncDiagnosticsStore>().GetRecentRunsAsync(5, Ct));
+        Assert.False(run.IsOnline);
+    }
+}
