@@ -1,0 +1,104 @@
+using System.Net;
+using Microsoft.AspNetCore.Builder;
+using ResturantOperatingSystem.Desktop.Application.Abstractions.Auth;
+
+namespace ResturantOperatingSystem.Tests;
+
+/// <summary>Sign-in with the web app: challenge, answer on the server's page, poll (stubs/DesktopApi as the server).</summary>
+public class SignInTests
+{
+    private static readonly CancellationToken Ct = CancellationToken.None;
+
+    /// <summary>Seeded branch "Main Street".</summary>
+    private static readonly Guid MainBranch = Guid.Parse("0000000b-0000-4000-8000-000000000001");
+
+    /// <summary>Opens the challenge's page as a browser would and submits its form.</summary>
+    private static async Task<HttpStatusCode> AnswerOnWebPageAsync(string webLoginUrl, string challengeCode, string action, string email = "", string password = "")
+    {
+        using var browser = new HttpClient();
+        var page = await browser.GetStringAsync(webLoginUrl);
+        Assert.Contains(challengeCode, page);
+        var challengeId = new Uri(webLoginUrl).Query.Split('=')[1];
+        var response = await browser.PostAsync(
+            new Uri(new Uri(webLoginUrl), "desktop-login"),
+            new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["challengeId"] = challengeId,
+                ["email"] = email,
+                ["password"] = password,
+                ["branchId"] = MainBranch.ToString(),
+                ["action"] = action,
+            }));
+        return response.StatusCode;
+    }
+
+    [Fact]
+    public async Task Approved_challenge_is_polled_into_a_saved_session_and_handed_over_once()
+    {
+        await using var server = await Server.StartAsync();
+        await using var services = await TestServices.CreateAsync(server.BaseUrl);
+        var auth = services.Get<IDesktopAuthService>();
+
+        var challenge = await auth.CreateLoginChallengeAsync("till-1", Ct);
+        Assert.True(challenge.Success, challenge.Error);
+        Assert.StartsWith(server.BaseUrl, challenge.WebLoginUrl);
+        var pending = await auth.GetLoginChallengeStatusAsync(challenge.ChallengeId!.Value, challenge.ChallengeSecret!, "till-1", Ct);
+        Assert.Equal("Pending", pending.Status);
+        Assert.False((await auth.GetSessionAsync(Ct)).IsAuthenticated);
+
+        Assert.Equal(HttpStatusCode.OK, await AnswerOnWebPageAsync(challenge.WebLoginUrl!, challenge.ChallengeCode!, "approve", "manager@demo.local", "manager123"));
+
+        var approved = await auth.GetLoginChallengeStatusAsync(challenge.ChallengeId.Value, challenge.ChallengeSecret!, "till-1", Ct);
+        Assert.True(approved.Success, approved.Error);
+        Assert.Equal("Approved", approved.Status);
+        var session = await auth.GetSessionAsync(Ct);
+        Assert.True(session.IsAuthenticated);
+        Assert.Equal(MainBranch, session.BranchId);
+        Assert.Equal("Mark Manager", session.UserName);
+        Assert.Equal("till-1", session.DeviceId);
+        Assert.False(string.IsNullOrEmpty(session.RefreshToken));
+        Assert.Contains("BranchManager", session.Roles);
+        Assert.Contains("Orders.Update", session.Permissions);
+
+        var again = await auth.GetLoginChallengeStatusAsync(challenge.ChallengeId.Value, challenge.ChallengeSecret!, "till-1", Ct);
+        Assert.Equal("Expired", again.Status);
+        Assert.Null(again.ApprovedLogin);
+    }
+
+    [Fact]
+    public async Task Denied_challenge_reports_denied_and_leaves_the_desktop_signed_out()
+    {
+        await using var server = await Server.StartAsync();
+        await using var services = await TestServices.CreateAsync(server.BaseUrl);
+        var auth = services.Get<IDesktopAuthService>();
+        var challenge = await auth.CreateLoginChallengeAsync("till-1", Ct);
+
+        Assert.Equal(HttpStatusCode.OK, await AnswerOnWebPageAsync(challenge.WebLoginUrl!, challenge.ChallengeCode!, "deny"));
+
+        var denied = await auth.GetLoginChallengeStatusAsync(challenge.ChallengeId!.Value, challenge.ChallengeSecret!, "till-1", Ct);
+        Assert.True(denied.Success, denied.Error);
+        Assert.Equal("Denied", denied.Status);
+        Assert.Null(denied.ApprovedLogin);
+        Assert.False((await auth.GetSessionAsync(Ct)).IsAuthenticated);
+
+        // Polled from another device, the same challenge is refused with the server's message.
+        var otherDevice = await auth.GetLoginChallengeStatusAsync(challenge.ChallengeId.Value, challenge.ChallengeSecret!, "till-2", Ct);
+        Assert.False(otherDevice.Success);
+        Assert.Equal("Challenge polling failed: 404 Sign-in request not found.", otherDevice.Error);
+    }
+
+    /// <summary>stubs/DesktopApi started in-process on 127.0.0.1 with a free port.</summary>
+    private sealed class Server(WebApplication app) : IAsyncDisposable
+    {
+        public string BaseUrl { get; } = app.Urls.First().TrimEnd('/') + "/";
+
+        public static async Task<Server> StartAsync()
+        {
+            var app = DesktopApi.DesktopApiServer.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+            await app.StartAsync();
+            return new Server(app);
+        }
+
+        public ValueTask DisposeAsync() => app.DisposeAsync();
+    }
+}
