@@ -311,6 +311,13 @@ public sealed partial class Store
                 // Pulls have no delete list for expense categories: the row goes, and a full pull drops it.
                 ExpenseCategories.Remove(b, (ExpenseCategories.Find(b, p.Id("id")) ?? throw NotFound("Expense category", p.Id("id"))).Id, now);
                 break;
+            case "expenses/expense/expense_create":
+            {
+                var id = p.Id("id");
+                RequireNew(Expenses.Exists(id), "Expense", id);
+                Expenses.Put(b, new ExpenseRow(id, b, p.Str("categoryName"), p.Dec("amount") ?? 0m, p.Str("notes"), p.Time("expenseDateUtc") ?? op.OccurredUtc), now);
+                break;
+            }
             case "suppliers/supplier/create":
             {
                 var id = p.Id("id");
