@@ -47,7 +47,8 @@ internal sealed class UiHarness : IAsyncDisposable
         return new UiHarness(services, context, branchId);
     }
 
-    public IRenderedComponent<T> Render<T>() where T : IComponent => Context.Render<T>();
+    public IRenderedComponent<T> Render<T>(Action<ComponentParameterCollectionBuilder<T>>? parameters = null) where T : IComponent =>
+        Context.Render<T>(parameters);
 
     /// <summary>Saves seed rows, then forgets them so the pages read them as stored.</summary>
     public async Task SeedAsync(params object[] entities)
@@ -75,6 +76,10 @@ internal static class UiDriving
     public static IElement ButtonOf<T>(this IRenderedComponent<T> cut, string text) where T : IComponent =>
         cut.FindAll("button").First(x => x.TextContent.Trim() == text);
 
+    /// <summary>The last button with this text (a form's own button after a toolbar button of the same name).</summary>
+    public static IElement LastButtonOf<T>(this IRenderedComponent<T> cut, string text) where T : IComponent =>
+        cut.FindAll("button").Last(x => x.TextContent.Trim() == text);
+
     /// <summary>The input that follows the label with this text.</summary>
     public static IElement Field<T>(this IRenderedComponent<T> cut, string label) where T : IComponent =>
         cut.FindAll("label").First(x => x.TextContent.Trim() == label).ParentElement!.QuerySelector("input, select, textarea")!;
@@ -101,5 +106,31 @@ public class UiMasterDataTests
         Assert.Contains("Supplier created locally and queued for sync.", page.Alerts());
         Assert.Contains("Fresh Farms", page.Find("tbody").TextContent);
         Assert.Contains("suppliers/supplier/create", await ui.QueuedOperationsAsync());
+    }
+
+    [Fact]
+    public async Task Expense_categories_create_and_delete_through_the_confirmation()
+    {
+        await using var ui = await UiHarness.CreateAsync();
+        var page = ui.Render<MasterDataExpenseCategories>();
+
+        await page.ButtonOf("Create").ClickAsync(new());
+        await page.LastButtonOf("Create").ClickAsync(new());
+        Assert.Contains("Category name is required.", page.Alerts());
+
+        await page.Field("Name").ChangeAsync(new ChangeEventArgs { Value = "Utilities" });
+        await page.LastButtonOf("Create").ClickAsync(new());
+        Assert.Contains("Expense category created locally and queued for sync.", page.Alerts());
+        Assert.Contains("Utilities", page.Find("tbody").TextContent);
+
+        await page.ButtonOf("Delete").ClickAsync(new());
+        Assert.Contains("Delete this expense category?", page.Find(".desktop-confirmation-modal").TextContent);
+        await page.Find(".desktop-confirmation-modal .btn-danger").ClickAsync(new());
+
+        Assert.Contains("Expense category deleted locally and queued for sync.", page.Alerts());
+        Assert.Contains("No expense categories found.", page.Find("tbody").TextContent);
+        var queued = await ui.QueuedOperationsAsync();
+        Assert.Contains("expenses/expense_category/category_create", queued);
+        Assert.Contains("expenses/expense_category/category_delete", queued);
     }
 }
