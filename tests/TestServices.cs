@@ -43,7 +43,8 @@ public sealed class TestServices : IAsyncDisposable
     public T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
 
     /// <param name="apiBaseUrl">Where the "desktop-api" client points (e.g. a stub server); the configured default when null.</param>
-    public static async Task<TestServices> CreateAsync(string? apiBaseUrl = null)
+    /// <param name="hostedServices">Also registers the hosted services (sync worker, bootstrapper), not started.</param>
+    public static async Task<TestServices> CreateAsync(string? apiBaseUrl = null, bool hostedServices = false)
     {
         var folder = Path.Combine(Path.GetTempPath(), "ros-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
@@ -51,6 +52,11 @@ public sealed class TestServices : IAsyncDisposable
         services.AddLogging();
         services.AddDesktopApplication();
         services.AddDesktopInfrastructure();
+        if (hostedServices)
+        {
+            services.AddDesktopClientHostedServices();
+        }
+
         services.ConfigureDbContext<DesktopDbContext>(options =>
             options.UseSqlite($"Data Source={Path.Combine(folder, "restaurantos-desktop.db")}"));
         if (apiBaseUrl is not null)
