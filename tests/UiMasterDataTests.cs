@@ -32,9 +32,9 @@ internal sealed class UiHarness : IAsyncDisposable
 
     public NavigationManager Navigation => Context.Services.GetRequiredService<NavigationManager>();
 
-    public static async Task<UiHarness> CreateAsync(bool signIn = true)
+    public static async Task<UiHarness> CreateAsync(bool signIn = true, string? apiBaseUrl = null)
     {
-        var services = await TestServices.CreateAsync();
+        var services = await TestServices.CreateAsync(apiBaseUrl);
         var branchId = Guid.NewGuid();
         if (signIn)
         {

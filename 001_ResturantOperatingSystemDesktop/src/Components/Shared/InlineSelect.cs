@@ -35,6 +35,9 @@ public class InlineSelect : ComponentBase
         builder.AddAttribute(3, "class", "form-select");
         builder.AddAttribute(4, "value", selected);
         builder.AddAttribute(5, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnChangeAsync));
+        // The renderer records the chosen value, so a parent that keeps its old value (a refused
+        // change) puts the old option back on the next render.
+        builder.SetUpdatesAttributeName("value");
 
         // The placeholder shows when nothing matches; it cannot be chosen again.
         if (!Options.Any(x => x.Value == string.Empty))
