@@ -77,6 +77,21 @@ public class UiOperationsTests
     }
 
     [Fact]
+    public async Task Orders_refuse_a_change_without_the_update_permission()
+    {
+        await using var ui = await UiHarness.CreateAsync(signIn: false);
+        await ui.Services.SignInAsync(ui.BranchId, roles: ["Cashier"], permissions: ["Orders.Read"]);
+        var order = Order(ui.BranchId, "ORD-2");
+        await ui.SeedAsync(order, Line(order.Id, "Curry"));
+        var page = ui.Render<Orders>();
+
+        await page.Find(".orders-payment-select select").ChangeAsync(new ChangeEventArgs { Value = "Paid" });
+
+        Assert.Contains("You do not have permission to update orders.", page.Alerts());
+        Assert.Equal("Unpaid", ui.Db.Orders.AsNoTracking().Single().PaymentStatus);
+    }
+
+    [Fact]
     public async Task Order_details_show_the_order_or_say_it_is_not_found()
     {
         await using var ui = await UiHarness.CreateAsync();
