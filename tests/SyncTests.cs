@@ -53,8 +53,53 @@ public class SyncTests
             // are then pruned by the pull of the same cycle).
             await WaitUntilAsync(() => ReadAsync(device, db => db.SyncQueueItems.AllAsync(x => x.Status == (int)SyncQueueStatus.Synced)));
             Assert.NotNull(server.Store.InventoryAdjustments.Find(MainStreet, adjustmentId));
-            var runs = await device.Get<ISyncDiagnosticsStore>().GetRecentRunsAsync(20, Ct);
-            Assert.Contains(runs, x => x.PushAcceptedCount == 1);
+            // The run is recorded when the cycle ends, after the pull.
+            await WaitUntilAsync(async () => (await device.Get<ISyncDiagnosticsStore>().GetRecentRunsAsync(20, Ct)).Any(x => x.PushAcceptedCount == 1));
+        }
+        finally
+        {
+            foreach (var service in Enumerable.Reverse(hosted))
+            {
+                await service.StopAsync(Ct);
+            }
+        }
+    }
+
+    [Fact]
+    public async Task Worker_survives_a_cycle_that_throws_and_a_row_left_syncing_is_pushed_again()
+    {
+        await using var server = await Server.StartAsync();
+        await using var device = await SignedInDeviceAsync(server, hostedServices: true);
+        await device.Get<ISyncOrchestrator>().RunSyncCycleAsync(Ct);
+        var stockItemId = (await ReadAsync(device, db => db.StockItemsCache.FirstAsync(x => x.BranchId == MainStreet))).Id;
+        var hosted = device.Provider.GetServices<IHostedService>().ToList();
+        foreach (var service in hosted)
+        {
+            await service.StartAsync(Ct);
+        }
+
+        try
+        {
+            // The connection drops during the push: the cycle throws and the row stays Syncing.
+            server.Mode = PushMode.Drop;
+            var adjustmentId = await device.Get<IInventoryOpsService>().QueueAdjustmentAsync(stockItemId, 2m, null, Ct);
+            await WaitUntilAsync(async () => (await device.Get<ISyncDiagnosticsStore>().GetRecentRunsAsync(20, Ct)).Any(x => x.LastError is not null));
+            Assert.Equal((int)SyncQueueStatus.Syncing, (await ReadAsync(device, db => db.SyncQueueItems.SingleAsync())).Status);
+
+            // Once it has been Syncing longer than the window, a cycle puts it back and the next one
+            // pushes it.
+            server.Mode = PushMode.Normal;
+            await ReadAsync(device, async db =>
+            {
+                var row = await db.SyncQueueItems.SingleAsync();
+                row.UpdatedUtc -= TimeSpan.FromMinutes(5);
+                return await db.SaveChangesAsync();
+            });
+            var trigger = device.Get<ISyncAutomationTrigger>();
+            trigger.RequestSync();
+            await WaitUntilAsync(() => ReadAsync(device, db => db.SyncQueueItems.AllAsync(x => x.Status == (int)SyncQueueStatus.Pending)));
+            trigger.RequestSync();
+            await WaitUntilAsync(() => Task.FromResult(server.Store.InventoryAdjustments.Find(MainStreet, adjustmentId) is not null));
         }
         finally
         {
@@ -251,7 +296,9 @@ public class SyncTests
         /// <summary>Answers 503 without applying anything.</summary>
         Reject,
         /// <summary>Applies the push, then answers 502 instead of the results.</summary>
-        LoseResponse
+        LoseResponse,
+        /// <summary>Drops the connection without answering.</summary>
+        Drop
     }
 
     /// <summary>stubs/DesktopApi on 127.0.0.1 with a free port, with a switch for push failures.</summary>
@@ -282,6 +329,12 @@ public class SyncTests
                 if (server.Mode == PushMode.Normal || context.Request.Path != "/api/desktop/sync/push")
                 {
                     await next(context);
+                    return;
+                }
+
+                if (server.Mode == PushMode.Drop)
+                {
+                    context.Abort();
                     return;
                 }
 
