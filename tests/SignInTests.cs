@@ -87,6 +87,27 @@ public class SignInTests
         Assert.Equal("Challenge polling failed: 404 Sign-in request not found.", otherDevice.Error);
     }
 
+    [Fact]
+    public async Task Password_login_online_provisions_the_user_for_offline_login()
+    {
+        await using var server = await Server.StartAsync();
+        await using var services = await TestServices.CreateAsync(server.BaseUrl);
+        var auth = services.Get<IDesktopAuthService>();
+
+        Assert.Equal(2, (await auth.GetAssignedBranchesOnlineAsync("owner@demo.local", "owner123", Ct)).Count);
+        Assert.False((await auth.LoginOnlineAsync(new("owner@demo.local", "wrong", MainBranch, "till-1"), Ct)).Success);
+        var login = await auth.LoginOnlineAsync(new("owner@demo.local", "owner123", MainBranch, "till-1"), Ct);
+        Assert.True(login.Success, login.Error);
+        Assert.True((await auth.GetSessionAsync(Ct)).IsAuthenticated);
+
+        await auth.LogoutAsync(Ct);
+        Assert.False((await auth.GetSessionAsync(Ct)).IsAuthenticated);
+        Assert.Equal(MainBranch, Assert.Single(await auth.GetProvisionedBranchesAsync("owner@demo.local", Ct)).BranchId);
+        Assert.False(await auth.LoginOfflineAsync("owner@demo.local", "wrong", MainBranch, Ct));
+        Assert.True(await auth.LoginOfflineAsync("owner@demo.local", "owner123", MainBranch, Ct));
+        Assert.Equal(login.UserId, (await auth.GetSessionAsync(Ct)).UserId);
+    }
+
     /// <summary>stubs/DesktopApi started in-process on 127.0.0.1 with a free port.</summary>
     private sealed class Server(WebApplication app) : IAsyncDisposable
     {
