@@ -1,5 +1,6 @@
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Auth;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Persistence;
+using ResturantOperatingSystem.Desktop.Application.Abstractions.Sync;
 using ResturantOperatingSystem.Desktop.Application.Models.Auth;
 
 namespace ResturantOperatingSystem.Desktop.Application.Services;
@@ -12,11 +13,13 @@ internal sealed class DesktopAuthService : IDesktopAuthService
 {
     private readonly IRemoteAuthClient _remoteAuthClient;
     private readonly ILocalSessionStore _sessionStore;
+    private readonly ISyncAutomationTrigger _syncTrigger;
 
-    public DesktopAuthService(IRemoteAuthClient remoteAuthClient, ILocalSessionStore sessionStore)
+    public DesktopAuthService(IRemoteAuthClient remoteAuthClient, ILocalSessionStore sessionStore, ISyncAutomationTrigger syncTrigger)
     {
         _remoteAuthClient = remoteAuthClient;
         _sessionStore = sessionStore;
+        _syncTrigger = syncTrigger;
     }
 
     public Task<DesktopLoginChallengeCreateResult> CreateLoginChallengeAsync(string deviceId, CancellationToken cancellationToken) =>
@@ -139,8 +142,12 @@ internal sealed class DesktopAuthService : IDesktopAuthService
         await _sessionStore.ClearAsync(cancellationToken);
     }
 
-    private Task SaveOnlineSessionAsync(DesktopLoginResult login, string deviceId, CancellationToken cancellationToken) =>
-        _sessionStore.SaveSessionAsync(new LocalSessionSnapshot(
+    /// <summary>
+    /// Saves the session and asks for a sync, so the branch's data is pulled right after sign-in.
+    /// </summary>
+    private async Task SaveOnlineSessionAsync(DesktopLoginResult login, string deviceId, CancellationToken cancellationToken)
+    {
+        await _sessionStore.SaveSessionAsync(new LocalSessionSnapshot(
             IsAuthenticated: true,
             UserId: login.UserId,
             UserName: login.UserName,
@@ -152,4 +159,6 @@ internal sealed class DesktopAuthService : IDesktopAuthService
             LastSuccessfulOnlineLoginUtc: DateTimeOffset.UtcNow,
             Permissions: login.Permissions,
             Roles: login.Roles), cancellationToken);
+        _syncTrigger.RequestSync();
+    }
 }
