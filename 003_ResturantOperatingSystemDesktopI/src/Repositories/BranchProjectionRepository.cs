@@ -325,8 +325,6 @@ internal sealed class BranchProjectionRepository : IBranchProjectionRepository
                 e.UnitCost = x.UnitCost;
             }, cancellationToken);
 
-        await RemoveChildrenOfDeletedAsync(snapshot, cancellationToken);
-
         if (snapshot.Settings is { } settings)
         {
             var entity = await _db.BranchSettingsCache.FirstOrDefaultAsync(x => x.BranchId == branchId, cancellationToken);
@@ -427,39 +425,5 @@ internal sealed class BranchProjectionRepository : IBranchProjectionRepository
             PaymentsCount = x.PaymentsCount,
             Amount = x.Amount
         }));
-    }
-
-    /// <summary>
-    /// The store has no foreign keys, so the lines, payments and tickets of a deleted order, the
-    /// recipe lines of a deleted menu item and the lines of deleted purchase orders and goods
-    /// received notes are removed here.
-    /// </summary>
-    private async Task RemoveChildrenOfDeletedAsync(DesktopBranchSnapshot snapshot, CancellationToken cancellationToken)
-    {
-        var orderIds = (snapshot.DeletedOrderIds ?? []).ToList();
-        if (orderIds.Count > 0)
-        {
-            _db.OrderLines.RemoveRange(await _db.OrderLines.Where(x => orderIds.Contains(x.OrderId)).ToListAsync(cancellationToken));
-            _db.OrderPayments.RemoveRange(await _db.OrderPayments.Where(x => orderIds.Contains(x.OrderId)).ToListAsync(cancellationToken));
-            _db.KdsTickets.RemoveRange(await _db.KdsTickets.Where(x => orderIds.Contains(x.OrderId)).ToListAsync(cancellationToken));
-        }
-
-        var menuItemIds = (snapshot.DeletedMenuItemIds ?? []).ToList();
-        if (menuItemIds.Count > 0)
-        {
-            _db.RecipeLinesCache.RemoveRange(await _db.RecipeLinesCache.Where(x => menuItemIds.Contains(x.MenuItemId)).ToListAsync(cancellationToken));
-        }
-
-        var purchaseOrderIds = (snapshot.DeletedPurchaseOrderIds ?? []).ToList();
-        if (purchaseOrderIds.Count > 0)
-        {
-            _db.PurchaseOrderLinesCache.RemoveRange(await _db.PurchaseOrderLinesCache.Where(x => purchaseOrderIds.Contains(x.PurchaseOrderId)).ToListAsync(cancellationToken));
-        }
-
-        var grnIds = (snapshot.DeletedGoodsReceivedNoteIds ?? []).ToList();
-        if (grnIds.Count > 0)
-        {
-            _db.GoodsReceivedNoteLinesCache.RemoveRange(await _db.GoodsReceivedNoteLinesCache.Where(x => grnIds.Contains(x.GoodsReceivedNoteId)).ToListAsync(cancellationToken));
-        }
     }
 }
