@@ -106,7 +106,7 @@ internal sealed class DesktopAuthorizationService : IDesktopAuthorizationService
 
         var roles = new HashSet<string>(session.Roles, StringComparer.OrdinalIgnoreCase);
         var permissions = new HashSet<string>(session.Permissions, StringComparer.OrdinalIgnoreCase);
-        var isFullAccess = FullAccessRoles.Any(roles.Contains);
+        var isFullAccess = IsFullAccess(session);
         var allowedRoutes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         string? defaultRoute = null;
         foreach (var (route, areas) in RouteCatalog)
