@@ -186,8 +186,9 @@ public sealed partial class Store
             {
                 var id = p.Id("id");
                 RequireNew(MenuItems.Exists(id), "Menu item", id);
+                var name = RequireName(p);
                 var categoryId = EnsureCategory(b, p, now);
-                MenuItems.Put(b, new MenuItemRow(id, categoryId, RequireName(p), p.Str("code") ?? "", p.Dec("price") ?? 0m, 0m,
+                MenuItems.Put(b, new MenuItemRow(id, categoryId, name, p.Str("code") ?? "", p.Dec("price") ?? 0m, 0m,
                     p.Bool("isTaxable") ?? true, p.Bool("isServiceChargeApplicable") ?? true, p.Bool("isActive") ?? true,
                     ImageUrl(p.Str("imageBase64"), p.Str("imageContentType")) ?? ""), now);
                 break;
@@ -209,6 +210,7 @@ public sealed partial class Store
             {
                 var id = p.Id("Id");
                 RequireNew(MenuItems.Exists(id), "Menu item", id);
+                var name = RequireName(p);
                 var categoryName = p.Str("CategoryName")?.Trim();
                 if (string.IsNullOrEmpty(categoryName))
                 {
@@ -222,7 +224,7 @@ public sealed partial class Store
                     MenuCategories.Put(b, category, now);
                 }
 
-                MenuItems.Put(b, new MenuItemRow(id, category.Id, RequireName(p), p.Str("Code") ?? "", p.Dec("Price") ?? 0m, 0m,
+                MenuItems.Put(b, new MenuItemRow(id, category.Id, name, p.Str("Code") ?? "", p.Dec("Price") ?? 0m, 0m,
                     p.Bool("IsTaxable") ?? true, p.Bool("IsServiceChargeApplicable") ?? true, p.Bool("IsActive") ?? true, ""), now);
                 break;
             }
