@@ -3,8 +3,10 @@ using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using ResturantOperatingSystem.Desktop.Application.Abstractions.Sync;
 using ResturantOperatingSystem.Desktop.Components.Pages;
 using ResturantOperatingSystem.Desktop.Infrastructure.Persistence;
+using ResturantOperatingSystem.Desktop.Infrastructure.Persistence.Entities;
 
 namespace ResturantOperatingSystem.Tests;
 
@@ -106,6 +108,13 @@ public class UiMasterDataTests
         Assert.Contains("Supplier created locally and queued for sync.", page.Alerts());
         Assert.Contains("Fresh Farms", page.Find("tbody").TextContent);
         Assert.Contains("suppliers/supplier/create", await ui.QueuedOperationsAsync());
+
+        // The sync that the queued change starts reloads the list; the message stays.
+        await ui.SeedAsync(new SupplierCacheEntity { Id = Guid.NewGuid(), BranchId = ui.BranchId, Name = "Pulled Produce" });
+        var syncStatus = ui.Services.Get<ISyncStatusStore>();
+        syncStatus.Update(syncStatus.CurrentStatus);
+        page.WaitForAssertion(() => Assert.Contains("Pulled Produce", page.Find("tbody").TextContent));
+        Assert.Contains("Supplier created locally and queued for sync.", page.Alerts());
     }
 
     [Fact]

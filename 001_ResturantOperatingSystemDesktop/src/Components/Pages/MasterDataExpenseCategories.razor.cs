@@ -57,7 +57,14 @@ public partial class MasterDataExpenseCategories : ComponentBase, IDisposable
             _isReloadingFromSync = true;
             try
             {
+                // LoadAsync clears the message; the one for the change that queued this sync stays.
+                var (message, hasError) = (_message, _hasError);
                 await LoadAsync();
+                if (_message.Length == 0)
+                {
+                    (_message, _hasError) = (message, hasError);
+                }
+
                 StateHasChanged();
             }
             finally

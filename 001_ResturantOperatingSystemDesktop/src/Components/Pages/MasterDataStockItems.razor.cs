@@ -427,7 +427,14 @@ public class MasterDataStockItems : ComponentBase, IDisposable
             _isReloadingFromSync = true;
             try
             {
+                // LoadAsync clears the message; the one for the change that queued this sync stays.
+                var (message, hasError) = (_message, _hasError);
                 await LoadAsync();
+                if (_message.Length == 0)
+                {
+                    (_message, _hasError) = (message, hasError);
+                }
+
                 StateHasChanged();
             }
             finally
