@@ -96,8 +96,20 @@ public sealed partial class Store
             case "orders/order/update_status":
             case "orders/order/cancel":
             case "kds/order/update_order_stage":
-                SetOrderStatus(b, p.Id("OrderId"), p.Str("Status") ?? "", now);
+            {
+                var orderId = p.Id("OrderId");
+                SetOrderStatus(b, orderId, p.Str("Status") ?? "", now);
+                // The kitchen stage moves the order's lines too; the desktop's KDS columns follow them.
+                // Lines only move forward (Pending, InProgress, Ready, Served); cancelled ones stay.
+                string[] stages = ["Pending", "InProgress", "Ready", "Served"];
+                var target = Array.IndexOf(stages, RequireOrder(b, orderId).Status == "Completed" ? "Served" : RequireOrder(b, orderId).Status);
+                foreach (var line in OrderLines.Rows(b).Where(x => x.OrderId == orderId && Array.IndexOf(stages, x.Status) is >= 0 and var at && at < target).ToList())
+                {
+                    OrderLines.Put(b, line with { Status = stages[target] }, now);
+                }
+
                 break;
+            }
             case "orders/order/update_payment_status":
             {
                 var order = RequireOrder(b, p.Id("OrderId"));
