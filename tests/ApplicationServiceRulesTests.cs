@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Auth;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Modules;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Sync;
@@ -15,15 +13,6 @@ namespace ResturantOperatingSystem.Tests;
 public sealed class ApplicationServiceRulesTests
 {
     private static readonly CancellationToken Ct = CancellationToken.None;
-
-    private static string UnreachableServerUrl()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return $"http://127.0.0.1:{port}/";
-    }
 
     [Fact]
     public async Task Signed_out_user_gets_the_empty_snapshot_and_only_the_access_denied_route()
@@ -66,7 +55,7 @@ public sealed class ApplicationServiceRulesTests
     [Fact]
     public async Task Logout_clears_the_local_session_when_the_server_cannot_be_reached()
     {
-        await using var services = await TestServices.CreateAsync(UnreachableServerUrl());
+        await using var services = await TestServices.CreateAsync(StubServer.UnreachableServerUrl());
         await services.SignInAsync(Guid.NewGuid());
         var auth = services.Get<IDesktopAuthService>();
 
@@ -122,7 +111,7 @@ public sealed class ApplicationServiceRulesTests
     [Fact]
     public async Task Sync_cycle_without_a_server_reports_offline_and_records_the_run()
     {
-        await using var services = await TestServices.CreateAsync(UnreachableServerUrl());
+        await using var services = await TestServices.CreateAsync(StubServer.UnreachableServerUrl());
         await services.SignInAsync(Guid.NewGuid());
         var status = services.Get<ISyncStatusStore>();
         Assert.Equal("Idle", status.CurrentStatus.StatusText);

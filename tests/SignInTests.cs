@@ -1,5 +1,4 @@
 using System.Net;
-using Microsoft.AspNetCore.Builder;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Auth;
 
 namespace ResturantOperatingSystem.Tests;
@@ -35,7 +34,7 @@ public class SignInTests
     [Fact]
     public async Task Approved_challenge_is_polled_into_a_saved_session_and_handed_over_once()
     {
-        await using var server = await Server.StartAsync();
+        await using var server = await StubServer.StartAsync();
         await using var services = await TestServices.CreateAsync(server.BaseUrl);
         var auth = services.Get<IDesktopAuthService>();
 
@@ -68,7 +67,7 @@ public class SignInTests
     [Fact]
     public async Task Denied_challenge_reports_denied_and_leaves_the_desktop_signed_out()
     {
-        await using var server = await Server.StartAsync();
+        await using var server = await StubServer.StartAsync();
         await using var services = await TestServices.CreateAsync(server.BaseUrl);
         var auth = services.Get<IDesktopAuthService>();
         var challenge = await auth.CreateLoginChallengeAsync("till-1", Ct);
@@ -90,7 +89,7 @@ public class SignInTests
     [Fact]
     public async Task Password_login_online_provisions_the_user_for_offline_login()
     {
-        await using var server = await Server.StartAsync();
+        await using var server = await StubServer.StartAsync();
         await using var services = await TestServices.CreateAsync(server.BaseUrl);
         var auth = services.Get<IDesktopAuthService>();
 
@@ -106,20 +105,5 @@ public class SignInTests
         Assert.False(await auth.LoginOfflineAsync("owner@demo.local", "wrong", MainBranch, Ct));
         Assert.True(await auth.LoginOfflineAsync("owner@demo.local", "owner123", MainBranch, Ct));
         Assert.Equal(login.UserId, (await auth.GetSessionAsync(Ct)).UserId);
-    }
-
-    /// <summary>stubs/DesktopApi started in-process on 127.0.0.1 with a free port.</summary>
-    private sealed class Server(WebApplication app) : IAsyncDisposable
-    {
-        public string BaseUrl { get; } = app.Urls.First().TrimEnd('/') + "/";
-
-        public static async Task<Server> StartAsync()
-        {
-            var app = DesktopApi.DesktopApiServer.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
-            await app.StartAsync();
-            return new Server(app);
-        }
-
-        public ValueTask DisposeAsync() => app.DisposeAsync();
     }
 }

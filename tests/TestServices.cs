@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -105,4 +108,29 @@ public sealed class TestServices : IAsyncDisposable
         {
         }
     }
+}
+
+/// <summary>stubs/DesktopApi started in-process on 127.0.0.1 with a free port.</summary>
+internal sealed class StubServer(WebApplication app) : IAsyncDisposable
+{
+    public string BaseUrl { get; } = app.Urls.First().TrimEnd('/') + "/";
+
+    public static async Task<StubServer> StartAsync()
+    {
+        var app = DesktopApi.DesktopApiServer.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        await app.StartAsync();
+        return new StubServer(app);
+    }
+
+    /// <summary>A closed loopback port, so the server cannot be reached.</summary>
+    public static string UnreachableServerUrl()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return $"http://127.0.0.1:{port}/";
+    }
+
+    public ValueTask DisposeAsync() => app.DisposeAsync();
 }

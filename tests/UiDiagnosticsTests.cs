@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Auth;
@@ -64,11 +62,10 @@ public class UiDiagnosticsServerAddressTests
     public async Task Manual_sync_goes_to_the_saved_server_address_until_it_is_cleared()
     {
         var previous = Environment.GetEnvironmentVariable("DESKTOP_API_BASE_URL");
-        var unreachable = UnreachableServerUrl();
+        var unreachable = StubServer.UnreachableServerUrl();
         Environment.SetEnvironmentVariable("DESKTOP_API_BASE_URL", unreachable);
-        var server = DesktopApi.DesktopApiServer.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
-        await server.StartAsync();
-        var serverUrl = server.Urls.First().TrimEnd('/') + "/";
+        var server = await StubServer.StartAsync();
+        var serverUrl = server.BaseUrl;
         await using var ui = await UiHarness.CreateAsync(signIn: false);
         var config = ui.Services.Get<IDesktopRuntimeConfigurationService>();
         try
@@ -103,14 +100,5 @@ public class UiDiagnosticsServerAddressTests
             Environment.SetEnvironmentVariable("DESKTOP_API_BASE_URL", previous);
             await server.DisposeAsync();
         }
-    }
-
-    private static string UnreachableServerUrl()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return $"http://127.0.0.1:{port}/";
     }
 }

@@ -1,6 +1,6 @@
 using System.Net;
 using Bunit;
-using Microsoft.AspNetCore.Builder;
+using ResturantOperatingSystem.Desktop.Application.Abstractions.Auth;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Persistence;
 using ResturantOperatingSystem.Desktop.Components.Pages;
 
@@ -12,10 +12,8 @@ public class UiSignInTests
     [Fact]
     public async Task Sign_in_with_web_app_shows_the_code_opens_the_page_and_lands_on_the_default_route()
     {
-        var server = DesktopApi.DesktopApiServer.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
-        await server.StartAsync();
-        await using var stop = server;
-        var baseUrl = server.Urls.First().TrimEnd('/') + "/";
+        await using var server = await StubServer.StartAsync();
+        var baseUrl = server.BaseUrl;
         await using var ui = await UiHarness.CreateAsync(signIn: false, apiBaseUrl: baseUrl);
         ui.Navigation.NavigateTo("/auth/signin?returnUrl=%2Forders");
         var page = ui.Render<SignIn>();
@@ -52,5 +50,52 @@ public class UiSignInTests
         Assert.Equal("http://localhost/", ui.Navigation.Uri);
         Assert.Contains("Signing you in...", page.Markup);
         Assert.True((await ui.Services.Get<ILocalSessionStore>().GetSessionAsync()).IsAuthenticated);
+    }
+
+    [Fact]
+    public async Task Password_sign_in_loads_the_branches_and_signs_in_at_the_chosen_one()
+    {
+        await using var server = await StubServer.StartAsync();
+        await using var ui = await UiHarness.CreateAsync(signIn: false, apiBaseUrl: server.BaseUrl);
+        var page = ui.Render<SignIn>();
+
+        page.Field("Email").Change("owner@demo.local");
+        page.Field("Password").Change("owner123");
+        await page.ButtonOf("Load Branches").ClickAsync(new());
+        var branches = page.FindAll("#signInBranch option").ToDictionary(x => x.TextContent, x => x.GetAttribute("value"));
+        Assert.Equal(["Main Street", "Airport Road"], branches.Keys);
+        page.Field("Branch").Change(branches["Airport Road"]);
+        await page.ButtonOf("Sign in").ClickAsync(new());
+
+        Assert.Equal("http://localhost/", ui.Navigation.Uri);
+        var session = await ui.Services.Get<ILocalSessionStore>().GetSessionAsync();
+        Assert.Equal(Guid.Parse(branches["Airport Road"]!), session.BranchId);
+        var provisioned = await ui.Services.Get<IDesktopAuthService>().GetProvisionedBranchesAsync("owner@demo.local", CancellationToken.None);
+        Assert.Equal("Airport Road", Assert.Single(provisioned).BranchName);
+    }
+
+    [Fact]
+    public async Task Without_the_server_the_password_signs_in_offline_at_a_provisioned_branch()
+    {
+        await using var ui = await UiHarness.CreateAsync(signIn: false, apiBaseUrl: StubServer.UnreachableServerUrl());
+        await ui.Services.Get<ILocalSessionStore>().SaveProvisionedUserAsync(
+            Guid.NewGuid(), "owner@demo.local", "Olivia Owner", "owner123", ui.BranchId, "Main Street",
+            new HashSet<string>(), new HashSet<string> { "Owner" }, CancellationToken.None);
+        var page = ui.Render<SignIn>();
+
+        page.Field("Email").Change("owner@demo.local");
+        await page.ButtonOf("Load Branches").ClickAsync(new());
+        Assert.Equal("Enter your email and password.", page.Alerts());
+
+        page.Field("Password").Change("wrong");
+        await page.ButtonOf("Load Branches").ClickAsync(new());
+        Assert.Equal("Main Street", page.Find("#signInBranch option").TextContent);
+        await page.ButtonOf("Sign in").ClickAsync(new());
+        Assert.StartsWith("Offline sign-in failed.", page.Alerts());
+
+        page.Field("Password").Change("owner123");
+        await page.ButtonOf("Sign in").ClickAsync(new());
+        Assert.Equal("http://localhost/", ui.Navigation.Uri);
+        Assert.Equal(ui.BranchId, (await ui.Services.Get<ILocalSessionStore>().GetSessionAsync()).BranchId);
     }
 }

@@ -38,6 +38,15 @@ public partial class SignIn : IDisposable
     private DateTimeOffset? _expiresAtUtc;
     private CancellationTokenSource? _pollingCts;
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(2);
+    private string _email = string.Empty;
+    private string _password = string.Empty;
+    private Guid _branchId;
+    /// <summary>
+    /// Set when the server could not be reached, so the branches come from this machine and the
+    /// sign-in is checked against the locally provisioned user.
+    /// </summary>
+    private bool _offline;
+    private IReadOnlyList<DesktopAssignedBranchOption> _branches = [];
 
     protected override async Task OnInitializedAsync()
     {
@@ -218,6 +227,93 @@ public partial class SignIn : IDisposable
             // Cancelling during this wait throws OperationCanceledException here, outside the try,
             // so the loop ends by exception instead of at the while check.
             await Task.Delay(PollInterval, cancellationToken);
+        }
+    }
+
+    private async Task LoadBranchesAsync()
+    {
+        _message = string.Empty;
+        _branches = [];
+        if (string.IsNullOrWhiteSpace(_email) || string.IsNullOrWhiteSpace(_password))
+        {
+            _message = "Enter your email and password.";
+            return;
+        }
+
+        try
+        {
+            _busy = true;
+            _offline = false;
+            try
+            {
+                _branches = await AuthService.GetAssignedBranchesOnlineAsync(_email, _password, CancellationToken.None);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            {
+                // Without the server, the branches this machine was provisioned with for the email
+                // allow an offline sign-in.
+                _offline = true;
+                var provisioned = await AuthService.GetProvisionedBranchesAsync(_email, CancellationToken.None);
+                _branches = provisioned.Select(x => new DesktopAssignedBranchOption(x.BranchId, x.BranchName)).ToList();
+            }
+
+            if (_branches.Count == 0)
+            {
+                _message = "No branch was found for this email and password.";
+                return;
+            }
+
+            _branchId = _branches[0].BranchId;
+        }
+        finally
+        {
+            _busy = false;
+        }
+    }
+
+    private async Task SignInWithPasswordAsync()
+    {
+        _message = string.Empty;
+        if (string.IsNullOrWhiteSpace(_email) || string.IsNullOrWhiteSpace(_password))
+        {
+            _message = "Enter your email and password.";
+            return;
+        }
+
+        try
+        {
+            _busy = true;
+            if (!_offline)
+            {
+                try
+                {
+                    var result = await AuthService.LoginOnlineAsync(new DesktopLoginRequest(_email, _password, _branchId, _deviceId), CancellationToken.None);
+                    if (!result.Success)
+                    {
+                        _message = result.Error ?? "Sign-in failed.";
+                        return;
+                    }
+
+                    await NavigateToDefaultRouteAsync();
+                    return;
+                }
+                catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+                {
+                    _offline = true;
+                }
+            }
+
+            if (!await AuthService.LoginOfflineAsync(_email, _password, _branchId, CancellationToken.None))
+            {
+                _message = "Offline sign-in failed. Check your email and password; offline sign-in works only at a branch you signed in to online on this device.";
+                return;
+            }
+
+            await NavigateToDefaultRouteAsync();
+        }
+        finally
+        {
+            _busy = false;
         }
     }
 
