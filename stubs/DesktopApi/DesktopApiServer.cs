@@ -123,12 +123,12 @@ public static class DesktopApiServer
         // ---- menu and sync (bearer token) ---------------------------------------------------------
         app.MapGet("/api/menu/categories", (Guid branchId, HttpRequest http, Store s)
             => Bearer(http, s) is not { } grant ? Results.Unauthorized()
-                : grant.BranchId != branchId ? Results.StatusCode(StatusCodes.Status403Forbidden)
+                : !s.IsAssigned(grant.UserId, branchId) ? Results.StatusCode(StatusCodes.Status403Forbidden)
                 : Results.Ok(s.Menu(branchId).Categories));
 
         app.MapGet("/api/menu/items", (Guid branchId, HttpRequest http, Store s)
             => Bearer(http, s) is not { } grant ? Results.Unauthorized()
-                : grant.BranchId != branchId ? Results.StatusCode(StatusCodes.Status403Forbidden)
+                : !s.IsAssigned(grant.UserId, branchId) ? Results.StatusCode(StatusCodes.Status403Forbidden)
                 : Results.Ok(s.Menu(branchId).Items));
 
         app.MapPost("/api/desktop/sync/push", (PushRequest r, HttpRequest http, Store s)
@@ -141,7 +141,7 @@ public static class DesktopApiServer
                 return Results.Unauthorized();
             }
 
-            if (!Guid.TryParse(http.Query["branchId"], out var branchId) || branchId != grant.BranchId)
+            if (!Guid.TryParse(http.Query["branchId"], out var branchId) || !s.IsAssigned(grant.UserId, branchId))
             {
                 return Results.BadRequest(new { code = "BranchMismatch", message = "Branch mismatch: the session is signed in to another branch." });
             }

@@ -49,9 +49,9 @@ public sealed partial class Store
                 PushResult result;
                 try
                 {
-                    if (op.BranchId != grant.BranchId)
+                    if (!IsAssigned(grant.UserId, op.BranchId))
                     {
-                        throw new SyncConflictException("Branch mismatch: the operation is for another branch than the session.");
+                        throw new SyncConflictException("Branch mismatch: the operation is for a branch the user is not assigned to.");
                     }
 
                     Apply(op, new Payload(op.Payload), DateTimeOffset.UtcNow);
