@@ -126,6 +126,24 @@ public class UiOperationsTests
     }
 
     [Fact]
+    public async Task Waiter_workspace_lists_a_served_order_only_as_recently_served()
+    {
+        await using var ui = await UiHarness.CreateAsync();
+        var order = Order(ui.BranchId, "ORD-5", status: "Ready", waiterId: await UserIdAsync(ui));
+        var line = Line(order.Id, "Curry");
+        line.Status = "Ready";
+        await ui.SeedAsync(order, line);
+        var page = ui.Render<OperationsWaiterWorkspace>();
+        page.WaitForAssertion(() => Assert.Contains("ORD-5", page.Markup));
+
+        await page.ButtonOf("Mark Served").ClickAsync(new());
+
+        Assert.DoesNotContain(page.FindAll("button"), x => x.TextContent.Trim() is "Mark Served" or "Served");
+        Assert.Contains("No ready orders assigned to me.", page.Markup);
+        Assert.Contains("ORD-5", page.Find("tbody").TextContent);
+    }
+
+    [Fact]
     public async Task Waiter_board_assigns_an_order_from_the_queue()
     {
         await using var ui = await UiHarness.CreateAsync();

@@ -83,7 +83,7 @@ public sealed class WaiterWorkspaceService : IWaiterWorkspaceService
         var myOrders = session.UserId.HasValue
             ? activeOrders.Where(x => x.WaiterId == session.UserId.Value).ToList()
             : new List<DesktopWaiterOrderCard>();
-        var readyOrders = myOrders.Where(x => x.IsReadyToServe).ToList();
+        var readyOrders = myOrders.Where(x => x.IsReadyToServe && !string.Equals(x.Status, "Completed", StringComparison.OrdinalIgnoreCase)).ToList();
         var unassignedReadyOrders = activeOrders.Where(x => x.WaiterId is null && x.IsReadyToServe).ToList();
         // myOrders is already sorted newest first, so Take(25) keeps the 25 most recently created
         // served orders rather than the most recently served ones.
