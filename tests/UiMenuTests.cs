@@ -36,6 +36,20 @@ public class UiMenuTests
     }
 
     [Fact]
+    public async Task Menu_category_delete_closes_its_dialog()
+    {
+        await using var ui = await UiHarness.CreateAsync();
+        await ui.SeedAsync(Category(ui.BranchId, "Desserts"));
+        var page = ui.Render<MasterDataMenuCategories>();
+
+        await page.ButtonOf("Delete").ClickAsync(new());
+        await page.Find(".desktop-confirmation-modal .btn-danger").ClickAsync(new());
+
+        Assert.Contains("Category deleted locally and queued for sync.", page.Alerts());
+        Assert.Empty(page.FindAll(".desktop-confirmation-modal"));
+    }
+
+    [Fact]
     public async Task Menu_category_create_then_edit()
     {
         await using var ui = await UiHarness.CreateAsync();

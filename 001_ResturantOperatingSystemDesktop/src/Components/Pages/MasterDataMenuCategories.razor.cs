@@ -198,6 +198,7 @@ public class MasterDataMenuCategories : ComponentBase
                 x.BranchId == _branchId && x.Id == categoryId);
             if (category is null)
             {
+                _deleteConfirmationBusy = false;
                 CloseDeleteConfirmation();
                 return;
             }
@@ -246,6 +247,7 @@ public class MasterDataMenuCategories : ComponentBase
 
             // This is the item count found at confirm time, not the count shown in the table.
             var cascadeCount = itemIds.Count;
+            _deleteConfirmationBusy = false;
             CloseDeleteConfirmation();
             await LoadAsync();
             _message = deleteWithItems
