@@ -208,6 +208,28 @@ public class SyncTests
     }
 
     [Fact]
+    public async Task A_pull_brings_the_payment_status_of_an_order_paid_on_another_device()
+    {
+        await using var server = await Server.StartAsync();
+        await using var till = await SignedInDeviceAsync(server);
+        await using var other = await SignedInDeviceAsync(server);
+        var orderId = await till.Get<IOrdersTablesService>().CreateOrderAsync(
+            new DesktopCreateOrderRequest("takeaway", null, "", null, "", "Ann", "555", "", 0m, 0m, 0m, 500m, 500m,
+                [new DesktopOrderLineInput(Tea, "Tea", 2m, 250m)]), Ct);
+        await till.Get<ISyncOrchestrator>().RunSyncCycleAsync(Ct);
+        await other.Get<ISyncOrchestrator>().RunSyncCycleAsync(Ct);
+        Assert.Equal("Unpaid", (await ReadAsync(other, db => db.Orders.SingleAsync(x => x.Id == orderId))).PaymentStatus);
+
+        foreach (var (amount, status) in new[] { (200m, "PartiallyPaid"), (300m, "Paid") })
+        {
+            await till.Get<IPosBillingService>().RecordPaymentAsync(orderId, amount, OrderPaymentMethod.Cash, Ct);
+            await till.Get<ISyncOrchestrator>().RunSyncCycleAsync(Ct);
+            await other.Get<ISyncOrchestrator>().RunSyncCycleAsync(Ct);
+            Assert.Equal(status, (await ReadAsync(other, db => db.Orders.SingleAsync(x => x.Id == orderId))).PaymentStatus);
+        }
+    }
+
+    [Fact]
     public async Task A_full_pull_keeps_local_rows_still_waiting_to_be_pushed()
     {
         await using var server = await Server.StartAsync();

@@ -76,23 +76,10 @@ internal sealed class BranchProjectionRepository : IBranchProjectionRepository
                 e.IsActive = x.IsActive;
             }, cancellationToken);
 
-        // The order snapshot carries no payment status: an existing order keeps its local value,
-        // and a new one takes it from the snapshot's payments for that order.
-        var paidByOrder = (snapshot.OrderPayments ?? [])
-            .GroupBy(x => x.OrderId)
-            .ToDictionary(g => g.Key, g => g.Sum(x => x.Amount));
         await ApplyAsync(_db.Orders, snapshot.Orders, x => x.Id, snapshot.DeletedOrderIds, e => e.Id,
             x => x.BranchId == branchId, e => unsent.Contains(e.Id), full,
             (x, e) =>
             {
-                if (_db.Entry(e).State == EntityState.Detached)
-                {
-                    var paid = paidByOrder.GetValueOrDefault(x.Id);
-                    e.PaymentStatus = (paid > 0 && paid >= x.TotalAmount
-                        ? PaymentStatus.Paid
-                        : paid > 0 ? PaymentStatus.PartiallyPaid : PaymentStatus.Unpaid).ToString();
-                }
-
                 e.Id = x.Id;
                 e.BranchId = x.BranchId;
                 e.OrderNumber = x.OrderNumber;
@@ -141,6 +128,19 @@ internal sealed class BranchProjectionRepository : IBranchProjectionRepository
                 e.Method = x.Method;
                 e.PaidAtUtc = x.PaidAtUtc;
             }, cancellationToken);
+
+        // The order snapshot carries no payment status: each pulled order takes it from its
+        // payments in the local store, as they stand once the snapshot's payments are applied.
+        var pulledOrderIds = (snapshot.Orders ?? []).Select(x => x.Id).ToHashSet();
+        await _db.OrderPayments.Where(x => pulledOrderIds.Contains(x.OrderId)).LoadAsync(cancellationToken);
+        var paidByOrder = _db.OrderPayments.Local.GroupBy(x => x.OrderId).ToDictionary(g => g.Key, g => g.Sum(x => x.Amount));
+        foreach (var order in _db.Orders.Local.Where(x => pulledOrderIds.Contains(x.Id)))
+        {
+            var paid = paidByOrder.GetValueOrDefault(order.Id);
+            order.PaymentStatus = (paid > 0 && paid >= order.TotalAmount
+                ? PaymentStatus.Paid
+                : paid > 0 ? PaymentStatus.PartiallyPaid : PaymentStatus.Unpaid).ToString();
+        }
 
         await ApplyAsync(_db.KdsTickets, snapshot.KdsTickets, x => x.Id, snapshot.DeletedKdsTicketIds, e => e.Id,
             x => x.BranchId == branchId, e => unsent.Contains(e.Id) || unsent.Contains(e.OrderId), full,
