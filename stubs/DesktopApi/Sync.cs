@@ -299,13 +299,15 @@ public sealed partial class Store
                 }
 
                 var stock = RequireStock(b, p.Id("stockItemId"));
+                var toStock = StockItems.Rows(to).FirstOrDefault(x => x.Code == stock.Code)
+                              ?? throw new SyncConflictException($"{_branches[to]} has no stock item with code '{stock.Code}'.");
                 var quantity = Math.Abs(p.Dec("quantity") ?? 0m);
                 var outId = p.Id("outboundAdjustmentId");
                 var inId = p.Id("inboundAdjustmentId");
                 RequireNew(InventoryAdjustments.Exists(outId) || InventoryAdjustments.Exists(inId), "Adjustment", outId);
                 var at = p.Time("createdUtc") ?? op.OccurredUtc;
                 InventoryAdjustments.Put(from, new AdjustmentRow(outId, from, stock.Id, -quantity, "TransferOut", p.Dec("unitCost"), "XFER", transferId, p.Str("notes"), at), now);
-                InventoryAdjustments.Put(to, new AdjustmentRow(inId, to, stock.Id, quantity, "TransferIn", p.Dec("unitCost"), "XFER", transferId, p.Str("notes"), at), now);
+                InventoryAdjustments.Put(to, new AdjustmentRow(inId, to, toStock.Id, quantity, "TransferIn", p.Dec("unitCost"), "XFER", transferId, p.Str("notes"), at), now);
                 break;
             }
             case "expenses/expense_category/category_create":
