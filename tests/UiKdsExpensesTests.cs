@@ -36,8 +36,9 @@ public class UiKdsExpensesTests
         var order = await SeedKitchenOrderAsync(ui, "KOT-1");
         var page = ui.Render<Kds>();
 
-        Assert.Contains("KOT-1", page.Find("[data-stage=pending]").TextContent);
-        Assert.Contains("2 x Curry", page.Find("[data-stage=pending]").TextContent);
+        // The first column is the Received (pending) stage.
+        Assert.Contains("KOT-1", page.Find(".row.g-3 > .col-md-4").TextContent);
+        Assert.Contains("2 x Curry", page.Find(".row.g-3 > .col-md-4").TextContent);
 
         await page.ButtonOf("Start").ClickAsync(new());
         Assert.Equal("InProgress", StatusOf(ui, order.Id));
@@ -63,7 +64,7 @@ public class UiKdsExpensesTests
         Assert.Contains("Invalid order transition: SentToKitchen -> Completed", page.Alerts());
         Assert.Equal("SentToKitchen", StatusOf(ui, order.Id));
         Assert.Empty(await ui.QueuedOperationsAsync());
-        Assert.Contains("KOT-2", page.Find("[data-stage=pending]").TextContent);
+        Assert.Contains("KOT-2", page.Find(".row.g-3 > .col-md-4").TextContent);
     }
 
     [Fact]

@@ -23,7 +23,6 @@ internal sealed class InMemorySyncStatusStore : ISyncStatusStore
 
     public void Update(SyncStatusSnapshot snapshot)
     {
-        ArgumentNullException.ThrowIfNull(snapshot);
         Volatile.Write(ref _current, snapshot);
         SyncStatusChanged?.Invoke();
     }

@@ -370,11 +370,11 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
         }
     }
 
-    private static string GetCheckpointKey(Guid branchId) => $"projection:{branchId:N}";
+    internal static string GetCheckpointKey(Guid branchId) => $"projection:{branchId:N}";
     /// <summary>
     /// The bootstrap key is built here but never read within this class.
     /// </summary>
-    private static string GetProjectionBootstrapKey(Guid branchId) => $"projection-bootstrap-v3:{branchId:N}";
+    internal static string GetProjectionBootstrapKey(Guid branchId) => $"projection-bootstrap-v3:{branchId:N}";
 
     /// <summary>
     /// A full resync needs all of these: a manual trigger, an existing checkpoint, nothing changed

@@ -131,7 +131,7 @@ internal sealed class BranchProjectionRepository : IBranchProjectionRepository
 
         // The order snapshot carries no payment status: each pulled order takes it from its
         // payments in the local store, as they stand once the snapshot's payments are applied.
-        var pulledOrderIds = (snapshot.Orders ?? []).Select(x => x.Id).ToHashSet();
+        var pulledOrderIds = snapshot.Orders.Select(x => x.Id).ToHashSet();
         await _db.OrderPayments.Where(x => pulledOrderIds.Contains(x.OrderId)).LoadAsync(cancellationToken);
         var paidByOrder = _db.OrderPayments.Local.GroupBy(x => x.OrderId).ToDictionary(g => g.Key, g => g.Sum(x => x.Amount));
         foreach (var order in _db.Orders.Local.Where(x => pulledOrderIds.Contains(x.Id)))
@@ -194,7 +194,7 @@ internal sealed class BranchProjectionRepository : IBranchProjectionRepository
                 e.CreatedUtc = x.OccurredAtUtc;
             }, cancellationToken);
 
-        await ApplyAsync(_db.ExpenseCategoriesCache, snapshot.ExpenseCategories, x => x.Id, null, e => e.Id,
+        await ApplyAsync(_db.ExpenseCategoriesCache, snapshot.ExpenseCategories, x => x.Id, [], e => e.Id,
             x => x.BranchId == branchId, e => unsent.Contains(e.Id), full,
             (x, e) =>
             {
@@ -246,7 +246,7 @@ internal sealed class BranchProjectionRepository : IBranchProjectionRepository
 
         await ApplyPosShiftMethodTotalsAsync(snapshot, unsent, cancellationToken);
 
-        await ApplyAsync(_db.WaitersCache, snapshot.Waiters, x => x.Id, null, e => e.Id,
+        await ApplyAsync(_db.WaitersCache, snapshot.Waiters, x => x.Id, [], e => e.Id,
             x => x.BranchId == branchId, e => unsent.Contains(e.Id), full,
             (x, e) =>
             {
@@ -325,22 +325,20 @@ internal sealed class BranchProjectionRepository : IBranchProjectionRepository
                 e.UnitCost = x.UnitCost;
             }, cancellationToken);
 
-        if (snapshot.Settings is { } settings)
+        var settings = snapshot.Settings;
+        var entity = await _db.BranchSettingsCache.FirstOrDefaultAsync(x => x.BranchId == branchId, cancellationToken);
+        if (entity is null)
         {
-            var entity = await _db.BranchSettingsCache.FirstOrDefaultAsync(x => x.BranchId == branchId, cancellationToken);
-            if (entity is null)
-            {
-                entity = new BranchSettingsCacheEntity { BranchId = branchId };
-                _db.BranchSettingsCache.Add(entity);
-            }
-
-            entity.CurrencyCode = settings.CurrencyCode ?? string.Empty;
-            entity.IsTaxEnabled = settings.IsTaxEnabled;
-            entity.TaxPercent = settings.TaxPercent;
-            entity.IsServiceChargeEnabled = settings.IsServiceChargeEnabled;
-            entity.ServiceChargePercent = settings.ServiceChargePercent;
-            entity.UpdatedAtUtc = settings.UpdatedAtUtc;
+            entity = new BranchSettingsCacheEntity { BranchId = branchId };
+            _db.BranchSettingsCache.Add(entity);
         }
+
+        entity.CurrencyCode = settings.CurrencyCode;
+        entity.IsTaxEnabled = settings.IsTaxEnabled;
+        entity.TaxPercent = settings.TaxPercent;
+        entity.IsServiceChargeEnabled = settings.IsServiceChargeEnabled;
+        entity.ServiceChargePercent = settings.ServiceChargePercent;
+        entity.UpdatedAtUtc = settings.UpdatedAtUtc;
 
         await _db.SaveChangesAsync(cancellationToken);
     }
@@ -348,13 +346,12 @@ internal sealed class BranchProjectionRepository : IBranchProjectionRepository
     /// <summary>
     /// Upserts the records by key, removes the deleted keys (a delete wins over a record with the
     /// same key) and, on a full snapshot, removes the branch rows not in the records unless kept.
-    /// A null list counts as empty.
     /// </summary>
     private async Task ApplyAsync<TRecord, TEntity, TKey>(
         DbSet<TEntity> set,
-        IReadOnlyList<TRecord>? records,
+        IReadOnlyList<TRecord> records,
         Func<TRecord, TKey> recordKey,
-        IReadOnlyList<TKey>? deletedIds,
+        IReadOnlyList<TKey> deletedIds,
         Func<TEntity, TKey> entityKey,
         Expression<Func<TEntity, bool>> inBranch,
         Func<TEntity, bool> keep,
@@ -364,8 +361,7 @@ internal sealed class BranchProjectionRepository : IBranchProjectionRepository
         where TEntity : class, new()
         where TKey : notnull
     {
-        records ??= [];
-        var deleted = (deletedIds ?? []).ToHashSet();
+        var deleted = deletedIds.ToHashSet();
         var recordIds = records.Select(recordKey).ToHashSet();
         var ids = recordIds.Concat(deleted).Distinct().ToList();
 
@@ -410,7 +406,7 @@ internal sealed class BranchProjectionRepository : IBranchProjectionRepository
     /// </summary>
     private async Task ApplyPosShiftMethodTotalsAsync(DesktopBranchSnapshot snapshot, HashSet<Guid> unsent, CancellationToken cancellationToken)
     {
-        var totals = snapshot.PosShiftMethodTotals ?? [];
+        var totals = snapshot.PosShiftMethodTotals;
         var shiftIds = totals.Select(x => x.ShiftCloseId).ToHashSet();
         var branchRows = await _db.PosShiftMethodTotals
             .Where(x => x.BranchId == snapshot.BranchId)

@@ -286,7 +286,7 @@ internal sealed class SyncQueueRepository : ISyncQueueRepository
     /// Sets Syncing items last updated at or before the given time back to Pending, keeping their
     /// attempt count. The time comparison runs in memory, as elsewhere in this class.
     /// </summary>
-    public async Task<int> ResetStuckSyncingAsync(DateTimeOffset updatedBeforeUtc, CancellationToken cancellationToken)
+    public async Task ResetStuckSyncingAsync(DateTimeOffset updatedBeforeUtc, CancellationToken cancellationToken)
     {
         var stuck = (await _db.SyncQueueItems
             .Where(x => x.Status == (int)SyncQueueStatus.Syncing)
@@ -295,7 +295,7 @@ internal sealed class SyncQueueRepository : ISyncQueueRepository
             .ToList();
         if (stuck.Count == 0)
         {
-            return 0;
+            return;
         }
 
         var now = DateTimeOffset.UtcNow;
@@ -307,13 +307,12 @@ internal sealed class SyncQueueRepository : ISyncQueueRepository
         }
 
         await _db.SaveChangesAsync(cancellationToken);
-        return stuck.Count;
     }
 
     /// <summary>
     /// Deletes at most maxItems Synced items last updated before the given time, oldest first.
     /// </summary>
-    public async Task<int> DeleteSyncedAsync(DateTimeOffset syncedBeforeUtc, int maxItems, CancellationToken cancellationToken)
+    public async Task DeleteSyncedAsync(DateTimeOffset syncedBeforeUtc, int maxItems, CancellationToken cancellationToken)
     {
         var synced = (await _db.SyncQueueItems
             .Where(x => x.Status == (int)SyncQueueStatus.Synced)
@@ -324,12 +323,11 @@ internal sealed class SyncQueueRepository : ISyncQueueRepository
             .ToList();
         if (synced.Count == 0)
         {
-            return 0;
+            return;
         }
 
         _db.SyncQueueItems.RemoveRange(synced);
         await _db.SaveChangesAsync(cancellationToken);
-        return synced.Count;
     }
 
     /// <summary>

@@ -1,8 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Persistence;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Sync;
+using ResturantOperatingSystem.Desktop.Application.Services;
 
 namespace ResturantOperatingSystem.Desktop.Infrastructure.Services;
 
@@ -15,16 +15,11 @@ internal sealed class DesktopBootstrapperService : IHostedService
 {
     private readonly IServiceScopeFactory _scopeFactory;
     private readonly ISyncAutomationTrigger _trigger;
-    private readonly ILogger<DesktopBootstrapperService> _logger;
 
-    public DesktopBootstrapperService(
-        IServiceScopeFactory scopeFactory,
-        ISyncAutomationTrigger trigger,
-        ILogger<DesktopBootstrapperService> logger)
+    public DesktopBootstrapperService(IServiceScopeFactory scopeFactory, ISyncAutomationTrigger trigger)
     {
         _scopeFactory = scopeFactory;
         _trigger = trigger;
-        _logger = logger;
     }
 
     public async Task StartAsync(CancellationToken cancellationToken)
@@ -39,10 +34,10 @@ internal sealed class DesktopBootstrapperService : IHostedService
             }
 
             var metadata = scope.ServiceProvider.GetRequiredService<ILocalMetadataStore>();
-            var bootstrapKey = $"projection-bootstrap-v3:{branchId:N}";
+            var bootstrapKey = SyncOrchestrator.GetProjectionBootstrapKey(branchId);
             if (await metadata.GetLastPullCheckpointAsync(bootstrapKey, cancellationToken) is null)
             {
-                await metadata.ClearCheckpointsByPrefixAsync($"projection:{branchId:N}", cancellationToken);
+                await metadata.ClearCheckpointsByPrefixAsync(SyncOrchestrator.GetCheckpointKey(branchId), cancellationToken);
                 await metadata.SetLastPullCheckpointAsync(bootstrapKey, DateTimeOffset.UtcNow, cancellationToken);
             }
 
@@ -50,7 +45,7 @@ internal sealed class DesktopBootstrapperService : IHostedService
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            _logger.LogError(ex, "Sync bootstrap failed.");
+            // A failed bootstrap leaves the first cycle to the worker's interval.
         }
     }
 

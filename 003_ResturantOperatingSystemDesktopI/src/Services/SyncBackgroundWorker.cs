@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Connectivity;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Sync;
 
@@ -8,8 +7,8 @@ namespace ResturantOperatingSystem.Desktop.Infrastructure.Services;
 
 /// <summary>
 /// Drives sync: waits for a request, the interval, the next retry time of a failed item or a
-/// return online, then runs one cycle in its own scope. A failed cycle is logged and the loop goes
-/// on.
+/// return online, then runs one cycle in its own scope. A failed cycle is dropped and the loop
+/// goes on.
 /// </summary>
 internal sealed class SyncBackgroundWorker : BackgroundService
 {
@@ -18,23 +17,20 @@ internal sealed class SyncBackgroundWorker : BackgroundService
     private static readonly TimeSpan Debounce = TimeSpan.FromSeconds(1);
 
     private readonly IServiceScopeFactory _scopeFactory;
-    private readonly ISyncAutomationTrigger _trigger;
+    private readonly DesktopSyncAutomationTrigger _trigger;
     private readonly IConnectivityService _connectivity;
     private readonly ISyncStatusStore _status;
-    private readonly ILogger<SyncBackgroundWorker> _logger;
 
     public SyncBackgroundWorker(
         IServiceScopeFactory scopeFactory,
         ISyncAutomationTrigger trigger,
         IConnectivityService connectivity,
-        ISyncStatusStore status,
-        ILogger<SyncBackgroundWorker> logger)
+        ISyncStatusStore status)
     {
         _scopeFactory = scopeFactory;
-        _trigger = trigger;
+        _trigger = (DesktopSyncAutomationTrigger)trigger;
         _connectivity = connectivity;
         _status = status;
-        _logger = logger;
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -72,13 +68,7 @@ internal sealed class SyncBackgroundWorker : BackgroundService
             }
         }
 
-        if (_trigger is DesktopSyncAutomationTrigger trigger)
-        {
-            await trigger.WaitForRequestAsync(wait, stoppingToken);
-            return;
-        }
-
-        await Task.Delay(wait, stoppingToken);
+        await _trigger.WaitForRequestAsync(wait, stoppingToken);
     }
 
     private async Task RunCycleAsync(CancellationToken stoppingToken)
@@ -93,9 +83,9 @@ internal sealed class SyncBackgroundWorker : BackgroundService
         {
             throw;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            _logger.LogError(ex, "Sync cycle failed.");
+            // The next cycle runs on schedule.
         }
     }
 

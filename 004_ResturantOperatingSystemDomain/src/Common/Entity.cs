@@ -16,5 +16,5 @@ public abstract class Entity<TKey>
         return obj is Entity<TKey> other && EqualityComparer<TKey>.Default.Equals(Id, other.Id);
     }
 
-    public override int GetHashCode() => Id is null ? 0 : EqualityComparer<TKey>.Default.GetHashCode(Id);
+    public override int GetHashCode() => EqualityComparer<TKey>.Default.GetHashCode(Id);
 }

@@ -149,7 +149,6 @@ public class Kds : ComponentBase
         {
             builder.OpenElement(58, "div");
             builder.AddAttribute(59, "class", "col-md-4");
-            builder.AddAttribute(60, "data-stage", group.Key);
             builder.OpenElement(61, "div");
             builder.AddAttribute(62, "class", "card h-100");
             builder.OpenElement(63, "div");
@@ -261,7 +260,7 @@ public class Kds : ComponentBase
     private void BuildTicket(RenderTreeBuilder builder, DesktopKdsTicket ticket)
     {
         builder.OpenElement(200, "div");
-        builder.AddAttribute(201, "class", "card mb-2 kds-ticket");
+        builder.AddAttribute(201, "class", "card mb-2");
         builder.OpenElement(202, "div");
         builder.AddAttribute(203, "class", "card-body p-2");
 

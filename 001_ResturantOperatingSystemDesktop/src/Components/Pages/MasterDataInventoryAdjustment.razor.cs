@@ -194,7 +194,8 @@ public class MasterDataInventoryAdjustment : ComponentBase
         if (_quantity < 0m)
         {
             // On-hand stock is the sum of every adjustment quantity for this branch and item.
-            // The sum over no rows is 0, so any reduction of an item with no rows is rejected. Example: rows of +10 and -3 give 7 on hand.
+            // The sum over no rows is 0, so any reduction of an item with no rows is rejected.
+            // Example: rows of +10 and -3 give 7 on hand.
             var current = await Db.InventoryAdjustments
                 .AsNoTracking()
                 .Where(x => x.BranchId == _branchId && x.StockItemId == stockItemId)

@@ -445,12 +445,6 @@ public class OrdersCreate : ComponentBase
             return;
         }
 
-        if (_discountAmount < 0m || _discountAmount > Subtotal)
-        {
-            _message = "Discount must be between 0 and the subtotal.";
-            return;
-        }
-
         var table = IsDineIn && Guid.TryParse(_tableIdText, out var tableId)
             ? _context.Tables.FirstOrDefault(x => x.Id == tableId)
             : null;

@@ -24,9 +24,6 @@ public class SettingsDiagnostics : ComponentBase, IDisposable
 
     private IReadOnlyList<SyncQueueDiagnosticItem> _queueItems = [];
     private IReadOnlyList<SyncRunDiagnosticEntry> _runs = [];
-    private int _conflictCount;
-    private DateTimeOffset? _nextRetryUtc;
-    private string? _mostRecentError;
     private string _overrideText = string.Empty;
     private string _message = string.Empty;
     private bool _syncRunning;
@@ -130,10 +127,6 @@ public class SettingsDiagnostics : ComponentBase, IDisposable
         builder.OpenElement(51, "div");
         builder.AddAttribute(52, "class", "card-body");
         builder.AddMarkupContent(53, "<h5 class=\"card-title\">Queue</h5>\n            ");
-        builder.OpenElement(54, "div");
-        builder.AddAttribute(55, "class", "desktop-muted mb-2");
-        builder.AddContent(56, $"Conflicts: {_conflictCount} · Next retry: {FormatTime(_nextRetryUtc)} · Most recent error: {_mostRecentError ?? "-"}");
-        builder.CloseElement();
         if (_queueItems.Count == 0)
         {
             builder.AddMarkupContent(57, "<div class=\"text-muted\">No failed or conflicting operations.</div>");
@@ -254,9 +247,6 @@ public class SettingsDiagnostics : ComponentBase, IDisposable
     private async Task LoadAsync()
     {
         _queueItems = await QueueInspector.GetQueueDiagnosticsAsync(RowsShown, CancellationToken.None);
-        _conflictCount = await QueueInspector.GetConflictCountAsync(CancellationToken.None);
-        _nextRetryUtc = await QueueInspector.GetNextRetryUtcAsync(CancellationToken.None);
-        _mostRecentError = await QueueInspector.GetMostRecentErrorAsync(CancellationToken.None);
         _runs = await DiagnosticsStore.GetRecentRunsAsync(RowsShown, CancellationToken.None);
     }
 

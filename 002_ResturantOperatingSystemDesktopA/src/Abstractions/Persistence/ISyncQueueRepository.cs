@@ -40,13 +40,12 @@ public interface ISyncQueueRepository
 
     /// <summary>
     /// Sets every Syncing item last updated at or before the given time back to Pending with no
-    /// retry time; returns the number of items reset.
+    /// retry time.
     /// </summary>
-    Task<int> ResetStuckSyncingAsync(DateTimeOffset updatedBeforeUtc, CancellationToken cancellationToken);
+    Task ResetStuckSyncingAsync(DateTimeOffset updatedBeforeUtc, CancellationToken cancellationToken);
 
     /// <summary>
-    /// Deletes at most maxItems Synced items last updated before the given time, oldest first;
-    /// returns the number deleted.
+    /// Deletes at most maxItems Synced items last updated before the given time, oldest first.
     /// </summary>
-    Task<int> DeleteSyncedAsync(DateTimeOffset syncedBeforeUtc, int maxItems, CancellationToken cancellationToken);
+    Task DeleteSyncedAsync(DateTimeOffset syncedBeforeUtc, int maxItems, CancellationToken cancellationToken);
 }
