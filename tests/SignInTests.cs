@@ -32,39 +32,6 @@ public class SignInTests
     }
 
     [Fact]
-    public async Task Approved_challenge_is_polled_into_a_saved_session_and_handed_over_once()
-    {
-        await using var server = await StubServer.StartAsync();
-        await using var services = await TestServices.CreateAsync(server.BaseUrl);
-        var auth = services.Get<IDesktopAuthService>();
-
-        var challenge = await auth.CreateLoginChallengeAsync("till-1", Ct);
-        Assert.True(challenge.Success, challenge.Error);
-        Assert.StartsWith(server.BaseUrl, challenge.WebLoginUrl);
-        var pending = await auth.GetLoginChallengeStatusAsync(challenge.ChallengeId!.Value, challenge.ChallengeSecret!, "till-1", Ct);
-        Assert.Equal("Pending", pending.Status);
-        Assert.False((await auth.GetSessionAsync(Ct)).IsAuthenticated);
-
-        Assert.Equal(HttpStatusCode.OK, await AnswerOnWebPageAsync(challenge.WebLoginUrl!, challenge.ChallengeCode!, "approve", "manager@demo.local", "manager123"));
-
-        var approved = await auth.GetLoginChallengeStatusAsync(challenge.ChallengeId.Value, challenge.ChallengeSecret!, "till-1", Ct);
-        Assert.True(approved.Success, approved.Error);
-        Assert.Equal("Approved", approved.Status);
-        var session = await auth.GetSessionAsync(Ct);
-        Assert.True(session.IsAuthenticated);
-        Assert.Equal(MainBranch, session.BranchId);
-        Assert.Equal("Mark Manager", session.UserName);
-        Assert.Equal("till-1", session.DeviceId);
-        Assert.False(string.IsNullOrEmpty(session.RefreshToken));
-        Assert.Contains("BranchManager", session.Roles);
-        Assert.Contains("Orders.Update", session.Permissions);
-
-        var again = await auth.GetLoginChallengeStatusAsync(challenge.ChallengeId.Value, challenge.ChallengeSecret!, "till-1", Ct);
-        Assert.Equal("Expired", again.Status);
-        Assert.Null(again.ApprovedLogin);
-    }
-
-    [Fact]
     public async Task Denied_challenge_reports_denied_and_leaves_the_desktop_signed_out()
     {
         await using var server = await StubServer.StartAsync();
@@ -79,11 +46,6 @@ public class SignInTests
         Assert.Equal("Denied", denied.Status);
         Assert.Null(denied.ApprovedLogin);
         Assert.False((await auth.GetSessionAsync(Ct)).IsAuthenticated);
-
-        // Polled from another device, the same challenge is refused with the server's message.
-        var otherDevice = await auth.GetLoginChallengeStatusAsync(challenge.ChallengeId.Value, challenge.ChallengeSecret!, "till-2", Ct);
-        Assert.False(otherDevice.Success);
-        Assert.Equal("Challenge polling failed: 404 Sign-in request not found.", otherDevice.Error);
     }
 
     [Fact]

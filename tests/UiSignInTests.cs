@@ -49,7 +49,10 @@ public class UiSignInTests
 
         Assert.Equal("http://localhost/", ui.Navigation.Uri);
         Assert.Contains("Signing you in...", page.Markup);
-        Assert.True((await ui.Services.Get<ILocalSessionStore>().GetSessionAsync()).IsAuthenticated);
+        var session = await ui.Services.Get<ILocalSessionStore>().GetSessionAsync();
+        Assert.True(session.IsAuthenticated);
+        Assert.Equal(Guid.Parse("0000000b-0000-4000-8000-000000000001"), session.BranchId);
+        Assert.Contains("BranchManager", session.Roles);
     }
 
     [Fact]
