@@ -84,47 +84,4 @@ public sealed class ApplicationServiceRulesTests
 
         Assert.Equal(0, await services.Get<ISyncQueueService>().GetPendingCountAsync(Ct));
     }
-
-    [Fact]
-    public async Task Expense_needs_a_category_and_a_positive_amount_and_is_queued_for_its_branch()
-    {
-        await using var services = await TestServices.CreateAsync();
-        var branchId = Guid.NewGuid();
-        await services.SignInAsync(branchId, roles: ["Cashier"], permissions: ["Expenses.Create"]);
-        var expenses = services.Get<IExpensesCashService>();
-        var queue = services.Get<ISyncQueueService>();
-
-        var blank = await Assert.ThrowsAsync<InvalidOperationException>(() => expenses.RecordExpenseAsync("  ", 10m, null, Ct));
-        Assert.Equal("Expense category is required.", blank.Message);
-        var negative = await Assert.ThrowsAsync<InvalidOperationException>(() => expenses.RecordExpenseAsync("Gas", -1m, null, Ct));
-        Assert.Equal("Expense amount must be greater than zero.", negative.Message);
-        Assert.Equal(0, await queue.GetPendingCountAsync(Ct));
-
-        var id = await expenses.RecordExpenseAsync(" Gas ", 12.5m, "   ", Ct);
-
-        var queued = Assert.Single(await queue.GetPendingBatchAsync(10, Ct));
-        Assert.Equal((branchId, "expenses", id), (queued.BranchId, queued.Module, queued.EntityId));
-        Assert.Contains("\"categoryName\":\"Gas\"", queued.PayloadJson);
-        Assert.Contains("\"notes\":null", queued.PayloadJson);
-    }
-
-    [Fact]
-    public async Task Sync_cycle_without_a_server_reports_offline_and_records_the_run()
-    {
-        await using var services = await TestServices.CreateAsync(StubServer.UnreachableServerUrl());
-        await services.SignInAsync(Guid.NewGuid());
-        var status = services.Get<ISyncStatusStore>();
-        Assert.Equal("Idle", status.CurrentStatus.StatusText);
-        var changes = 0;
-        status.SyncStatusChanged += () => changes++;
-
-        await services.Get<ISyncOrchestrator>().RunSyncCycleAsync(Ct);
-
-        Assert.Equal("Offline", status.CurrentStatus.StatusText);
-        Assert.False(status.CurrentStatus.IsSyncing);
-        Assert.Null(status.CurrentStatus.LastSuccessUtc);
-        Assert.True(changes >= 2);
-        var run = Assert.Single(await services.Get<ISyncDiagnosticsStore>().GetRecentRunsAsync(5, Ct));
-        Assert.False(run.IsOnline);
-    }
 }

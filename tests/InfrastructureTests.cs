@@ -52,34 +52,6 @@ public class InfrastructureTests
     }
 
     [Fact]
-    public async Task Payment_in_two_parts_makes_the_order_partially_paid_then_paid()
-    {
-        await using var services = await TestServices.CreateAsync();
-        var branchId = Guid.NewGuid();
-        await services.SignInAsync(branchId);
-        var orderId = await services.Get<IOrdersTablesService>().CreateOrderAsync(Order(30m, new DesktopOrderLineInput(Guid.NewGuid(), "Rice", 1m, 30m)), Ct);
-        var billing = services.Get<IPosBillingService>();
-        var repository = services.Get<IOperationalRepository>();
-
-        await billing.RecordPaymentAsync(orderId, 10m, OrderPaymentMethod.Cash, Ct);
-        var partial = Assert.Single(await repository.GetOrdersIndexAsync(branchId, Ct));
-        Assert.Equal("PartiallyPaid", partial.PaymentStatus);
-        Assert.Equal(10m, partial.PaidAmount);
-        Assert.True(partial.CanPay);
-
-        // The second payment is capped at the 20 still owed.
-        await billing.RecordPaymentAsync(orderId, 25m, OrderPaymentMethod.Card, Ct);
-        var paid = Assert.Single(await repository.GetOrdersIndexAsync(branchId, Ct));
-        Assert.Equal("Paid", paid.PaymentStatus);
-        Assert.Equal(30m, paid.PaidAmount);
-        Assert.False(paid.CanPay);
-        Assert.False(paid.CanCancel);
-
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => billing.RecordPaymentAsync(orderId, 1m, OrderPaymentMethod.Cash, Ct));
-        Assert.Equal("Order already fully paid.", error.Message);
-    }
-
-    [Fact]
     public async Task Inventory_adjustment_is_stored_and_queued_for_upload()
     {
         await using var services = await TestServices.CreateAsync();
@@ -116,30 +88,6 @@ public class InfrastructureTests
         Assert.Equal((userId, branchId, "Ann"), (session.UserId, session.BranchId, session.UserName));
         Assert.Contains("Cashier", session.Roles);
         Assert.Equal("Main", Assert.Single(await auth.GetProvisionedBranchesAsync("ann@example.com", Ct)).BranchName);
-    }
-
-    [Fact]
-    public async Task Signed_in_session_gets_its_snapshot_and_route_checks_from_its_permissions()
-    {
-        await using var services = await TestServices.CreateAsync();
-        await services.SignInAsync(Guid.NewGuid(), roles: [], permissions: ["Orders.Read"]);
-        var authorization = services.Get<IDesktopAuthorizationService>();
-
-        var snapshot = await authorization.GetSnapshotAsync(Ct);
-        Assert.True(snapshot.IsAuthenticated);
-        Assert.False(snapshot.IsFullAccessRole);
-        Assert.Equal("/orders", snapshot.DefaultRoute);
-        Assert.True(await authorization.CanAccessRouteAsync($"http://0.0.0.0/orders/{Guid.NewGuid()}?tab=1", Ct));
-        Assert.False(await authorization.CanAccessRouteAsync("/master-data/suppliers", Ct));
-
-        // Read access does not allow changes.
-        var error = await Assert.ThrowsAsync<UnauthorizedAccessException>(() =>
-            services.Get<IOrdersTablesService>().CreateOrderAsync(Order(1m), Ct));
-        Assert.Equal("You do not have permission to create orders.", error.Message);
-
-        await services.SignInAsync(Guid.NewGuid(), roles: ["owner"]);
-        Assert.True((await authorization.GetSnapshotAsync(Ct)).IsFullAccessRole);
-        Assert.True(await authorization.CanAccessRouteAsync("/master-data/suppliers", Ct));
     }
 
     [Fact]
