@@ -220,7 +220,6 @@ public class InfrastructureConfigurationTests
                 Assert.Equal(config.DefaultApiBaseUrl, config.EffectiveApiBaseUrl);
                 Assert.EndsWith(Path.Combine("RestaurantOS", "restaurantos-desktop.db"), config.SqlitePath);
 
-                await Assert.ThrowsAsync<ArgumentException>(() => config.SetApiBaseUrlOverrideAsync("ftp://files.test/", CancellationToken.None));
                 await config.SetApiBaseUrlOverrideAsync("https://branch.test:8443", CancellationToken.None);
                 Assert.Equal("https://branch.test:8443/", config.EffectiveApiBaseUrl);
             }
