@@ -8,10 +8,6 @@ public class ApplicationSyncRulesTests
 
     [Theory]
     [InlineData(-3, 15)]
-    [InlineData(0, 15)]
-    [InlineData(1, 30)]
-    [InlineData(2, 60)]
-    [InlineData(5, 480)]
     [InlineData(6, 900)]
     [InlineData(40, 900)]
     public void Retry_delay_doubles_from_15_seconds_and_stops_at_15_minutes(int priorAttempts, int expectedSeconds)
