@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
@@ -47,7 +48,10 @@ public class UiOperationsTests
         Assert.Contains("1 pending", page.Markup);
         Assert.Contains("Stock Adjustment", page.Markup);
         var charts = Assert.Single(ui.Context.JSInterop.Invocations, x => x.Identifier == "restaurantOsDashboard.renderCharts");
-        Assert.Single(charts.Arguments);
+        var data = JsonSerializer.SerializeToElement(Assert.Single(charts.Arguments));
+        Assert.Equal(125m, data.GetProperty("sales").EnumerateArray().Last().GetDecimal());
+        Assert.Equal(40m, data.GetProperty("profit").EnumerateArray().Last().GetDecimal());
+        Assert.Equal("[1,0,0]", data.GetProperty("mixData").GetRawText());
     }
 
     [Fact]
@@ -169,6 +173,6 @@ public class UiOperationsTests
         var payroll = ui.Render<PeoplePayroll>();
         Assert.Equal("Payroll", payroll.Find(".desktop-module-card h4").TextContent.Trim());
         Assert.Contains("Payroll runs and payment processing are under construction for desktop.", payroll.Find(".desktop-module-card p").TextContent);
-        Assert.NotNull(payroll.Find(".desktop-module-card i.bi"));
+        Assert.Contains("bi-cash-stack", payroll.Find(".desktop-module-card h4 i").ClassList);
     }
 }

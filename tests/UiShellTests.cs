@@ -38,7 +38,7 @@ public class UiShellTests
 
         shell.WaitForAssertion(() => Assert.Contains("Branch menu cache", shell.Markup));
         Assert.Contains("Menu &amp; Recipes", shell.Find(".admin-sidebar").InnerHtml);
-        Assert.Matches("^(Online|Offline)$", shell.Find(".desktop-status-pill").TextContent);
+        Assert.Equal("Offline", shell.Find(".desktop-status-pill").TextContent);
         Assert.StartsWith("Sync: ", shell.Find(".desktop-sync-text").TextContent);
         Assert.Contains("Test User", shell.Find(".admin-account-toggle").TextContent);
 
