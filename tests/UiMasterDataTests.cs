@@ -72,9 +72,6 @@ internal sealed class UiHarness : IAsyncDisposable
 
 internal static class UiDriving
 {
-    public static IElement Button(this IRenderedComponent<IComponent> cut, string text) =>
-        cut.FindAll("button").First(x => x.TextContent.Trim() == text);
-
     public static IElement ButtonOf<T>(this IRenderedComponent<T> cut, string text) where T : IComponent =>
         cut.FindAll("button").First(x => x.TextContent.Trim() == text);
 
