@@ -234,9 +234,8 @@ public partial class SignIn : IDisposable
     {
         _message = string.Empty;
         _branches = [];
-        if (string.IsNullOrWhiteSpace(_email) || string.IsNullOrWhiteSpace(_password))
+        if (!HasCredentials())
         {
-            _message = "Enter your email and password.";
             return;
         }
 
@@ -274,9 +273,8 @@ public partial class SignIn : IDisposable
     private async Task SignInWithPasswordAsync()
     {
         _message = string.Empty;
-        if (string.IsNullOrWhiteSpace(_email) || string.IsNullOrWhiteSpace(_password))
+        if (!HasCredentials())
         {
-            _message = "Enter your email and password.";
             return;
         }
 
@@ -315,6 +313,20 @@ public partial class SignIn : IDisposable
         {
             _busy = false;
         }
+    }
+
+    /// <summary>
+    /// Shows the message and returns false when the email or password is empty.
+    /// </summary>
+    private bool HasCredentials()
+    {
+        if (string.IsNullOrWhiteSpace(_email) || string.IsNullOrWhiteSpace(_password))
+        {
+            _message = "Enter your email and password.";
+            return false;
+        }
+
+        return true;
     }
 
     private async Task NavigateToDefaultRouteAsync()
