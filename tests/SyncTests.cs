@@ -230,6 +230,40 @@ public class SyncTests
     }
 
     [Fact]
+    public async Task A_status_change_checks_the_status_a_pull_in_another_scope_stored()
+    {
+        // As in the app: each screen's scope keeps the orders it read, while the background sync
+        // pulls the other device's changes in a scope of its own.
+        static async Task SyncInAnotherScopeAsync(TestServices device)
+        {
+            await using var worker = device.Provider.CreateAsyncScope();
+            await worker.ServiceProvider.GetRequiredService<ISyncOrchestrator>().RunSyncCycleAsync(Ct);
+        }
+
+        await using var server = await Server.StartAsync();
+        await using var till = await SignedInDeviceAsync(server);
+        await using var kitchen = await SignedInDeviceAsync(server);
+        var orders = till.Get<IOrdersTablesService>();
+        var orderId = await orders.CreateOrderAsync(
+            new DesktopCreateOrderRequest("takeaway", null, "", null, "", "Ann", "555", "", 0m, 0m, 0m, 250m, 250m,
+                [new DesktopOrderLineInput(Tea, "Tea", 1m, 250m)]), Ct);
+        await SyncInAnotherScopeAsync(till);
+        await SyncInAnotherScopeAsync(kitchen);
+        Assert.Equal("Placed", (await kitchen.Get<IOperationalRepository>().GetOrderDetailsAsync(MainStreet, orderId, Ct))!.Status);
+
+        await orders.SendToKitchenAsync(orderId, Ct);
+        await SyncInAnotherScopeAsync(till);
+        await SyncInAnotherScopeAsync(kitchen);
+        await kitchen.Get<IKdsService>().UpdateOrderStageAsync(orderId, OrderStatus.InProgress, Ct);
+        await kitchen.Get<IKdsService>().UpdateOrderStageAsync(orderId, OrderStatus.Ready, Ct);
+        await SyncInAnotherScopeAsync(kitchen);
+        await SyncInAnotherScopeAsync(till);
+
+        await orders.MarkCompletedAsync(orderId, Ct);
+        Assert.Equal("Completed", (await ReadAsync(till, db => db.Orders.SingleAsync(x => x.Id == orderId))).Status);
+    }
+
+    [Fact]
     public async Task A_full_pull_keeps_local_rows_still_waiting_to_be_pushed()
     {
         await using var server = await Server.StartAsync();

@@ -83,6 +83,8 @@ internal sealed partial class OperationalRepository : IOperationalRepository
             return false;
         }
 
+        await _db.Entry(order).ReloadAsync(cancellationToken);
+
         // The stage is checked only after the lookup, so an unknown order returns false even when
         // the requested stage is not allowed.
         if (status is not OrderStatus.InProgress and not OrderStatus.Ready and not OrderStatus.PartiallyFulfilled and not OrderStatus.Completed)

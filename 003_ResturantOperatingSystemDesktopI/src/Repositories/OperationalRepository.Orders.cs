@@ -103,6 +103,7 @@ internal sealed partial class OperationalRepository : IOperationalRepository
     {
         var order = await _db.Orders.FirstOrDefaultAsync(x => x.BranchId == branchId && x.Id == orderId, cancellationToken)
             ?? throw new InvalidOperationException("Order not found for the selected branch.");
+        await _db.Entry(order).ReloadAsync(cancellationToken);
 
         // ParseOrderStatus, CanSendToKitchen and IsValidOrderTransition are members not shown in
         // this part of the class; the send-to-kitchen check runs first so that move gets its own
@@ -137,6 +138,8 @@ internal sealed partial class OperationalRepository : IOperationalRepository
         {
             throw new InvalidOperationException("Order not found for the selected branch.");
         }
+
+        await _db.Entry(order).ReloadAsync(cancellationToken);
 
         // The current payment status is parsed from its stored text before the transition is
         // checked.
