@@ -107,6 +107,8 @@ public class UiInventoryTests
 
         await page.Field("Stock Item").ChangeAsync(new ChangeEventArgs { Value = flour.Id.ToString() });
         await page.Field("Quantity").ChangeAsync(new ChangeEventArgs { Value = "1.5" });
+        // A double click: the second click reaches the page before it has left.
+        await page.ButtonOf("Log Wastage").ClickAsync(new());
         await page.ButtonOf("Log Wastage").ClickAsync(new());
 
         Assert.EndsWith("/master-data/inventory", ui.Navigation.Uri);
@@ -155,6 +157,11 @@ public class UiInventoryTests
         Assert.Contains("Rice", page.Find("tbody").TextContent);
         Assert.Equal("Kilogram", ui.Db.StockItemsCache.AsNoTracking().Single(x => x.Name == "Rice").Uom);
         Assert.Contains("inventory/stock_item/stock_item_create", await ui.QueuedOperationsAsync());
+
+        await page.FindAll("tr").First(x => x.TextContent.Contains("Rice")).QuerySelectorAll("button").First(x => x.TextContent.Trim() == "Delete").ClickAsync(new());
+        await page.Find(".desktop-confirmation-modal .btn-danger").ClickAsync(new());
+        Assert.Contains("Stock item deleted locally and queued for sync.", page.Alerts());
+        Assert.Empty(page.FindAll(".desktop-confirmation-modal"));
     }
 
     [Fact]

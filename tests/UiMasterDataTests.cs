@@ -112,6 +112,11 @@ public class UiMasterDataTests
         syncStatus.Update(syncStatus.CurrentStatus);
         page.WaitForAssertion(() => Assert.Contains("Pulled Produce", page.Find("tbody").TextContent));
         Assert.Contains("Supplier created locally and queued for sync.", page.Alerts());
+
+        await page.FindAll("tr").First(x => x.TextContent.Contains("Fresh Farms")).QuerySelectorAll("button").First(x => x.TextContent.Trim() == "Delete").ClickAsync(new());
+        await page.Find(".desktop-confirmation-modal .btn-danger").ClickAsync(new());
+        Assert.Contains("Supplier deleted locally and queued for sync.", page.Alerts());
+        Assert.Empty(page.FindAll(".desktop-confirmation-modal"));
     }
 
     [Fact]

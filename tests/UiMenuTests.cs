@@ -1,3 +1,4 @@
+using System.Globalization;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
@@ -129,6 +130,19 @@ public class UiMenuTests
         var item = ui.Db.MenuItemsCache.AsNoTracking().Single();
         Assert.Equal(3.5m, item.Price);
         Assert.False(item.IsActive);
+
+        // On a machine whose locale writes a decimal comma, the price input still gets a value it accepts.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            page.Render();
+            Assert.Equal("3.5", page.Find("tbody input").GetAttribute("value"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
         Assert.Equal("0", page.FindAll(".desktop-kpi-value")[2].TextContent.Trim());
         var queued = await ui.QueuedOperationsAsync();
         Assert.Contains("menu/menu_item/create", queued);

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
+using ResturantOperatingSystem.Desktop.Application.Abstractions.Modules;
 using ResturantOperatingSystem.Desktop.Application.Abstractions.Persistence;
 using ResturantOperatingSystem.Desktop.Components.Pages;
 using ResturantOperatingSystem.Desktop.Infrastructure.Persistence.Entities;
@@ -39,6 +40,7 @@ public class UiOperationsTests
         await ui.SeedAsync(
             order,
             new OrderPaymentEntity { Id = Guid.NewGuid(), BranchId = ui.BranchId, OrderId = order.Id, Amount = 125, Method = "Cash", PaidAtUtc = DateTimeOffset.UtcNow },
+            new BranchExpenseEntity { Id = Guid.NewGuid(), BranchId = ui.BranchId, CategoryName = "Gas", Amount = 15, ExpenseDateUtc = DateTimeOffset.UtcNow },
             new SyncQueueItemEntity { Id = Guid.NewGuid(), OperationId = Guid.NewGuid(), BranchId = ui.BranchId, Module = "orders", EntityType = "order", OperationType = "create", PayloadJson = "{}", Status = 3, CreatedUtc = DateTimeOffset.UtcNow, UpdatedUtc = DateTimeOffset.UtcNow });
         var page = ui.Render<Home>();
 
@@ -50,7 +52,8 @@ public class UiOperationsTests
         var charts = Assert.Single(ui.Context.JSInterop.Invocations, x => x.Identifier == "restaurantOsDashboard.renderCharts");
         var data = JsonSerializer.SerializeToElement(Assert.Single(charts.Arguments));
         Assert.Equal(125m, data.GetProperty("sales").EnumerateArray().Last().GetDecimal());
-        Assert.Equal(40m, data.GetProperty("profit").EnumerateArray().Last().GetDecimal());
+        // Sales less the 32% COGS estimate and the day's expenses, as the Net Profit card.
+        Assert.Equal(70m, data.GetProperty("profit").EnumerateArray().Last().GetDecimal());
         Assert.Equal("[1,0,0]", data.GetProperty("mixData").GetRawText());
     }
 
@@ -66,6 +69,7 @@ public class UiOperationsTests
 
         await page.Find(".orders-waiter-select select").ChangeAsync(new ChangeEventArgs { Value = waiter.Id.ToString() });
         await page.ButtonOf("Send").ClickAsync(new());
+        await ui.SeedAsync(new OrderPaymentEntity { Id = Guid.NewGuid(), BranchId = ui.BranchId, OrderId = order.Id, Amount = 20, Method = "Cash", PaidAtUtc = DateTimeOffset.UtcNow });
         await page.Find(".orders-payment-select select").ChangeAsync(new ChangeEventArgs { Value = "Paid" });
 
         Assert.Equal("", page.Alerts());
@@ -78,6 +82,10 @@ public class UiOperationsTests
         await page.ButtonOf("Show filters").ClickAsync(new());
         await page.Field("Status").ChangeAsync(new ChangeEventArgs { Value = "Cancelled" });
         Assert.DoesNotContain("ORD-1", page.Find("tbody").TextContent);
+
+        // A fully paid order is listed under Completed, whatever its kitchen stage.
+        await page.Field("Status").ChangeAsync(new ChangeEventArgs { Value = "Completed" });
+        Assert.Contains("ORD-1", page.Find("tbody").TextContent);
     }
 
     [Fact]
@@ -108,6 +116,12 @@ public class UiOperationsTests
 
         var missing = ui.Render<OrderDetails>(p => p.Add(x => x.OrderId, Guid.NewGuid()));
         missing.WaitForAssertion(() => Assert.Contains("Order not found for the current branch session.", missing.Markup));
+
+        // A load that fails shows its reason in place of the order shown before.
+        await ui.Services.SignInAsync(ui.BranchId, roles: ["Kitchen"]);
+        page.Render(p => p.Add(x => x.OrderId, order.Id));
+        page.WaitForAssertion(() => Assert.Contains("You do not have permission to view order details.", page.Alerts()));
+        Assert.DoesNotContain("Lentil soup", page.Markup);
     }
 
     [Fact]
@@ -162,6 +176,16 @@ public class UiOperationsTests
 
         Assert.Equal(waiter.Id, ui.Db.Orders.AsNoTracking().Single().WaiterId);
         Assert.Contains("orders/order/assign_waiter", await ui.QueuedOperationsAsync());
+
+        // Another manager moves the order on; after a refresh the board shows that waiter and
+        // Move keeps it.
+        var other = new WaiterCacheEntity { Id = Guid.NewGuid(), BranchId = ui.BranchId, Name = "Kim", IsActive = true };
+        await ui.SeedAsync(other);
+        await ui.Services.Get<IWaiterWorkspaceService>().AssignWaiterAsync(order.Id, other.Id);
+        await page.ButtonOf("Refresh").ClickAsync(new());
+        Assert.Equal(other.Id.ToString(), page.Find(".waiter-select-min select").GetAttribute("value"));
+        await page.ButtonOf("Move").ClickAsync(new());
+        Assert.Equal(other.Id, ui.Db.Orders.AsNoTracking().Single().WaiterId);
     }
 
     [Fact]

@@ -456,7 +456,7 @@ public class Home : ComponentBase
             // Only the six newest orders and payments are kept for the live lists.
             _recentOrders = branchOrders.OrderByDescending(x => x.CreatedUtc).Take(6).ToList();
             _recentPayments = branchPayments.OrderByDescending(x => x.PaidAtUtc).Take(6).ToList();
-            BuildAnalytics(branchOrders, branchPayments);
+            BuildAnalytics(branchOrders, branchPayments, branchExpenses);
             // Setting this flag makes the next OnAfterRenderAsync push chart data. It is never set
             // when the load throws.
             _chartsDirty = true;
@@ -549,7 +549,7 @@ public class Home : ComponentBase
     /// Rebuilds the trend, peak-hour and order-mix data from the branch lists. The lists are
     /// cleared first so repeated calls do not append to old data.
     /// </summary>
-    private void BuildAnalytics(List<Infrastructure.Persistence.Entities.OrderEntity> branchOrders, List<Infrastructure.Persistence.Entities.OrderPaymentEntity> branchPayments)
+    private void BuildAnalytics(List<Infrastructure.Persistence.Entities.OrderEntity> branchOrders, List<Infrastructure.Persistence.Entities.OrderPaymentEntity> branchPayments, List<Infrastructure.Persistence.Entities.BranchExpenseEntity> branchExpenses)
     {
         _trendLabels.Clear();
         _salesTrend.Clear();
@@ -557,13 +557,16 @@ public class Home : ComponentBase
         _peakLabels.Clear();
         _peakOrders.Clear();
 
-        // Trend days are UTC calendar days: today plus the 13 days before it, 14 points in all,
-        // oldest first.
-        var today = DateOnly.FromDateTime(DateTime.UtcNow);
+        // Trend days are local calendar days, like the summary cards: today plus the 13 days
+        // before it, 14 points in all, oldest first.
+        var today = DateOnly.FromDateTime(DateTime.Now);
         var from = today.AddDays(-13);
-        // Payments are bucketed by the UTC date of PaidAtUtc, so one sum per UTC day.
+        // Payments and expenses are bucketed by their local date, so one sum per local day.
         var paymentsByDay = branchPayments
-            .GroupBy(p => DateOnly.FromDateTime(p.PaidAtUtc.UtcDateTime))
+            .GroupBy(p => DateOnly.FromDateTime(p.PaidAtUtc.LocalDateTime))
+            .ToDictionary(g => g.Key, g => g.Sum(x => x.Amount));
+        var expensesByDay = branchExpenses
+            .GroupBy(x => DateOnly.FromDateTime(x.ExpenseDateUtc.LocalDateTime))
             .ToDictionary(g => g.Key, g => g.Sum(x => x.Amount));
 
         for (var day = from; day <= today; day = day.AddDays(1))
@@ -574,24 +577,25 @@ public class Home : ComponentBase
             // culture, e.g. "Mar 4".
             _trendLabels.Add(day.ToString("MMM d", CultureInfo.InvariantCulture));
             _salesTrend.Add(Math.Round(daySales, 2));
-            // Each profit point is 32% of that day's sales, rounded to 2 places. For example,
-            // sales of 250.00 give 80.00.
-            _profitTrend.Add(Math.Round(daySales * 0.32m, 2));
+            // Each profit point is that day's sales less the 32% COGS estimate (rounded to 2
+            // places) and the day's expenses, as for the cards. For example, sales of 250.00 with
+            // 30.00 expenses give 140.00.
+            _profitTrend.Add(daySales - Math.Round(daySales * 0.32m, 2) - expensesByDay.GetValueOrDefault(day));
         }
 
-        // This month start is UTC midnight on the first day of the UTC month, so it can differ
-        // from the local monthStart used for the summary cards.
-        var monthStartUtc = new DateTimeOffset(new DateTime(today.Year, today.Month, 1, 0, 0, 0, DateTimeKind.Utc));
-        var monthOrders = branchOrders.Where(o => o.CreatedUtc >= monthStartUtc).ToList();
-        // Covers UTC hours 9 through 22, giving 14 buckets; hours outside that range are not
+        // This month start is local midnight on the first day of the local month, as for the
+        // summary cards.
+        var monthStartLocal = new DateTimeOffset(new DateTime(today.Year, today.Month, 1, 0, 0, 0, DateTimeKind.Local));
+        var monthOrders = branchOrders.Where(o => o.CreatedUtc >= monthStartLocal).ToList();
+        // Covers local hours 9 through 22, giving 14 buckets; hours outside that range are not
         // shown.
         for (var hour = 9; hour <= 22; hour++)
         {
             // Converts a 24-hour value to a 12-hour label without AM/PM: 9 gives "9:00", 12 gives
             // "12:00", 13 gives "1:00" and 22 gives "10:00".
             _peakLabels.Add($"{((hour + 11) % 12) + 1}:00");
-            // Each bucket holds the total count of this month's orders in that UTC hour.
-            _peakOrders.Add(monthOrders.Count(o => o.CreatedUtc.UtcDateTime.Hour == hour));
+            // Each bucket holds the total count of this month's orders in that local hour.
+            _peakOrders.Add(monthOrders.Count(o => o.CreatedUtc.LocalDateTime.Hour == hour));
         }
 
         // An order with a table counts as dine-in, and every other order counts as takeaway. The

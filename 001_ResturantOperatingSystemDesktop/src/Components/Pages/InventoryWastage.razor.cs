@@ -26,6 +26,7 @@ public class MasterDataInventoryWastage : ComponentBase
     private decimal _quantity;
     private string _notes = string.Empty;
     private string _message = string.Empty;
+    private bool _saving;
 
     /// <summary>
     /// The empty-value entry comes first so that the selector can represent no selection, which
@@ -139,47 +140,60 @@ public class MasterDataInventoryWastage : ComponentBase
 
     private async Task SubmitAsync()
     {
-        // The message is cleared first so that a stale error is not left showing when a later
-        // check passes.
-        _message = string.Empty;
-        if (!await EnsureBranchAsync()) return;
-        // The empty "-- select --" value fails to parse, so the placeholder counts as no
-        // selection.
-        if (!Guid.TryParse(_stockItemIdText, out var stockItemId)) { _message = "Please select stock item."; return; }
-        // This check also rejects zero, so Math.Abs below only ever sees a positive value.
-        if (_quantity <= 0) { _message = "Quantity must be greater than zero."; return; }
-
-        // On-hand stock is the sum of every adjustment quantity for this branch and item, with
-        // wastage rows counting as negative. The sum over no rows is zero, so any positive wastage
-        // on an item with no adjustments is rejected.
-        var available = await Db.InventoryAdjustments.AsNoTracking()
-            .Where(x => x.BranchId == _branchId && x.StockItemId == stockItemId)
-            .SumAsync(x => x.Quantity);
-        // Wastage may bring stock to exactly zero but never below it. For example, 5 on hand
-        // allows 5 but rejects 5.0001.
-        if (available < _quantity) { _message = "Insufficient stock for wastage."; return; }
-
-        var id = Guid.NewGuid();
-        var utcNow = DateTimeOffset.UtcNow;
-        // Blank or whitespace-only notes are stored as null rather than an empty string. Any other
-        // notes are trimmed.
-        var noteValue = string.IsNullOrWhiteSpace(_notes) ? null : _notes.Trim();
-
-        Db.InventoryAdjustments.Add(new InventoryAdjustmentEntity
+        // A click that arrives while a submit runs, or after one was logged while the page is
+        // leaving, is ignored, so a double click logs the wastage once.
+        if (_saving) return;
+        _saving = true;
+        var logged = false;
+        try
         {
-            Id = id, BranchId = _branchId, StockItemId = stockItemId, Quantity = -Math.Abs(_quantity),
-            Type = "Wastage", UnitCost = null, SourceType = "WST", SourceId = id,
-            Notes = noteValue, CreatedUtc = utcNow
-        });
-        // The local save happens before enqueueing. If enqueueing throws, the adjustment is
-        // already stored and nothing is queued for it.
-        await Db.SaveChangesAsync();
+            // The message is cleared first so that a stale error is not left showing when a later
+            // check passes.
+            _message = string.Empty;
+            if (!await EnsureBranchAsync()) return;
+            // The empty "-- select --" value fails to parse, so the placeholder counts as no
+            // selection.
+            if (!Guid.TryParse(_stockItemIdText, out var stockItemId)) { _message = "Please select stock item."; return; }
+            // This check also rejects zero, so Math.Abs below only ever sees a positive value.
+            if (_quantity <= 0) { _message = "Quantity must be greater than zero."; return; }
 
-        var payload = JsonSerializer.Serialize(new { id, stockItemId, quantity = Math.Abs(_quantity), notes = noteValue, createdUtc = utcNow });
-        await SyncQueue.EnqueueAsync(SyncQueueFactory.Create(_branchId, "inventory", "wastage", id, "wastage", payload), CancellationToken.None);
-        // Navigation happens only after both the save and the enqueue have completed. Any
-        // validation failure returns earlier and leaves the page open with its message.
-        Navigation.NavigateTo("/master-data/inventory", false, false);
+            // On-hand stock is the sum of every adjustment quantity for this branch and item, with
+            // wastage rows counting as negative. The sum over no rows is zero, so any positive wastage
+            // on an item with no adjustments is rejected.
+            var available = await Db.InventoryAdjustments.AsNoTracking()
+                .Where(x => x.BranchId == _branchId && x.StockItemId == stockItemId)
+                .SumAsync(x => x.Quantity);
+            // Wastage may bring stock to exactly zero but never below it. For example, 5 on hand
+            // allows 5 but rejects 5.0001.
+            if (available < _quantity) { _message = "Insufficient stock for wastage."; return; }
+
+            var id = Guid.NewGuid();
+            var utcNow = DateTimeOffset.UtcNow;
+            // Blank or whitespace-only notes are stored as null rather than an empty string. Any other
+            // notes are trimmed.
+            var noteValue = string.IsNullOrWhiteSpace(_notes) ? null : _notes.Trim();
+
+            Db.InventoryAdjustments.Add(new InventoryAdjustmentEntity
+            {
+                Id = id, BranchId = _branchId, StockItemId = stockItemId, Quantity = -Math.Abs(_quantity),
+                Type = "Wastage", UnitCost = null, SourceType = "WST", SourceId = id,
+                Notes = noteValue, CreatedUtc = utcNow
+            });
+            // The local save happens before enqueueing. If enqueueing throws, the adjustment is
+            // already stored and nothing is queued for it.
+            await Db.SaveChangesAsync();
+
+            var payload = JsonSerializer.Serialize(new { id, stockItemId, quantity = Math.Abs(_quantity), notes = noteValue, createdUtc = utcNow });
+            await SyncQueue.EnqueueAsync(SyncQueueFactory.Create(_branchId, "inventory", "wastage", id, "wastage", payload), CancellationToken.None);
+            // Navigation happens only after both the save and the enqueue have completed. Any
+            // validation failure returns earlier and leaves the page open with its message.
+            Navigation.NavigateTo("/master-data/inventory", false, false);
+            logged = true;
+        }
+        finally
+        {
+            _saving = logged;
+        }
     }
 
     private Task OnStockItemChanged(string value)

@@ -31,11 +31,29 @@ public partial class MasterDataExpenseCategories : ComponentBase, IDisposable
     private bool _deleteConfirmationBusy;
     private Guid? _pendingDeleteId;
     private string _deleteConfirmationMessage = string.Empty;
+    /// <summary>
+    /// Held by the first load, each sync reload and each change, so that none of them starts on
+    /// the shared database context while another one is awaiting it.
+    /// </summary>
+    private readonly SemaphoreSlim _dbGate = new(1, 1);
 
     protected override async Task OnInitializedAsync()
     {
         SyncStatusStore.SyncStatusChanged += OnSyncStatusChanged;
-        await LoadAsync();
+        await GatedAsync(LoadAsync);
+    }
+
+    private async Task GatedAsync(Func<Task> action)
+    {
+        await _dbGate.WaitAsync();
+        try
+        {
+            await action();
+        }
+        finally
+        {
+            _dbGate.Release();
+        }
     }
 
     /// <summary>
@@ -55,6 +73,7 @@ public partial class MasterDataExpenseCategories : ComponentBase, IDisposable
             }
 
             _isReloadingFromSync = true;
+            await _dbGate.WaitAsync();
             try
             {
                 // LoadAsync clears the message; the one for the change that queued this sync stays.
@@ -69,6 +88,7 @@ public partial class MasterDataExpenseCategories : ComponentBase, IDisposable
             }
             finally
             {
+                _dbGate.Release();
                 _isReloadingFromSync = false;
             }
         });

@@ -28,6 +28,11 @@ public class MasterDataGoodsReceived : ComponentBase, IDisposable
     private int _page = 1;
     private int _pageSize = 25;
     private bool _isReloadingFromSync;
+    /// <summary>
+    /// Held by the first load and each sync reload, so that neither starts on the shared database
+    /// context while the other is awaiting it.
+    /// </summary>
+    private readonly SemaphoreSlim _dbGate = new(1, 1);
 
     private static readonly List<InlineSelectOption> PageSizeOptions =
     [
@@ -177,7 +182,15 @@ public class MasterDataGoodsReceived : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         SyncStatusStore.SyncStatusChanged += OnSyncStatusChanged;
-        await LoadAsync();
+        await _dbGate.WaitAsync();
+        try
+        {
+            await LoadAsync();
+        }
+        finally
+        {
+            _dbGate.Release();
+        }
     }
 
     private void OnSyncStatusChanged()
@@ -193,6 +206,7 @@ public class MasterDataGoodsReceived : ComponentBase, IDisposable
             }
 
             _isReloadingFromSync = true;
+            await _dbGate.WaitAsync();
             try
             {
                 await LoadAsync();
@@ -203,6 +217,7 @@ public class MasterDataGoodsReceived : ComponentBase, IDisposable
             finally
             {
                 // Cleared in finally so a failed load does not block every later sync reload.
+                _dbGate.Release();
                 _isReloadingFromSync = false;
             }
         });

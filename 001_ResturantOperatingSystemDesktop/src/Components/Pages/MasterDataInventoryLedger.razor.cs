@@ -313,15 +313,15 @@ namespace ResturantOperatingSystem.Desktop.Components.Pages
             DateTime? toUtc = null;
             if (_fromLocal.HasValue)
             {
-                // The picker value is read as machine-local time and converted, so at UTC+02:00 a
-                // pick of 14:00 filters from 12:00 UTC.
-                fromUtc = DateTime.SpecifyKind(_fromLocal.Value, DateTimeKind.Local).ToUniversalTime();
+                // The picker value is read as UTC, as its label says, so a pick of 14:00 filters
+                // from 14:00 UTC whatever the machine's zone.
+                fromUtc = DateTime.SpecifyKind(_fromLocal.Value, DateTimeKind.Utc);
             }
 
             if (_toLocal.HasValue)
             {
                 // The upper bound is inclusive down to the second picked.
-                toUtc = DateTime.SpecifyKind(_toLocal.Value, DateTimeKind.Local).ToUniversalTime();
+                toUtc = DateTime.SpecifyKind(_toLocal.Value, DateTimeKind.Utc);
             }
 
             // Item names come only from this branch's cache, matching the branch filter on the

@@ -369,11 +369,16 @@ public class MasterDataMenuCategoryEdit : ComponentBase
             return;
         }
 
-        // Unlike create, no duplicate-name check is made here, so a rename can match another
-        // category's name in the same branch.
         if (string.IsNullOrWhiteSpace(_name))
         {
             _message = "Category name is required.";
+            return;
+        }
+
+        // The same duplicate-name check as create, leaving out this category itself.
+        if (await Db.MenuCategoriesCache.AnyAsync(x => x.BranchId == _branchId && x.Id != _category.Id && x.Name == _name.Trim()))
+        {
+            _message = "A category with this name already exists.";
             return;
         }
 

@@ -46,6 +46,11 @@ public class MasterDataStockItems : ComponentBase, IDisposable
     private int _page = 1;
     private int _pageSize = 25;
     private bool _isReloadingFromSync;
+    /// <summary>
+    /// Held by the first load, each sync reload and each change, so that none of them starts on
+    /// the shared database context while another one is awaiting it.
+    /// </summary>
+    private readonly SemaphoreSlim _dbGate = new(1, 1);
     private bool _showDeleteConfirmation;
     private bool _deleteConfirmationBusy;
     private Guid? _pendingDeleteStockItemId;
@@ -186,7 +191,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
                 builder.OpenElement(82, "button");
                 builder.AddAttribute(83, "type", "button");
                 builder.AddAttribute(84, "class", "btn btn-primary btn-sm");
-                builder.AddAttribute(85, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveEditAsync));
+                builder.AddAttribute(85, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(SaveEditAsync)));
                 builder.AddMarkupContent(86, "<i class=\"bi bi-floppy2 me-1\"></i>Save");
                 builder.CloseElement();
             }
@@ -195,7 +200,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
                 builder.OpenElement(87, "button");
                 builder.AddAttribute(88, "type", "button");
                 builder.AddAttribute(89, "class", "btn btn-primary btn-sm");
-                builder.AddAttribute(90, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CreateAsync));
+                builder.AddAttribute(90, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(CreateAsync)));
                 builder.AddMarkupContent(91, "<i class=\"bi bi-plus-circle me-1\"></i>Create");
                 builder.CloseElement();
             }
@@ -332,7 +337,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
                 builder.OpenElement(174, "button");
                 builder.AddAttribute(175, "class", "btn btn-sm btn-outline-danger");
                 builder.AddAttribute(176, "type", "button");
-                builder.AddAttribute(177, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteAsync(row.Id)));
+                builder.AddAttribute(177, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(() => DeleteAsync(row.Id))));
                 builder.AddMarkupContent(178, "<i class=\"bi bi-trash3 me-1\"></i>Delete");
                 builder.CloseElement();
                 builder.CloseElement();
@@ -404,7 +409,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
         builder.AddComponentParameter(222, "CancelText", "Cancel");
         builder.AddComponentParameter(223, "IsDestructive", true);
         builder.AddComponentParameter(224, "IsBusy", _deleteConfirmationBusy);
-        builder.AddComponentParameter(225, "OnConfirm", EventCallback.Factory.Create(this, ConfirmDeleteAsync));
+        builder.AddComponentParameter(225, "OnConfirm", EventCallback.Factory.Create(this, () => GatedAsync(ConfirmDeleteAsync)));
         builder.AddComponentParameter(226, "OnCancel", EventCallback.Factory.Create(this, CloseDeleteConfirmation));
         builder.CloseComponent();
     }
@@ -412,7 +417,20 @@ public class MasterDataStockItems : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         SyncStatusStore.SyncStatusChanged += OnSyncStatusChanged;
-        await LoadAsync();
+        await GatedAsync(LoadAsync);
+    }
+
+    private async Task GatedAsync(Func<Task> action)
+    {
+        await _dbGate.WaitAsync();
+        try
+        {
+            await action();
+        }
+        finally
+        {
+            _dbGate.Release();
+        }
     }
 
     private void OnSyncStatusChanged()
@@ -425,6 +443,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
             }
 
             _isReloadingFromSync = true;
+            await _dbGate.WaitAsync();
             try
             {
                 // LoadAsync clears the message; the one for the change that queued this sync stays.
@@ -439,6 +458,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
             }
             finally
             {
+                _dbGate.Release();
                 _isReloadingFromSync = false;
             }
         });
@@ -670,6 +690,8 @@ public class MasterDataStockItems : ComponentBase, IDisposable
 
             if (entity is null)
             {
+                // Cleared first, because CloseDeleteConfirmation does not close while it is set.
+                _deleteConfirmationBusy = false;
                 CloseDeleteConfirmation();
                 return;
             }
@@ -687,6 +709,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
                 CloseEditor();
             }
 
+            _deleteConfirmationBusy = false;
             CloseDeleteConfirmation();
             await LoadAsync();
             _message = "Stock item deleted locally and queued for sync.";

@@ -41,6 +41,11 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
     private int _page = 1;
     private int _pageSize = 25;
     private bool _isReloadingFromSync;
+    /// <summary>
+    /// Held by the first load, each sync reload and each change, so that none of them starts on
+    /// the shared database context while another one is awaiting it.
+    /// </summary>
+    private readonly SemaphoreSlim _dbGate = new(1, 1);
     private bool _showDeleteConfirmation;
     private bool _deleteConfirmationBusy;
     private Guid? _pendingDeleteSupplierId;
@@ -145,7 +150,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
                 builder.OpenElement(47, "button");
                 builder.AddAttribute(48, "type", "button");
                 builder.AddAttribute(49, "class", "btn btn-primary btn-sm");
-                builder.AddAttribute(50, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveEditAsync));
+                builder.AddAttribute(50, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(SaveEditAsync)));
                 builder.AddMarkupContent(51, "<i class=\"bi bi-floppy2 me-1\"></i>Save");
                 builder.CloseElement();
             }
@@ -154,7 +159,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
                 builder.OpenElement(52, "button");
                 builder.AddAttribute(53, "type", "button");
                 builder.AddAttribute(54, "class", "btn btn-primary btn-sm");
-                builder.AddAttribute(55, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CreateSupplierAsync));
+                builder.AddAttribute(55, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(CreateSupplierAsync)));
                 builder.AddMarkupContent(56, "<i class=\"bi bi-plus-circle me-1\"></i>Create");
                 builder.CloseElement();
             }
@@ -219,13 +224,13 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
                 builder.AddAttribute(92, "class", "btn btn-sm btn-outline-primary");
                 // Each lambda captures its own row, because foreach creates a new variable on
                 // every pass.
-                builder.AddAttribute(93, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => BeginEdit(row.Id)));
+                builder.AddAttribute(93, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(() => BeginEdit(row.Id))));
                 builder.AddMarkupContent(94, "<i class=\"bi bi-pencil-square me-1\"></i>Edit");
                 builder.CloseElement();
                 builder.AddMarkupContent(95, "\n");
                 builder.OpenElement(96, "button");
                 builder.AddAttribute(97, "class", "btn btn-sm btn-outline-danger");
-                builder.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteSupplierAsync(row.Id)));
+                builder.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(() => DeleteSupplierAsync(row.Id))));
                 builder.AddMarkupContent(99, "<i class=\"bi bi-trash3 me-1\"></i>Delete");
                 builder.CloseElement();
                 builder.CloseElement();
@@ -288,7 +293,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
         builder.AddComponentParameter(133, "CancelText", "Cancel");
         builder.AddComponentParameter(134, "IsDestructive", true);
         builder.AddComponentParameter(135, "IsBusy", _deleteConfirmationBusy);
-        builder.AddComponentParameter(136, "OnConfirm", EventCallback.Factory.Create(this, ConfirmDeleteAsync));
+        builder.AddComponentParameter(136, "OnConfirm", EventCallback.Factory.Create(this, () => GatedAsync(ConfirmDeleteAsync)));
         builder.AddComponentParameter(137, "OnCancel", EventCallback.Factory.Create(this, CloseDeleteConfirmation));
         builder.CloseComponent();
     }
@@ -334,7 +339,20 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
         // This subscription must be removed in Dispose. Otherwise the store keeps a reference to
         // this page and keeps reloading it after navigation away.
         SyncStatusStore.SyncStatusChanged += OnSyncStatusChanged;
-        await LoadAsync();
+        await GatedAsync(LoadAsync);
+    }
+
+    private async Task GatedAsync(Func<Task> action)
+    {
+        await _dbGate.WaitAsync();
+        try
+        {
+            await action();
+        }
+        finally
+        {
+            _dbGate.Release();
+        }
     }
 
     private void OnSyncStatusChanged()
@@ -353,6 +371,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
             }
 
             _isReloadingFromSync = true;
+            await _dbGate.WaitAsync();
             try
             {
                 // LoadAsync clears the message; the one for the change that queued this sync stays.
@@ -367,6 +386,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
             }
             finally
             {
+                _dbGate.Release();
                 _isReloadingFromSync = false;
             }
         });
@@ -608,6 +628,8 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
             var supplier = await Db.SuppliersCache.FirstOrDefaultAsync(x => x.BranchId == _branchId && x.Id == supplierId);
             if (supplier is null)
             {
+                // Cleared first, because CloseDeleteConfirmation does not close while it is set.
+                _deleteConfirmationBusy = false;
                 CloseDeleteConfirmation();
                 return;
             }
@@ -632,6 +654,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
                 CloseEditor();
             }
 
+            _deleteConfirmationBusy = false;
             CloseDeleteConfirmation();
             await LoadAsync();
             _message = "Supplier deleted locally and queued for sync.";

@@ -199,7 +199,8 @@ namespace ResturantOperatingSystem.Desktop.Components.Pages
                     builder.AddAttribute(99, "style", "max-width:120px;");
                     builder.AddAttribute(100, "type", "number");
                     builder.AddAttribute(101, "step", "0.01");
-                    builder.AddAttribute(102, "value", item.Price);
+                    // Invariant culture keeps '.' as the decimal separator that number inputs use.
+                    builder.AddAttribute(102, "value", BindConverter.FormatValue(item.Price, CultureInfo.InvariantCulture));
                     // Each foreach iteration has its own item variable, so every row's handler
                     // targets that row's Id.
                     builder.AddAttribute(103, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => UpdatePriceAsync(item.Id, e.Value?.ToString())));

@@ -22,12 +22,13 @@ public class OperationsWaiterBoard : ComponentBase, IDisposable
     private bool _saving;
     private string _message = string.Empty;
     /// <summary>
-    /// Pending picks keyed by order id. Entries stay across reloads, so a choice made just before
-    /// an auto-refresh still shows afterwards.
+    /// Pending picks keyed by order id. Entries stay across reloads until they are saved, so a
+    /// choice made just before an auto-refresh still shows afterwards.
     /// </summary>
     private readonly Dictionary<Guid, string> _selectedWaiterByOrder = new();
     private PeriodicTimer? _refreshTimer;
     private CancellationTokenSource? _timerCts;
+    private bool _disposed;
 
     /// <summary>
     /// Rebuilt from the current board on each access, so waiters added by a reload appear at once.
@@ -356,8 +357,12 @@ public class OperationsWaiterBoard : ComponentBase, IDisposable
     {
         await ReloadAsync();
         // The timer starts only after the first load has finished, so the first automatic reload
-        // comes about fifteen seconds after the page shows data.
-        StartAutoRefresh();
+        // comes about fifteen seconds after the page shows data. A page left during that load is
+        // already disposed and gets no timer.
+        if (!_disposed)
+        {
+            StartAutoRefresh();
+        }
     }
 
     private async Task ReloadAsync()
@@ -448,6 +453,8 @@ public class OperationsWaiterBoard : ComponentBase, IDisposable
                 ? parsed
                 : (Guid?)null;
             await WaiterWorkspaceService.AssignWaiterAsync(orderId, waiterId);
+            // The pick is saved, so the order's select follows its stored waiter again.
+            _selectedWaiterByOrder.Remove(orderId);
             // This reload renders while _saving is still true. The buttons re-enable on the render
             // that follows the click handler.
             await ReloadAsync();
@@ -466,6 +473,7 @@ public class OperationsWaiterBoard : ComponentBase, IDisposable
     {
         // Cancel before disposing so a pending wait ends through cancellation. Disposing the token
         // source first could make the loop's token access throw ObjectDisposedException.
+        _disposed = true;
         _timerCts?.Cancel();
         _timerCts?.Dispose();
         _refreshTimer?.Dispose();

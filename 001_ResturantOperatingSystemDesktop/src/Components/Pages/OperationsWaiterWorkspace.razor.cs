@@ -15,11 +15,16 @@ public partial class OperationsWaiterWorkspace : ComponentBase, IDisposable
     private string _message = string.Empty;
     private PeriodicTimer? _refreshTimer;
     private CancellationTokenSource? _timerCts;
+    private bool _disposed;
 
     protected override async Task OnInitializedAsync()
     {
         await ReloadAsync();
-        StartAutoRefresh();
+        // A page left during the first load is already disposed and gets no timer.
+        if (!_disposed)
+        {
+            StartAutoRefresh();
+        }
     }
 
     private async Task ReloadAsync()
@@ -130,6 +135,7 @@ public partial class OperationsWaiterWorkspace : ComponentBase, IDisposable
     public void Dispose()
     {
         // Cancel before disposing so the pending tick wait ends.
+        _disposed = true;
         _timerCts?.Cancel();
         _timerCts?.Dispose();
         _refreshTimer?.Dispose();

@@ -24,20 +24,27 @@ namespace ResturantOperatingSystem.Desktop.Components.Pages
 
         private bool _loading;
         private DesktopOrderDetailsItem? _details;
+        private string _loadError = string.Empty;
 
         protected override async Task OnParametersSetAsync()
         {
             // The flag is set before the await, so the render that happens while the load is
             // pending shows the loading text. This runs again whenever OrderId changes.
             _loading = true;
+            _loadError = string.Empty;
             try
             {
                 _details = await OrdersReadService.GetOrderDetailsAsync(OrderId, CancellationToken.None);
             }
+            catch (Exception ex)
+            {
+                // A failed load shows its message in place of the order, and no earlier order
+                // stays on screen.
+                _details = null;
+                _loadError = ex.Message;
+            }
             finally
             {
-                // The finally clears the flag even if the load throws. The exception still
-                // propagates, and _details keeps its previous value.
                 _loading = false;
             }
         }
@@ -82,6 +89,13 @@ namespace ResturantOperatingSystem.Desktop.Components.Pages
                 // Markup content is added unencoded, so only constant strings go here. Order
                 // values go through AddContent.
                 builder.AddMarkupContent(14, "<div class=\"text-muted\">Loading order details...</div>");
+            }
+            else if (_loadError.Length > 0)
+            {
+                builder.OpenElement(71, "div");
+                builder.AddAttribute(72, "class", "alert alert-danger py-2");
+                builder.AddContent(73, _loadError);
+                builder.CloseElement();
             }
             else if (_details is null)
             {

@@ -695,9 +695,9 @@ public class Orders : ComponentBase
         // Fully Paid overrides workflow status in UI.
         if (IsOrderPaid(order))
         {
-            // Once an order counts as fully paid, any non-empty status filter excludes it, even
-            // "Completed", so paid orders appear only when the status filter is "All statuses".
-            return false;
+            // A fully paid order counts as Completed (the old Paid status), so the "Completed"
+            // filter lists it and every other status filter leaves it out.
+            return string.Equals(statusFilter, nameof(OrderStatus.Completed), StringComparison.OrdinalIgnoreCase);
         }
 
         return string.Equals(order.Status, statusFilter, StringComparison.OrdinalIgnoreCase);
