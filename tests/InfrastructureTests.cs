@@ -113,6 +113,19 @@ public class InfrastructureTests
     }
 
     [Fact]
+    public async Task An_order_stored_with_the_old_paid_status_lists_as_completed_and_paid()
+    {
+        await using var services = await TestServices.CreateAsync();
+        var branchId = Guid.NewGuid();
+        var db = services.Get<DesktopDbContext>();
+        db.Orders.Add(new OrderEntity { Id = Guid.NewGuid(), BranchId = branchId, OrderNumber = "ORD-OLD", Status = "Paid", TotalAmount = 5m, CreatedUtc = DateTimeOffset.UtcNow });
+        await db.SaveChangesAsync();
+
+        var order = Assert.Single(await services.Get<IOperationalRepository>().GetOrdersIndexAsync(branchId, Ct));
+        Assert.Equal(("Completed", "Paid"), (order.Status, order.PaymentStatus));
+    }
+
+    [Fact]
     public async Task Payment_status_cannot_go_back_from_paid_except_to_refunded()
     {
         await using var services = await TestServices.CreateAsync();

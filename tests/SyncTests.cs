@@ -208,6 +208,16 @@ public class SyncTests
     }
 
     [Fact]
+    public async Task A_pull_the_caller_cancels_ends_in_cancellation_and_not_in_a_server_error()
+    {
+        await using var server = await Server.StartAsync();
+        await using var device = await SignedInDeviceAsync(server);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            device.Get<IRemoteSyncClient>().PullAsync(MainStreet, null, new CancellationToken(canceled: true)));
+    }
+
+    [Fact]
     public async Task A_pull_brings_the_payment_status_of_an_order_paid_on_another_device()
     {
         await using var server = await Server.StartAsync();

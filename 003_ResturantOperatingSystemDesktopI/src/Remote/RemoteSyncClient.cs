@@ -158,8 +158,9 @@ internal sealed class RemoteSyncClient : IRemoteSyncClient
         {
             return new DesktopPullResult(DesktopPullStatus.TransientError, null, "Network error during pull: " + ex.Message);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
+            // The caller's own cancellation is left to propagate.
             return new DesktopPullResult(DesktopPullStatus.ServerError, null, "Unexpected pull error: " + ex.Message);
         }
     }

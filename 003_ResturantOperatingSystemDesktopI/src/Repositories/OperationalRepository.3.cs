@@ -266,6 +266,13 @@ internal sealed partial class OperationalRepository : IOperationalRepository
             var normalized = NormalizeOrderStatusValue(order.Status);
             if (!string.Equals(order.Status, normalized, StringComparison.Ordinal))
             {
+                // The old Paid status becomes Completed with a Paid payment status, so the
+                // payment state is kept.
+                if (string.Equals(order.Status.Trim(), "paid", StringComparison.OrdinalIgnoreCase))
+                {
+                    order.PaymentStatus = nameof(PaymentStatus.Paid);
+                }
+
                 order.Status = normalized;
                 changed = true;
             }

@@ -37,7 +37,7 @@ internal sealed partial class OperationalRepository : IOperationalRepository
             WaiterId = request.WaiterId,
             WaiterName = request.WaiterName,
             Notes = request.Notes,
-            OrderNumber = $"ORD-{createdUtc:yyyyMMddHHmmss}",
+            OrderNumber = $"ORD-{createdUtc:yyyyMMddHHmmssfff}",
             KotNumber = $"KOT-{createdUtc:HHmmss}",
             Status = Domain.Enums.OrderStatus.Placed.ToString(),
             PaymentStatus = Domain.Enums.PaymentStatus.Unpaid.ToString(),
