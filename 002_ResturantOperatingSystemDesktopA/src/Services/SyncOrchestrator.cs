@@ -331,7 +331,8 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
             var failedCount = await _queue.GetFailedCountAsync(cancellationToken);
             telemetry.PendingCount = pendingCount;
             telemetry.FailedCount = failedCount;
-            var statusText = ResolveStatusText(pendingCount, failedCount, pullResult);
+            // No pull result means the session was signed out during the push.
+            var statusText = pullResult is null ? "Auth required" : ResolveStatusText(pendingCount, failedCount, pullResult);
             telemetry.StatusText = statusText;
             var lastSuccessUtc = pullResult?.Status == DesktopPullStatus.Success ? telemetry.EndedUtc : (DateTimeOffset?)null;
             await UpdateStatusAsync(statusText, telemetry.AttemptUtc, cancellationToken, lastPullResult, telemetry, lastSuccessUtc);
