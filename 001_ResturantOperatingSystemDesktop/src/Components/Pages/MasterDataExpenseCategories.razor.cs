@@ -40,20 +40,7 @@ public partial class MasterDataExpenseCategories : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         SyncStatusStore.SyncStatusChanged += OnSyncStatusChanged;
-        await GatedAsync(LoadAsync);
-    }
-
-    private async Task GatedAsync(Func<Task> action)
-    {
-        await _dbGate.WaitAsync();
-        try
-        {
-            await action();
-        }
-        finally
-        {
-            _dbGate.Release();
-        }
+        await _dbGate.RunAsync(LoadAsync);
     }
 
     /// <summary>

@@ -182,15 +182,7 @@ public class MasterDataGoodsReceived : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         SyncStatusStore.SyncStatusChanged += OnSyncStatusChanged;
-        await _dbGate.WaitAsync();
-        try
-        {
-            await LoadAsync();
-        }
-        finally
-        {
-            _dbGate.Release();
-        }
+        await _dbGate.RunAsync(LoadAsync);
     }
 
     private void OnSyncStatusChanged()

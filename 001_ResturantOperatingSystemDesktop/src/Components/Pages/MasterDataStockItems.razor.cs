@@ -191,7 +191,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
                 builder.OpenElement(82, "button");
                 builder.AddAttribute(83, "type", "button");
                 builder.AddAttribute(84, "class", "btn btn-primary btn-sm");
-                builder.AddAttribute(85, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(SaveEditAsync)));
+                builder.AddAttribute(85, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(SaveEditAsync)));
                 builder.AddMarkupContent(86, "<i class=\"bi bi-floppy2 me-1\"></i>Save");
                 builder.CloseElement();
             }
@@ -200,7 +200,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
                 builder.OpenElement(87, "button");
                 builder.AddAttribute(88, "type", "button");
                 builder.AddAttribute(89, "class", "btn btn-primary btn-sm");
-                builder.AddAttribute(90, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(CreateAsync)));
+                builder.AddAttribute(90, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(CreateAsync)));
                 builder.AddMarkupContent(91, "<i class=\"bi bi-plus-circle me-1\"></i>Create");
                 builder.CloseElement();
             }
@@ -337,7 +337,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
                 builder.OpenElement(174, "button");
                 builder.AddAttribute(175, "class", "btn btn-sm btn-outline-danger");
                 builder.AddAttribute(176, "type", "button");
-                builder.AddAttribute(177, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(() => DeleteAsync(row.Id))));
+                builder.AddAttribute(177, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(() => DeleteAsync(row.Id))));
                 builder.AddMarkupContent(178, "<i class=\"bi bi-trash3 me-1\"></i>Delete");
                 builder.CloseElement();
                 builder.CloseElement();
@@ -409,7 +409,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
         builder.AddComponentParameter(222, "CancelText", "Cancel");
         builder.AddComponentParameter(223, "IsDestructive", true);
         builder.AddComponentParameter(224, "IsBusy", _deleteConfirmationBusy);
-        builder.AddComponentParameter(225, "OnConfirm", EventCallback.Factory.Create(this, () => GatedAsync(ConfirmDeleteAsync)));
+        builder.AddComponentParameter(225, "OnConfirm", EventCallback.Factory.Create(this, () => _dbGate.RunAsync(ConfirmDeleteAsync)));
         builder.AddComponentParameter(226, "OnCancel", EventCallback.Factory.Create(this, CloseDeleteConfirmation));
         builder.CloseComponent();
     }
@@ -417,20 +417,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         SyncStatusStore.SyncStatusChanged += OnSyncStatusChanged;
-        await GatedAsync(LoadAsync);
-    }
-
-    private async Task GatedAsync(Func<Task> action)
-    {
-        await _dbGate.WaitAsync();
-        try
-        {
-            await action();
-        }
-        finally
-        {
-            _dbGate.Release();
-        }
+        await _dbGate.RunAsync(LoadAsync);
     }
 
     private void OnSyncStatusChanged()

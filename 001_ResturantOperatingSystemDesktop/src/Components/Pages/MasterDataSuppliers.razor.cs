@@ -150,7 +150,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
                 builder.OpenElement(47, "button");
                 builder.AddAttribute(48, "type", "button");
                 builder.AddAttribute(49, "class", "btn btn-primary btn-sm");
-                builder.AddAttribute(50, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(SaveEditAsync)));
+                builder.AddAttribute(50, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(SaveEditAsync)));
                 builder.AddMarkupContent(51, "<i class=\"bi bi-floppy2 me-1\"></i>Save");
                 builder.CloseElement();
             }
@@ -159,7 +159,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
                 builder.OpenElement(52, "button");
                 builder.AddAttribute(53, "type", "button");
                 builder.AddAttribute(54, "class", "btn btn-primary btn-sm");
-                builder.AddAttribute(55, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(CreateSupplierAsync)));
+                builder.AddAttribute(55, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(CreateSupplierAsync)));
                 builder.AddMarkupContent(56, "<i class=\"bi bi-plus-circle me-1\"></i>Create");
                 builder.CloseElement();
             }
@@ -224,13 +224,13 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
                 builder.AddAttribute(92, "class", "btn btn-sm btn-outline-primary");
                 // Each lambda captures its own row, because foreach creates a new variable on
                 // every pass.
-                builder.AddAttribute(93, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(() => BeginEdit(row.Id))));
+                builder.AddAttribute(93, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(() => BeginEdit(row.Id))));
                 builder.AddMarkupContent(94, "<i class=\"bi bi-pencil-square me-1\"></i>Edit");
                 builder.CloseElement();
                 builder.AddMarkupContent(95, "\n");
                 builder.OpenElement(96, "button");
                 builder.AddAttribute(97, "class", "btn btn-sm btn-outline-danger");
-                builder.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GatedAsync(() => DeleteSupplierAsync(row.Id))));
+                builder.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(() => DeleteSupplierAsync(row.Id))));
                 builder.AddMarkupContent(99, "<i class=\"bi bi-trash3 me-1\"></i>Delete");
                 builder.CloseElement();
                 builder.CloseElement();
@@ -293,7 +293,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
         builder.AddComponentParameter(133, "CancelText", "Cancel");
         builder.AddComponentParameter(134, "IsDestructive", true);
         builder.AddComponentParameter(135, "IsBusy", _deleteConfirmationBusy);
-        builder.AddComponentParameter(136, "OnConfirm", EventCallback.Factory.Create(this, () => GatedAsync(ConfirmDeleteAsync)));
+        builder.AddComponentParameter(136, "OnConfirm", EventCallback.Factory.Create(this, () => _dbGate.RunAsync(ConfirmDeleteAsync)));
         builder.AddComponentParameter(137, "OnCancel", EventCallback.Factory.Create(this, CloseDeleteConfirmation));
         builder.CloseComponent();
     }
@@ -339,20 +339,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
         // This subscription must be removed in Dispose. Otherwise the store keeps a reference to
         // this page and keeps reloading it after navigation away.
         SyncStatusStore.SyncStatusChanged += OnSyncStatusChanged;
-        await GatedAsync(LoadAsync);
-    }
-
-    private async Task GatedAsync(Func<Task> action)
-    {
-        await _dbGate.WaitAsync();
-        try
-        {
-            await action();
-        }
-        finally
-        {
-            _dbGate.Release();
-        }
+        await _dbGate.RunAsync(LoadAsync);
     }
 
     private void OnSyncStatusChanged()
