@@ -331,8 +331,7 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
             var failedCount = await _queue.GetFailedCountAsync(cancellationToken);
             telemetry.PendingCount = pendingCount;
             telemetry.FailedCount = failedCount;
-            // No pull result means the session was signed out during the push.
-            var statusText = pullResult is null ? "Auth required" : ResolveStatusText(pendingCount, failedCount, pullResult);
+            var statusText = ResolveStatusText(pendingCount, failedCount, pullResult);
             telemetry.StatusText = statusText;
             var lastSuccessUtc = pullResult?.Status == DesktopPullStatus.Success ? telemetry.EndedUtc : (DateTimeOffset?)null;
             await UpdateStatusAsync(statusText, telemetry.AttemptUtc, cancellationToken, lastPullResult, telemetry, lastSuccessUtc);
@@ -438,11 +437,17 @@ internal sealed class SyncOrchestrator : ISyncOrchestrator
 
     /// <summary>
     /// A pull failure takes priority over queue counts. Pending outranks failed. Example: 3 pending
-    /// and 2 failed shows "3 pending".
+    /// and 2 failed shows "3 pending". No pull result means the session was signed out during the
+    /// push.
     /// </summary>
     private static string ResolveStatusText(int pendingCount, int failedCount, DesktopPullResult? pullResult)
     {
-        if (pullResult is not null && pullResult.Status != DesktopPullStatus.Success)
+        if (pullResult is null)
+        {
+            return "Auth required";
+        }
+
+        if (pullResult.Status != DesktopPullStatus.Success)
         {
             return pullResult.Status switch
             {
