@@ -11,7 +11,7 @@ using ResturantOperatingSystem.Desktop.Infrastructure.Persistence.Entities;
 namespace ResturantOperatingSystem.Tests;
 
 /// <summary>
-/// Renders 001's pages with bunit on the program's own services (TestServices, temp SQLite file),
+/// Renders the Desktop project's pages with bunit on the program's own services (TestServices, temp SQLite file),
 /// signed in on one branch, and drives them as a user does.
 /// </summary>
 internal sealed class UiHarness : IAsyncDisposable

@@ -15,7 +15,7 @@ public static class WebViewHostServer
             Args = args,
             ApplicationName = typeof(WebViewHostServer).Assembly.GetName().Name,
         });
-        // Serves 001's wwwroot (and the framework's scripts) from the build output in any environment.
+        // Serves the Desktop project's wwwroot (and the framework's scripts) from the build output in any environment.
         builder.WebHost.UseStaticWebAssets();
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddDesktopApplication();
