@@ -376,9 +376,8 @@ public sealed class DailyClosingService : IDailyClosingService
         var variance = request.CountedCash is null ? (decimal?)null : request.CountedCash.Value - expectedCash;
         var normalizedNote = NormalizeNote(request.Notes);
         // A variance over 100 in either direction, e.g. counted 880 against expected 1000,
-        // requires a non-blank note. The limit is written here as a literal, separate from
-        // DefaultVarianceThreshold.
-        if (variance is not null && Math.Abs(variance.Value) > 100m && string.IsNullOrWhiteSpace(normalizedNote))
+        // requires a non-blank note.
+        if (variance is not null && Math.Abs(variance.Value) > DefaultVarianceThreshold && string.IsNullOrWhiteSpace(normalizedNote))
             throw new InvalidOperationException("Notes are required when cash variance exceeds threshold.");
 
         close.OpeningFloat = request.OpeningFloat;
@@ -424,7 +423,7 @@ public sealed class DailyClosingService : IDailyClosingService
         var variance = close.CountedCash.Value - totals.ExpectedCash;
         // Checks the notes saved on the close; a draft saved with a small variance can fail here
         // if payments since then pushed the variance over 100.
-        if (Math.Abs(variance) > 100m && string.IsNullOrWhiteSpace(close.Notes))
+        if (Math.Abs(variance) > DefaultVarianceThreshold && string.IsNullOrWhiteSpace(close.Notes))
             throw new InvalidOperationException("Notes are required when cash variance exceeds threshold.");
 
         close.ExpectedCash = totals.ExpectedCash;
