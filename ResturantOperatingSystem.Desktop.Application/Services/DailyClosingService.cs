@@ -155,8 +155,6 @@ public sealed class DailyClosingService : IDailyClosingService
             ? isSpecificMode ? close?.CashOverShort : null
             : normalizedCountedCash - normalizedExpectedCash;
 
-        var normalizedVarianceThreshold = DefaultVarianceThreshold;
-
         // Finalized closes show their saved totals; drafts and non-specific views show live
         // payment totals for the window.
         var totals = isSpecificMode && close is not null && close.IsFinalized
@@ -190,7 +188,7 @@ public sealed class DailyClosingService : IDailyClosingService
             ExpectedCash = normalizedExpectedCash,
             CountedCash = normalizedCountedCash,
             CashOverShort = normalizedOverShort,
-            VarianceThreshold = normalizedVarianceThreshold,
+            VarianceThreshold = DefaultVarianceThreshold,
             TotalPayments = totals.Item1,
             TotalTransactions = totals.Item2,
             Notes = isSpecificMode ? close?.Notes : null,
@@ -309,8 +307,7 @@ public sealed class DailyClosingService : IDailyClosingService
         // creating a close.
         var shift = ResolveShift(request.DateUtc, request.ShiftCode);
 
-        var exists = await _repo.HasActivePosShiftAsync(branchId, request.DateUtc, shift.Code, cancellationToken);
-        if (exists)
+        if (await _repo.HasActivePosShiftAsync(branchId, request.DateUtc, shift.Code, cancellationToken))
             throw new InvalidOperationException("An active close already exists for this branch/date/shift.");
 
         var (_, expectedCash, totalPayments, totalTransactions) = await CalculateTotalsAsync(branchId, shift.StartUtc, shift.EndUtc, cancellationToken);

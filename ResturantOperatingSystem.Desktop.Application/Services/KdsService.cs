@@ -112,8 +112,7 @@ internal sealed class KdsService : IKdsService
         {
             // The default day is taken in UTC, not local time, so near midnight the board can show
             // a different day than the local clock.
-            var today = DateOnly.FromDateTime(DateTime.UtcNow);
-            filters.OrderDate = today;
+            filters.OrderDate = DateOnly.FromDateTime(DateTime.UtcNow);
         }
 
         var tickets = await _repo.GetKdsTicketsAsync(
