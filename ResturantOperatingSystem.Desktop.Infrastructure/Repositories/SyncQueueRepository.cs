@@ -269,15 +269,13 @@ internal sealed class SyncQueueRepository : ISyncQueueRepository
     /// <param name="cancellationToken">A token to cancel the asynchronous operation.</param>
     public async Task ResetSyncStateAsync(CancellationToken cancellationToken)
     {
-        var queueItems = _db.SyncQueueItems;
         // Rows are loaded and tracked so RemoveRange can mark each one deleted; both tables are
         // cleared by the single save below, so a failure there removes neither.
         var queueItemList = await _db.SyncQueueItems.ToListAsync(cancellationToken);
-        queueItems.RemoveRange(queueItemList);
+        _db.SyncQueueItems.RemoveRange(queueItemList);
 
-        var conflicts = _db.SyncConflicts;
         var conflictList = await _db.SyncConflicts.ToListAsync(cancellationToken);
-        conflicts.RemoveRange(conflictList);
+        _db.SyncConflicts.RemoveRange(conflictList);
 
         await _db.SaveChangesAsync(cancellationToken);
     }
