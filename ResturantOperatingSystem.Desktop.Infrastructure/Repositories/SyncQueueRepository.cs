@@ -168,7 +168,7 @@ internal sealed class SyncQueueRepository : ISyncQueueRepository
     /// <returns>The last error message recorded on a failed or conflicted operation; or null if none exist.</returns>
     public async Task<string?> GetMostRecentErrorAsync(CancellationToken cancellationToken)
     {
-        var error = await _db.SyncQueueItems
+        var errors = await _db.SyncQueueItems
             .AsNoTracking()
             .Where(x => x.Status == (int)SyncQueueStatus.Failed || x.Status == (int)SyncQueueStatus.Conflict)
             .Where(x => x.LastError != null)
@@ -177,7 +177,7 @@ internal sealed class SyncQueueRepository : ISyncQueueRepository
 
         // Ordering by UpdatedUtc happens in memory after loading every failed or conflicted row
         // that has an error; the newest update wins.
-        return error
+        return errors
             .OrderByDescending(x => x.UpdatedUtc)
             .Select(x => x.LastError)
             .FirstOrDefault();
