@@ -248,7 +248,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
             builder.OpenComponent<InlineSelect>(56);
             builder.AddComponentParameter(57, "SelectedValue", _selectedBranchIdText);
             builder.AddComponentParameter(58, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnBranchChanged));
-            builder.AddComponentParameter(59, "Options", (IReadOnlyList<InlineSelectOption>)_branchOptions);
+            builder.AddComponentParameter(59, "Options", _branchOptions);
             builder.AddComponentParameter(60, "Placeholder", "Main Branch");
             builder.AddComponentParameter(61, "ContainerClass", "branch-switcher");
             builder.CloseComponent();

@@ -75,7 +75,7 @@ public class Expenses : ComponentBase
         builder.OpenComponent<InlineSelect>(22);
         builder.AddComponentParameter(23, "SelectedValue", _categoryName);
         builder.AddComponentParameter(24, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnCategoryChanged));
-        builder.AddComponentParameter(25, "Options", (IReadOnlyList<InlineSelectOption>)CategoryOptions);
+        builder.AddComponentParameter(25, "Options", CategoryOptions);
         builder.AddComponentParameter(26, "Placeholder", "-- select --");
         builder.CloseComponent();
         builder.CloseElement();

@@ -96,7 +96,7 @@ public class Kds : ComponentBase
         builder.OpenComponent<InlineSelect>(26);
         builder.AddComponentParameter(27, "SelectedValue", _filters.Status ?? string.Empty);
         builder.AddComponentParameter(28, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnStatusChangedAsync));
-        builder.AddComponentParameter(29, "Options", (IReadOnlyList<InlineSelectOption>)StatusOptions);
+        builder.AddComponentParameter(29, "Options", StatusOptions);
         builder.AddComponentParameter(30, "Placeholder", "All stages");
         builder.CloseComponent();
         builder.CloseElement();

@@ -132,7 +132,7 @@ public class MasterDataGoodsReceived : ComponentBase, IDisposable
             builder.OpenComponent<InlineSelect>(44);
             builder.AddComponentParameter(45, "SelectedValue", _pageSize.ToString());
             builder.AddComponentParameter(46, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnPageSizeValueChanged));
-            builder.AddComponentParameter(47, "Options", (IReadOnlyList<InlineSelectOption>)PageSizeOptions);
+            builder.AddComponentParameter(47, "Options", PageSizeOptions);
             builder.AddComponentParameter(48, "ContainerClass", "page-size-inline");
             builder.AddComponentParameter(49, "Placeholder", "25");
             builder.CloseComponent();

@@ -200,7 +200,7 @@ public class MasterDataInventory : ComponentBase
         builder.OpenComponent<InlineSelect>(73);
         builder.AddComponentParameter(74, "SelectedValue", _createStockUom);
         builder.AddComponentParameter(75, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnCreateStockUomChanged));
-        builder.AddComponentParameter(76, "Options", (IReadOnlyList<InlineSelectOption>)UomDropdownOptions);
+        builder.AddComponentParameter(76, "Options", UomDropdownOptions);
         builder.AddComponentParameter(77, "Placeholder", "Select UOM");
         builder.CloseComponent();
         builder.CloseElement();
@@ -389,7 +389,7 @@ public class MasterDataInventory : ComponentBase
         builder.OpenComponent<InlineSelect>(217);
         builder.AddComponentParameter(218, "SelectedValue", _pageSize.ToString());
         builder.AddComponentParameter(219, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnPageSizeValueChanged));
-        builder.AddComponentParameter(220, "Options", (IReadOnlyList<InlineSelectOption>)PageSizeOptions);
+        builder.AddComponentParameter(220, "Options", PageSizeOptions);
         builder.AddComponentParameter(221, "ContainerClass", "page-size-inline");
         builder.AddComponentParameter(222, "Placeholder", "25");
         builder.CloseComponent();

@@ -63,7 +63,7 @@ public class MasterDataInventoryAdjustment : ComponentBase
         builder.OpenComponent<InlineSelect>(15);
         builder.AddComponentParameter(16, "SelectedValue", _stockItemIdText);
         builder.AddComponentParameter(17, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnStockItemChanged));
-        builder.AddComponentParameter(18, "Options", (IReadOnlyList<InlineSelectOption>)StockItemDropdownOptions);
+        builder.AddComponentParameter(18, "Options", StockItemDropdownOptions);
         builder.AddComponentParameter(19, "Placeholder", "-- select --");
         builder.CloseComponent();
         builder.CloseElement();

@@ -125,7 +125,7 @@ namespace ResturantOperatingSystem.Desktop.Components.Pages
             builder.OpenComponent<InlineSelect>(42);
             builder.AddComponentParameter(43, "SelectedValue", _stockItemIdText);
             builder.AddComponentParameter(44, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnStockItemChanged));
-            builder.AddComponentParameter(45, "Options", (IReadOnlyList<InlineSelectOption>)StockItemDropdownOptions);
+            builder.AddComponentParameter(45, "Options", StockItemDropdownOptions);
             builder.AddComponentParameter(46, "Placeholder", "-- all --");
             builder.CloseComponent();
             builder.CloseElement();

@@ -83,7 +83,7 @@ public class MasterDataInventoryTransfer : ComponentBase
         builder.OpenComponent<InlineSelect>(15);
         builder.AddComponentParameter(16, "SelectedValue", _toBranchIdText);
         builder.AddComponentParameter(17, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnToBranchChanged));
-        builder.AddComponentParameter(18, "Options", (IReadOnlyList<InlineSelectOption>)BranchDropdownOptions);
+        builder.AddComponentParameter(18, "Options", BranchDropdownOptions);
         builder.AddComponentParameter(19, "Placeholder", "-- select --");
         builder.CloseComponent();
         builder.CloseElement();
@@ -95,7 +95,7 @@ public class MasterDataInventoryTransfer : ComponentBase
         builder.OpenComponent<InlineSelect>(24);
         builder.AddComponentParameter(25, "SelectedValue", _stockItemIdText);
         builder.AddComponentParameter(26, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnStockItemChanged));
-        builder.AddComponentParameter(27, "Options", (IReadOnlyList<InlineSelectOption>)StockItemDropdownOptions);
+        builder.AddComponentParameter(27, "Options", StockItemDropdownOptions);
         builder.AddComponentParameter(28, "Placeholder", "-- select --");
         builder.CloseComponent();
         builder.CloseElement();
