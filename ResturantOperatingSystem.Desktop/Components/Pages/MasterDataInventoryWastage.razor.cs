@@ -92,8 +92,8 @@ public class MasterDataInventoryWastage : ComponentBase
         builder.AddMarkupContent(33, "<label class=\"form-label\">Notes</label>\n                    ");
         builder.OpenElement(34, "input");
         builder.AddAttribute(35, "class", "form-control");
-        builder.AddAttribute(36, "value", BindConverter.FormatValue(_notes, (CultureInfo?)null));
-        builder.AddAttribute(37, "onchange", EventCallback.Factory.CreateBinder(this, value => _notes = value, _notes, (CultureInfo?)null));
+        builder.AddAttribute(36, "value", BindConverter.FormatValue(_notes));
+        builder.AddAttribute(37, "onchange", EventCallback.Factory.CreateBinder(this, value => _notes = value, _notes));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.CloseElement();
