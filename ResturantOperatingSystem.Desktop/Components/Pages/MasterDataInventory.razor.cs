@@ -558,7 +558,7 @@ public class MasterDataInventory : ComponentBase
                 (line, menu) => new { line.StockItemId, line.Quantity, MenuItemName = menu.Name })
             .ToListAsync();
 
-        var shortageByStock = recipeByMenu
+        var recipeLinesByStock = recipeByMenu
             .GroupBy(x => x.StockItemId)
             .ToDictionary(g => g.Key, g => g.ToList());
 
@@ -580,7 +580,7 @@ public class MasterDataInventory : ComponentBase
             // items. For example, with 2 on hand and lines needing 3 for Burger and 1 for Salad,
             // only Burger is listed. Lines with zero or negative quantity never count. Menu names
             // are de-duplicated case-insensitively and sorted so the tooltip text stays stable.
-            var shortages = (shortageByStock.GetValueOrDefault(stock.Id) ?? [])
+            var shortages = (recipeLinesByStock.GetValueOrDefault(stock.Id) ?? [])
                 .Where(x => x.Quantity > 0m && onHand < x.Quantity)
                 .Select(x => x.MenuItemName)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
