@@ -200,7 +200,7 @@ public class MasterDataInventory : ComponentBase
         builder.OpenComponent<InlineSelect>(73);
         builder.AddComponentParameter(74, "SelectedValue", _createStockUom);
         builder.AddComponentParameter(75, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnCreateStockUomChanged));
-        builder.AddComponentParameter(76, "Options", (IReadOnlyList<InlineSelectOption>)UomDropdownOptions);
+        builder.AddComponentParameter(76, "Options", UomDropdownOptions);
         builder.AddComponentParameter(77, "Placeholder", "Select UOM");
         builder.CloseComponent();
         builder.CloseElement();
@@ -389,7 +389,7 @@ public class MasterDataInventory : ComponentBase
         builder.OpenComponent<InlineSelect>(217);
         builder.AddComponentParameter(218, "SelectedValue", _pageSize.ToString());
         builder.AddComponentParameter(219, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnPageSizeValueChanged));
-        builder.AddComponentParameter(220, "Options", (IReadOnlyList<InlineSelectOption>)PageSizeOptions);
+        builder.AddComponentParameter(220, "Options", PageSizeOptions);
         builder.AddComponentParameter(221, "ContainerClass", "page-size-inline");
         builder.AddComponentParameter(222, "Placeholder", "25");
         builder.CloseComponent();
@@ -558,7 +558,7 @@ public class MasterDataInventory : ComponentBase
                 (line, menu) => new { line.StockItemId, line.Quantity, MenuItemName = menu.Name })
             .ToListAsync();
 
-        var shortageByStock = recipeByMenu
+        var recipeLinesByStock = recipeByMenu
             .GroupBy(x => x.StockItemId)
             .ToDictionary(g => g.Key, g => g.ToList());
 
@@ -580,7 +580,7 @@ public class MasterDataInventory : ComponentBase
             // items. For example, with 2 on hand and lines needing 3 for Burger and 1 for Salad,
             // only Burger is listed. Lines with zero or negative quantity never count. Menu names
             // are de-duplicated case-insensitively and sorted so the tooltip text stays stable.
-            var shortages = (shortageByStock.GetValueOrDefault(stock.Id) ?? [])
+            var shortages = (recipeLinesByStock.GetValueOrDefault(stock.Id) ?? [])
                 .Where(x => x.Quantity > 0m && onHand < x.Quantity)
                 .Select(x => x.MenuItemName)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
