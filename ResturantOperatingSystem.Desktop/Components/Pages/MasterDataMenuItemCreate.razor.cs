@@ -134,7 +134,7 @@ public class MasterDataMenuItemCreate : ComponentBase
         builder.AddComponentParameter(42, "SelectedValue", _categoryIdText);
         builder.AddComponentParameter(43, "SelectedValueChanged",
             EventCallback.Factory.Create<string>(this, OnCategoryChanged));
-        builder.AddComponentParameter(44, "Options", (IReadOnlyList<InlineSelectOption>)CategoryDropdownOptions);
+        builder.AddComponentParameter(44, "Options", CategoryDropdownOptions);
         builder.AddComponentParameter(45, "Placeholder", "-- select --");
         builder.CloseComponent();
         builder.CloseElement();

@@ -139,7 +139,7 @@ public class MasterDataMenuItemEdit : ComponentBase
             builder.OpenComponent<InlineSelect>(38);
             builder.AddAttribute(39, "SelectedValue", _categoryIdText);
             builder.AddAttribute(40, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnCategoryChanged));
-            builder.AddAttribute(41, "Options", (IReadOnlyList<InlineSelectOption>)CategoryDropdownOptions);
+            builder.AddAttribute(41, "Options", CategoryDropdownOptions);
             builder.AddAttribute(42, "Placeholder", "-- select --");
             builder.CloseComponent();
             builder.CloseElement();

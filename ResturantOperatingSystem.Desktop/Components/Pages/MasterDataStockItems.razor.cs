@@ -373,7 +373,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
             builder.OpenComponent<InlineSelect>(195);
             builder.AddComponentParameter(196, "SelectedValue", _pageSize.ToString());
             builder.AddComponentParameter(197, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnPageSizeValueChanged));
-            builder.AddComponentParameter(198, "Options", (IReadOnlyList<InlineSelectOption>)PageSizeOptions);
+            builder.AddComponentParameter(198, "Options", PageSizeOptions);
             builder.AddComponentParameter(199, "ContainerClass", "page-size-inline");
             builder.AddComponentParameter(200, "Placeholder", "25");
             builder.CloseComponent();

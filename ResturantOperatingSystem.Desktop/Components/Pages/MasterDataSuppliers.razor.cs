@@ -258,7 +258,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
             builder.OpenComponent<InlineSelect>(109);
             builder.AddComponentParameter(110, "SelectedValue", _pageSize.ToString());
             builder.AddComponentParameter(111, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnPageSizeValueChanged));
-            builder.AddComponentParameter(112, "Options", (IReadOnlyList<InlineSelectOption>)PageSizeOptions);
+            builder.AddComponentParameter(112, "Options", PageSizeOptions);
             builder.AddComponentParameter(113, "ContainerClass", "page-size-inline");
             builder.AddComponentParameter(114, "Placeholder", "25");
             builder.CloseComponent();

@@ -192,7 +192,7 @@ public class OperationsWaiterBoard : ComponentBase, IDisposable
                     builder.AddComponentParameter(75, "SelectedValue", GetSelectedWaiter(order.OrderId));
                     builder.AddComponentParameter(76, "SelectedValueChanged",
                         EventCallback.Factory.Create<string>(this, value => OnSelectedWaiterChanged(order.OrderId, value)));
-                    builder.AddComponentParameter(77, "Options", (IReadOnlyList<InlineSelectOption>)WaiterOptions);
+                    builder.AddComponentParameter(77, "Options", WaiterOptions);
                     builder.AddComponentParameter(78, "Placeholder", "Select waiter");
                     builder.AddComponentParameter(79, "ContainerClass", "waiter-select-wide");
                     builder.CloseComponent();
@@ -318,7 +318,7 @@ public class OperationsWaiterBoard : ComponentBase, IDisposable
                         builder.AddComponentParameter(150, "SelectedValue", GetSelectedWaiter(order.OrderId, order.WaiterId));
                         builder.AddComponentParameter(151, "SelectedValueChanged",
                             EventCallback.Factory.Create<string>(this, value => OnSelectedWaiterChanged(order.OrderId, value)));
-                        builder.AddComponentParameter(152, "Options", (IReadOnlyList<InlineSelectOption>)MoveWaiterOptions);
+                        builder.AddComponentParameter(152, "Options", MoveWaiterOptions);
                         builder.AddComponentParameter(153, "Placeholder", "Unassigned");
                         builder.AddComponentParameter(154, "ContainerClass", "waiter-select-min");
                         builder.CloseComponent();

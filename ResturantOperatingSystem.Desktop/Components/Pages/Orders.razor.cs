@@ -153,7 +153,7 @@ public class Orders : ComponentBase
             builder.OpenComponent<InlineSelect>(46);
             builder.AddComponentParameter(47, "SelectedValue", _statusFilter);
             builder.AddComponentParameter(48, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnStatusChanged));
-            builder.AddComponentParameter(49, "Options", (IReadOnlyList<InlineSelectOption>)_statusOptions);
+            builder.AddComponentParameter(49, "Options", _statusOptions);
             builder.AddComponentParameter(50, "Placeholder", "All statuses");
             builder.CloseComponent();
             builder.CloseElement();
@@ -164,7 +164,7 @@ public class Orders : ComponentBase
             builder.OpenComponent<InlineSelect>(54);
             builder.AddComponentParameter(55, "SelectedValue", _serviceFilter);
             builder.AddComponentParameter(56, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnServiceChanged));
-            builder.AddComponentParameter(57, "Options", (IReadOnlyList<InlineSelectOption>)_serviceOptions);
+            builder.AddComponentParameter(57, "Options", _serviceOptions);
             builder.AddComponentParameter(58, "Placeholder", "All services");
             builder.CloseComponent();
             builder.CloseElement();
@@ -175,7 +175,7 @@ public class Orders : ComponentBase
             builder.OpenComponent<InlineSelect>(62);
             builder.AddComponentParameter(63, "SelectedValue", _paymentFilter);
             builder.AddComponentParameter(64, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnPaymentFilterChanged));
-            builder.AddComponentParameter(65, "Options", (IReadOnlyList<InlineSelectOption>)_paymentFilterOptions);
+            builder.AddComponentParameter(65, "Options", _paymentFilterOptions);
             builder.AddComponentParameter(66, "Placeholder", "All payments");
             builder.CloseComponent();
             builder.CloseElement();
@@ -344,7 +344,7 @@ public class Orders : ComponentBase
                 builder.OpenComponent<InlineSelect>(158);
                 builder.AddComponentParameter(159, "SelectedValue", GetWaiterValue(order.WaiterId));
                 builder.AddComponentParameter(160, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, value => OnWaiterChanged(order.Id, value)));
-                builder.AddComponentParameter(161, "Options", (IReadOnlyList<InlineSelectOption>)WaiterOptions);
+                builder.AddComponentParameter(161, "Options", WaiterOptions);
                 builder.AddComponentParameter(162, "Placeholder", "Unassigned");
                 builder.AddComponentParameter(163, "ContainerClass", "orders-waiter-select");
                 builder.CloseComponent();
@@ -366,7 +366,7 @@ public class Orders : ComponentBase
                 builder.OpenComponent<InlineSelect>(174);
                 builder.AddComponentParameter(175, "SelectedValue", GetPaymentStatusValue(order));
                 builder.AddComponentParameter(176, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, value => OnPaymentStatusChanged(order.Id, value)));
-                builder.AddComponentParameter(177, "Options", (IReadOnlyList<InlineSelectOption>)_paymentEditOptions);
+                builder.AddComponentParameter(177, "Options", _paymentEditOptions);
                 builder.AddComponentParameter(178, "Placeholder", "Select payment");
                 builder.AddComponentParameter(179, "ContainerClass", "orders-payment-select");
                 builder.CloseComponent();

@@ -130,7 +130,7 @@ public class OrdersCreate : ComponentBase
         builder.OpenComponent<InlineSelect>(23);
         builder.AddComponentParameter(24, "SelectedValue", _serviceMode);
         builder.AddComponentParameter(25, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnServiceModeChanged));
-        builder.AddComponentParameter(26, "Options", (IReadOnlyList<InlineSelectOption>)_serviceOptions);
+        builder.AddComponentParameter(26, "Options", _serviceOptions);
         builder.CloseComponent();
         builder.CloseElement();
 
@@ -142,7 +142,7 @@ public class OrdersCreate : ComponentBase
             builder.OpenComponent<InlineSelect>(30);
             builder.AddComponentParameter(31, "SelectedValue", _tableIdText);
             builder.AddComponentParameter(32, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, value => _tableIdText = value ?? string.Empty));
-            builder.AddComponentParameter(33, "Options", (IReadOnlyList<InlineSelectOption>)TableOptions);
+            builder.AddComponentParameter(33, "Options", TableOptions);
             builder.CloseComponent();
             builder.CloseElement();
         }
@@ -153,7 +153,7 @@ public class OrdersCreate : ComponentBase
         builder.OpenComponent<InlineSelect>(37);
         builder.AddComponentParameter(38, "SelectedValue", _waiterIdText);
         builder.AddComponentParameter(39, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, value => _waiterIdText = value ?? string.Empty));
-        builder.AddComponentParameter(40, "Options", (IReadOnlyList<InlineSelectOption>)WaiterOptions);
+        builder.AddComponentParameter(40, "Options", WaiterOptions);
         builder.CloseComponent();
         builder.CloseElement();
 

@@ -178,7 +178,7 @@ public class Pos : ComponentBase
             builder.OpenComponent<InlineSelect>(60);
             builder.AddComponentParameter(61, "SelectedValue", _shiftValue);
             builder.AddComponentParameter(62, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnShiftChangedAsync));
-            builder.AddComponentParameter(63, "Options", (IReadOnlyList<InlineSelectOption>)ShiftOptions);
+            builder.AddComponentParameter(63, "Options", ShiftOptions);
             builder.CloseComponent();
             builder.CloseElement();
             builder.CloseElement();
