@@ -342,8 +342,7 @@ public class MasterDataMenuCategoryEdit : ComponentBase
         _loaded = false;
         // The entity is loaded tracked, so assigning its properties in SaveAsync is what
         // SaveChangesAsync persists.
-        var category = await Db.MenuCategoriesCache.FirstOrDefaultAsync(x => x.BranchId == _branchId && x.Id == CategoryId);
-        _category = category;
+        _category = await Db.MenuCategoriesCache.FirstOrDefaultAsync(x => x.BranchId == _branchId && x.Id == CategoryId);
         if (_category is null)
         {
             _message = "Category not found.";

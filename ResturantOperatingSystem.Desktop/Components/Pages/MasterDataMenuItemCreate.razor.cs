@@ -299,10 +299,9 @@ public class MasterDataMenuItemCreate : ComponentBase
         await using var stream = file.OpenReadStream(2 * 1024 * 1024);
         using var ms = new MemoryStream();
         await stream.CopyToAsync(ms);
-        var bytes = ms.ToArray();
         // Base64 grows the data by about 4/3, so a 2,097,152-byte file becomes a
         // 2,796,204-character string. That string is held in memory and sent in the sync payload.
-        _imageBase64 = Convert.ToBase64String(bytes);
+        _imageBase64 = Convert.ToBase64String(ms.ToArray());
         _imageFileName = file.Name;
         // When the browser reports no type, the fallback is used in both the data URL and the
         // payload.

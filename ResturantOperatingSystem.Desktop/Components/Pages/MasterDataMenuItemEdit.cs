@@ -350,8 +350,7 @@ public class MasterDataMenuItemEdit : ComponentBase
         await using var stream = file.OpenReadStream(2 * 1024 * 1024);
         using var ms = new MemoryStream();
         await stream.CopyToAsync(ms);
-        var bytes = ms.ToArray();
-        _newImageBase64 = Convert.ToBase64String(bytes);
+        _newImageBase64 = Convert.ToBase64String(ms.ToArray());
         _newImageFileName = file.Name;
         _newImageContentType = string.IsNullOrWhiteSpace(file.ContentType) ? "application/octet-stream" : file.ContentType;
         // This data URL drives the preview and is also what SaveAsync stores as the item's

@@ -748,8 +748,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
                 return false;
             }
 
-            var emailAttribute = new EmailAddressAttribute();
-            if (!emailAttribute.IsValid(email))
+            if (!new EmailAddressAttribute().IsValid(email))
             {
                 _message = "Enter a valid email address.";
                 _hasError = true;
