@@ -112,7 +112,7 @@ public class MasterDataMenuCategories : ComponentBase
                 // The foreach variable is fresh on each iteration, so each button deletes its own
                 // row.
                 builder.AddAttribute(48, "onclick",
-                    EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteCategoryAsync(row)));
+                    EventCallback.Factory.Create<MouseEventArgs>(this, () => PromptDeleteCategoryAsync(row)));
                 builder.AddMarkupContent(49, "<i class=\"bi bi-trash3 me-1\"></i>Delete");
                 builder.CloseElement();
                 builder.CloseElement();
@@ -150,7 +150,7 @@ public class MasterDataMenuCategories : ComponentBase
         await LoadAsync();
     }
 
-    private async Task DeleteCategoryAsync(CategoryRow row)
+    private async Task PromptDeleteCategoryAsync(CategoryRow row)
     {
         _message = string.Empty;
         if (!await EnsureBranchAsync())

@@ -337,7 +337,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
                 builder.OpenElement(174, "button");
                 builder.AddAttribute(175, "class", "btn btn-sm btn-outline-danger");
                 builder.AddAttribute(176, "type", "button");
-                builder.AddAttribute(177, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(() => DeleteAsync(row.Id))));
+                builder.AddAttribute(177, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(() => PromptDeleteAsync(row.Id))));
                 builder.AddMarkupContent(178, "<i class=\"bi bi-trash3 me-1\"></i>Delete");
                 builder.CloseElement();
                 builder.CloseElement();
@@ -626,7 +626,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
         _message = "Stock item updated locally and queued for sync.";
     }
 
-    private async Task DeleteAsync(Guid stockItemId)
+    private async Task PromptDeleteAsync(Guid stockItemId)
     {
         _message = string.Empty;
         _hasError = false;

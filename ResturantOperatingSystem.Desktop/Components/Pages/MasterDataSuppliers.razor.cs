@@ -230,7 +230,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
                 builder.AddMarkupContent(95, "\n");
                 builder.OpenElement(96, "button");
                 builder.AddAttribute(97, "class", "btn btn-sm btn-outline-danger");
-                builder.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(() => DeleteSupplierAsync(row.Id))));
+                builder.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(() => PromptDeleteSupplierAsync(row.Id))));
                 builder.AddMarkupContent(99, "<i class=\"bi bi-trash3 me-1\"></i>Delete");
                 builder.CloseElement();
                 builder.CloseElement();
@@ -561,10 +561,10 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Despite its name, this only opens the confirmation dialog. ConfirmDeleteAsync does the
+    /// This only opens the confirmation dialog. ConfirmDeleteAsync does the
     /// actual delete. A supplier that has already gone from this branch opens no dialog.
     /// </summary>
-    private async Task DeleteSupplierAsync(Guid supplierId)
+    private async Task PromptDeleteSupplierAsync(Guid supplierId)
     {
         _message = string.Empty;
         _hasError = false;
