@@ -74,7 +74,7 @@ public partial class SignIn : IDisposable
             }
         }
 
-        await OpenWebLoginAgainAsync();
+        await OpenWebLoginAsync();
     }
 
     private async Task CreateChallengeAsync()
@@ -111,7 +111,7 @@ public partial class SignIn : IDisposable
         }
     }
 
-    private async Task OpenWebLoginAgainAsync()
+    private async Task OpenWebLoginAsync()
     {
         if (string.IsNullOrWhiteSpace(_webLoginUrl))
         {
