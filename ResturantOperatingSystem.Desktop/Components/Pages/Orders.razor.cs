@@ -593,8 +593,8 @@ public class Orders : ComponentBase
         {
             // The "Unassigned" option has an empty value. It fails to parse and becomes null,
             // which is passed on to clear the waiter.
-            var guid = Guid.TryParse(waiterIdRaw, out var parsed) ? parsed : (Guid?)null;
-            await OrdersTablesService.AssignWaiterAsync(orderId, guid);
+            var waiterId = Guid.TryParse(waiterIdRaw, out var parsed) ? parsed : (Guid?)null;
+            await OrdersTablesService.AssignWaiterAsync(orderId, waiterId);
             await ReloadAsync();
         }
         catch (Exception ex)
