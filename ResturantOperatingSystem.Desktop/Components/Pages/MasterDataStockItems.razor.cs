@@ -337,7 +337,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
                 builder.OpenElement(174, "button");
                 builder.AddAttribute(175, "class", "btn btn-sm btn-outline-danger");
                 builder.AddAttribute(176, "type", "button");
-                builder.AddAttribute(177, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(() => DeleteAsync(row.Id))));
+                builder.AddAttribute(177, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(() => PromptDeleteAsync(row.Id))));
                 builder.AddMarkupContent(178, "<i class=\"bi bi-trash3 me-1\"></i>Delete");
                 builder.CloseElement();
                 builder.CloseElement();
@@ -373,7 +373,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
             builder.OpenComponent<InlineSelect>(195);
             builder.AddComponentParameter(196, "SelectedValue", _pageSize.ToString());
             builder.AddComponentParameter(197, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnPageSizeValueChanged));
-            builder.AddComponentParameter(198, "Options", (IReadOnlyList<InlineSelectOption>)PageSizeOptions);
+            builder.AddComponentParameter(198, "Options", PageSizeOptions);
             builder.AddComponentParameter(199, "ContainerClass", "page-size-inline");
             builder.AddComponentParameter(200, "Placeholder", "25");
             builder.CloseComponent();
@@ -626,7 +626,7 @@ public class MasterDataStockItems : ComponentBase, IDisposable
         _message = "Stock item updated locally and queued for sync.";
     }
 
-    private async Task DeleteAsync(Guid stockItemId)
+    private async Task PromptDeleteAsync(Guid stockItemId)
     {
         _message = string.Empty;
         _hasError = false;

@@ -230,7 +230,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
                 builder.AddMarkupContent(95, "\n");
                 builder.OpenElement(96, "button");
                 builder.AddAttribute(97, "class", "btn btn-sm btn-outline-danger");
-                builder.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(() => DeleteSupplierAsync(row.Id))));
+                builder.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dbGate.RunAsync(() => PromptDeleteSupplierAsync(row.Id))));
                 builder.AddMarkupContent(99, "<i class=\"bi bi-trash3 me-1\"></i>Delete");
                 builder.CloseElement();
                 builder.CloseElement();
@@ -258,7 +258,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
             builder.OpenComponent<InlineSelect>(109);
             builder.AddComponentParameter(110, "SelectedValue", _pageSize.ToString());
             builder.AddComponentParameter(111, "SelectedValueChanged", EventCallback.Factory.Create<string>(this, OnPageSizeValueChanged));
-            builder.AddComponentParameter(112, "Options", (IReadOnlyList<InlineSelectOption>)PageSizeOptions);
+            builder.AddComponentParameter(112, "Options", PageSizeOptions);
             builder.AddComponentParameter(113, "ContainerClass", "page-size-inline");
             builder.AddComponentParameter(114, "Placeholder", "25");
             builder.CloseComponent();
@@ -561,10 +561,10 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Despite its name, this only opens the confirmation dialog. ConfirmDeleteAsync does the
+    /// This only opens the confirmation dialog. ConfirmDeleteAsync does the
     /// actual delete. A supplier that has already gone from this branch opens no dialog.
     /// </summary>
-    private async Task DeleteSupplierAsync(Guid supplierId)
+    private async Task PromptDeleteSupplierAsync(Guid supplierId)
     {
         _message = string.Empty;
         _hasError = false;
@@ -748,8 +748,7 @@ public class MasterDataSuppliers : ComponentBase, IDisposable
                 return false;
             }
 
-            var emailAttribute = new EmailAddressAttribute();
-            if (!emailAttribute.IsValid(email))
+            if (!new EmailAddressAttribute().IsValid(email))
             {
                 _message = "Enter a valid email address.";
                 _hasError = true;
