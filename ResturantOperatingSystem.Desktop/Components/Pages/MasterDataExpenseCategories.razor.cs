@@ -232,7 +232,7 @@ public partial class MasterDataExpenseCategories : ComponentBase, IDisposable
         _message = "Expense category updated locally and queued for sync.";
     }
 
-    private async Task DeleteAsync(Guid id)
+    private async Task PromptDeleteAsync(Guid id)
     {
         _message = string.Empty;
         _hasError = false;
